@@ -1,0 +1,35 @@
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace TordaRen.ProcessCommunication.Contract.Common;
+
+internal static class PipeSecurityExtensions 
+{
+    /// <summary>
+    /// One SecurityIdentifier per SID type, in the same order. The domain SID is null, so only
+    /// types that need no domain can be built.
+    /// </summary>
+    internal static SecurityIdentifier[] ToSecurityIdentifiers(this WellKnownSidType[] sidTypes)
+    {
+        return [.. sidTypes.Select(t => new SecurityIdentifier(t, null))];
+    }
+
+    /// <summary>
+    /// Adds an allow ReadWrite rule per identifier to the same object and returns it for chaining.
+    /// </summary>
+    internal static PipeSecurity WithAllowReadWrite(this PipeSecurity security, SecurityIdentifier[] identifiers)
+    {
+        foreach(var identifie in identifiers)
+        {
+            security.AddAccessRule(new PipeAccessRule(identifie, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        }
+        return security;
+    }
+
+    internal static PipeSecurity With(this PipeSecurity security, PipeAccessRule rule)
+    {
+        security.AddAccessRule(rule);
+        return security;
+    }
+}

@@ -1,0 +1,18 @@
+using TordaRen.ProcessCommunication.Contract.Pipes;
+using System.IO.Pipes;
+
+namespace TordaRen.ProcessCommunication.Contract.Constants;
+
+public class PipeServerNames
+{
+    // version prefix for pipe names
+    public const string WindowsServiceServerCapabilities = "TordaRenService";
+    public const string AppServerCapabilities = "TordaRenVPNApp";
+    public const string PipesPrefix = @"TordaRenVPN\v1\";
+
+    public static string WindowsServiceServerBaseName => $@"{PipesPrefix}{WindowsServiceServerCapabilities}\Server";
+    public static string AppServerBaseName => $@"{PipesPrefix}{AppServerCapabilities}\Server";
+
+    public static PipePublicName AppServer => new(AppServerBaseName);
+    public static PipePublicName ServiceServer => new(WindowsServiceServerBaseName);
+}

@@ -1,0 +1,6 @@
+namespace TordaRen.ProcessCommunication.Contract.Factory;
+
+/// <summary>
+/// Value equality: two partitions match only when both name and process id match.
+/// </summary>
+internal record struct PipePartition(string Name, int ProcessId);

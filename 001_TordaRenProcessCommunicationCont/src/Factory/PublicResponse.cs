@@ -1,0 +1,6 @@
+namespace TordaRen.ProcessCommunication.Contract.Factory;
+
+/// <summary>
+/// Equality compares both arrays by reference, so equal contents alone don't make responses equal.
+/// </summary>
+public record struct PublicResponse(uint Version, string[] PrivatePipeNames, byte[] PublicKey);

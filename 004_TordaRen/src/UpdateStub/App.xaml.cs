@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace TordaRen.UpdateStub;
+
+public partial class App : Application;

@@ -1,0 +1,11 @@
+namespace TordaRen.Contract.Entities.User;
+
+public enum PurchaseChannel
+{
+    /// <summary>
+    /// Values are implicit from zero. Append new channels to keep existing numbers.
+    /// </summary>
+    Web,
+    GooglePlay,
+    ApplePay,
+}

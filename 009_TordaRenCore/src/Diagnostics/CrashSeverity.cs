@@ -1,0 +1,10 @@
+namespace TordaRen.Core.Diagnostics;
+
+/// <summary>
+/// Severity passed alongside an exception to the crash reporter.
+/// </summary>
+public enum CrashSeverity
+{
+    Error,
+    Critical
+}

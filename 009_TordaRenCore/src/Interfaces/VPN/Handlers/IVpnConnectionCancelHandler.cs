@@ -1,0 +1,9 @@
+namespace TordaRen.Core.Interfaces.VPN.Handlers;
+
+/// <summary>
+/// Cancels a connection attempt.
+/// </summary>
+public interface IVpnConnectionCancelHandler
+{
+    Task Cancel();
+}

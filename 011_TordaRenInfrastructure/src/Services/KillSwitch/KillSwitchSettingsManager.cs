@@ -1,0 +1,59 @@
+using Microsoft.Extensions.Logging;
+using TordaRen.Core.Interfaces.KillSwitch;
+using TordaRen.ProcessCommunication.ServiceProxy.KillSwitch;
+
+namespace TordaRen.Infrastructure.Services.KillSwitch;
+
+public class KillSwitchSettingsManager : IKillSwitchSettingsManager
+{
+    private readonly KillSwitchClient _killSwitchClient;
+    private readonly ILogger<KillSwitchSettingsManager> _logger;
+    
+    private bool _temporaryDisabled;
+
+    public KillSwitchSettingsManager(KillSwitchClient killSwitchClient,
+        ILogger<KillSwitchSettingsManager> logger)
+    {
+        _killSwitchClient = killSwitchClient;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Returns false instead of throwing, so callers must check the result.
+    /// </summary>
+    public async Task<bool> SetInternetKillSwitch(bool enabled)
+    {
+        try
+        {
+            await _killSwitchClient.SetInternetKillSwitch(new InternetKillSwitchSettingsRequest(enabled));
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to toggle internet kill switch");
+            return false;
+        }
+    }
+
+    public async Task<bool> TemporarilyDisableKillSwitch()
+    {
+        // Set before the call, so a failed disable still counts as temporary and a later restore
+        // will try to enable.
+        _temporaryDisabled = true;
+        return await SetInternetKillSwitch(false);
+    }
+
+    public async Task RestoreInternetKillSwitch()
+    {
+        // A switch the user turned off directly is never turned back on here.
+        if (!_temporaryDisabled)
+        {
+            return;
+        }
+
+        await SetInternetKillSwitch(true);
+        // Cleared even when enabling fails, because SetInternetKillSwitch swallows the error and
+        // this call ignores its result.
+        _temporaryDisabled = false;
+    }
+}

@@ -1,0 +1,11 @@
+using TordaRen.Core.Services.Map;
+
+namespace TordaRen.App.Core.Map;
+
+/// <summary>
+/// Exposes the map visual currently in use.
+/// </summary>
+public interface IMapVisualProvider
+{
+    MapVisual Current { get; }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Settings.ContactUs;
+
+public partial class ContactUsThanksForFeedbackView : UserControl
+{
+    /// <summary>
+    /// Only loads the markup; this view has no code-behind logic.
+    /// </summary>
+    public ContactUsThanksForFeedbackView() => InitializeComponent();
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Settings;
+
+public partial class GeneralSettingsView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; named elements are null until this returns.
+    /// </summary>
+    public GeneralSettingsView()
+    {
+        InitializeComponent();
+    }
+}

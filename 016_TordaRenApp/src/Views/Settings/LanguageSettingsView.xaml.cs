@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+namespace TordaRen.App.Views.Settings;
+
+public partial class LanguageSettingsView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; named elements are null until this returns.
+    /// </summary>
+    public LanguageSettingsView()
+    {
+        InitializeComponent();
+    }
+}

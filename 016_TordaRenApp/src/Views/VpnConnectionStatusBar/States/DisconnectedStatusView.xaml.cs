@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+namespace TordaRen.App.Views.VpnConnectionStatusBar.States;
+
+public partial class DisconnectedStatusView : UserControl
+{
+    /// <summary>
+    /// Loads the XAML markup; named elements are null until this returns.
+    /// </summary>
+    public DisconnectedStatusView()
+    {
+        InitializeComponent();
+    }
+}

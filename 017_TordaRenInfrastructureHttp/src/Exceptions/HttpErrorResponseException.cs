@@ -1,0 +1,14 @@
+using System;
+using System.Net;
+using TordaRen.Infrastructure.Http.Errors;
+
+namespace TordaRen.Infrastructure.Http.Exceptions;
+
+/// <summary>
+/// Carries the server's error payload and status code for a failed response.
+/// </summary>
+public sealed class HttpErrorResponseException : Exception
+{
+    public ErrorMessage Error { get; }
+    public HttpStatusCode StatusCode { get; }
+}
