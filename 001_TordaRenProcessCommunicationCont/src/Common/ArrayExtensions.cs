@@ -1,7 +1,7 @@
 using System.Numerics;
 using System.Text;
 
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 public static class ArrayExtensions
 {

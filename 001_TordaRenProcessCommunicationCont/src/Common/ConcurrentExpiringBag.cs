@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 internal sealed class ConcurrentExpiringBag<T>
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 /// <summary>
 /// Per-key delay that starts at initial and grows by increment on each later call, capped at max.

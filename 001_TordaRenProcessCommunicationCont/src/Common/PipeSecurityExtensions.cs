@@ -2,7 +2,7 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 internal static class PipeSecurityExtensions 
 {

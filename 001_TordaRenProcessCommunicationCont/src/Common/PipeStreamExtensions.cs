@@ -1,5 +1,5 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.PInvoke;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.PInvoke;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 /// <summary>
 /// Provides extension methods to use with a named pipe server.

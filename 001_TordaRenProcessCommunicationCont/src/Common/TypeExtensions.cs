@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common;
 
 public static class TypeExtensions
 {

@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Constants;
+namespace TordaRen.Rpc.Contract.Constants;
 
 public class IpcRequestNames
 {

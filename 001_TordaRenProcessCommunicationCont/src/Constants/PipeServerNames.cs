@@ -1,7 +1,7 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 using System.IO.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Constants;
+namespace TordaRen.Rpc.Contract.Constants;
 
 public class PipeServerNames
 {

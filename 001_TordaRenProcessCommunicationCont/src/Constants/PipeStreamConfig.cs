@@ -1,7 +1,7 @@
 using System;
 using System.IO.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Constants;
+namespace TordaRen.Rpc.Contract.Constants;
 
 public class PipeStreamConfig
 {

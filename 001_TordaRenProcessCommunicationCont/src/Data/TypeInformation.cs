@@ -1,7 +1,7 @@
 using System.Text.Json.Serialization;
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Data;
+namespace TordaRen.Rpc.Contract.Data;
 
 /// <summary>
 /// Represents a structured information set about a type that is available on a side of the communication.

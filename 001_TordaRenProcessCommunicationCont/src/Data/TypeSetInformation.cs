@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Data;
+namespace TordaRen.Rpc.Contract.Data;
 
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 
-namespace TordaRen.ProcessCommunication.Contract.Encryption;
+namespace TordaRen.Rpc.Contract.Encryption;
 
 /// <summary>
 ///     AES encryption

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Encryption;
+namespace TordaRen.Rpc.Contract.Encryption;
 
 /// <inheritdoc/>
 public class CertificateHashStorage : ICertificateHashStorage

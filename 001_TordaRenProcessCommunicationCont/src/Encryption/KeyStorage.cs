@@ -1,14 +1,14 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Pipes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Security.Principal;
 
-namespace TordaRen.ProcessCommunication.Contract.Encryption;
+namespace TordaRen.Rpc.Contract.Encryption;
 
 public class KeyStorage : IKeyStorage
 {

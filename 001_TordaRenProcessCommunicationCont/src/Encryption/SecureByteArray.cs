@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
-namespace TordaRen.ProcessCommunication.Contract.Encryption;
+namespace TordaRen.Rpc.Contract.Encryption;
 
 public sealed class SecureByteArray : IDisposable
 {

@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.Constants;
+using TordaRen.Rpc.Contract.Constants;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -7,7 +7,7 @@ using Org.BouncyCastle.Security;
 using System;
 using System.Security.Cryptography;
 
-namespace TordaRen.ProcessCommunication.Contract.Encryption;
+namespace TordaRen.Rpc.Contract.Encryption;
 
 internal class SecureKeyPair : IDisposable
 {

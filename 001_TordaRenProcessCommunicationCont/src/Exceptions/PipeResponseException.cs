@@ -1,6 +1,6 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Exceptions;
+namespace TordaRen.Rpc.Contract.Exceptions;
 
 /// <summary>
 ///     Indicates an error in processing the request by the other side of the pipe. E.g. read or write errors at the other

@@ -1,8 +1,8 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 using System.Linq;
 using System.Text;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 internal static class ConnectErrorInfoExtensions
 {

@@ -1,12 +1,12 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Pipes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 public static class ExceptionExtensions
 {

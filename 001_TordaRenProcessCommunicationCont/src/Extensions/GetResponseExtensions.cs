@@ -1,11 +1,11 @@
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Pipes;
 using System;
 using System.Threading.Tasks;
 using System.Threading;
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 internal static class GetResponseExtensions
 {

@@ -1,12 +1,12 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Pipes;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 internal static class PipeOperationExceptionExtensions
 {

@@ -1,11 +1,11 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Pipes;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 public static class ProcessSourceExtensions
 {

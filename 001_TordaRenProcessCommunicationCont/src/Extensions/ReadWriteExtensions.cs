@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
-using TordaRen.ProcessCommunication.Contract.Pipes.Shared;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.Pipes.Shared;
 
-namespace TordaRen.ProcessCommunication.Contract.Extensions;
+namespace TordaRen.Rpc.Contract.Extensions;
 
 internal static class ReadWriteExtensions
 {

@@ -1,10 +1,10 @@
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 class AccessControlledCreateServerStream(SecurityIdentifier[] allowedReadWrite)
     : ICreateServerStream

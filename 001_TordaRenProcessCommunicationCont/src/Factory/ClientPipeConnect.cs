@@ -4,14 +4,14 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
 using TordaRen.ProcessCommunication.Common.Extensions;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Encryption;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Encryption;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Client half of the handshake: public pipe connect, server PID check, mirror test, key exchange

@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 internal static class ConnectErrorExtensions
 {

@@ -1,7 +1,7 @@
 using System.Text;
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Connect error is a struct containing all non-null information about the reason for error.

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 internal class GetRandomName : IGetName
 {

@@ -1,9 +1,9 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 
 using System.IO.Pipes;
 using System.Security.Principal;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 internal class LocalAnonymousCreateClientStream : ICreateClientStream
 {

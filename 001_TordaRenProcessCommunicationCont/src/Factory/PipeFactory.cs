@@ -1,16 +1,16 @@
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Discovery.PipeLookup;
-using TordaRen.ProcessCommunication.Contract.Encryption;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Discovery.PipeLookup;
+using TordaRen.Rpc.Contract.Encryption;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.PipeSub;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Server;
 
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Extension entry points that hand out pipe client pools and event sources built from services in

@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Wraps the mirror pipe name read from the server. Converts to and from string implicitly.

@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Value equality: two partitions match only when both name and process id match.

@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Record equality compares the key array by reference, not by its bytes.

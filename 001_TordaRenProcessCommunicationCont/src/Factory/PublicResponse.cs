@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory;
 
 /// <summary>
 /// Equality compares both arrays by reference, so equal contents alone don't make responses equal.

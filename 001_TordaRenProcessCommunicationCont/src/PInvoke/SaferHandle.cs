@@ -1,6 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 
-namespace TordaRen.ProcessCommunication.Contract.PInvoke;
+namespace TordaRen.Rpc.Contract.PInvoke;
 
 internal sealed class SaferHandle : SafeHandleZeroOrMinusOneIsInvalid
 {

@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Data;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Holds at most one handler per command type, keyed by TypeInformation. Each stored delegate takes

@@ -1,13 +1,13 @@
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Discovery.PipeLookup;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Discovery.PipeLookup;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Pipes;
 using Microsoft.Extensions.Logging;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Server;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 ///     Client - Sender of a command for which the server listens

@@ -2,9 +2,9 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Linq;
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Data;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Unlike commands, each event type may have many subscribers; TypeHandler holds them all.

@@ -1,14 +1,14 @@
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Discovery.PipeLookup;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Discovery.PipeLookup;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Server;
 
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Sends each event to every observed pipe whose server has registered that event type; failures

@@ -1,10 +1,10 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Data;
 using TordaRen.ProcessCommunication.ServiceProxy;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Holds one JSON-wrapping handler per request type; adding a second handler for the same type

@@ -1,9 +1,9 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
 using Microsoft.Extensions.Logging;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Server;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Server side of commands: keeps one handler per type, answers "command" requests, and reports the

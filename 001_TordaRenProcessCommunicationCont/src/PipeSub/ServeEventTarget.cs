@@ -1,12 +1,12 @@
 using System.Reflection;
 
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Server;
 
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Server-side endpoint for events: holds the subscribed handlers and reports their types to

@@ -1,11 +1,11 @@
 using System.Collections.Concurrent;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Server;
 using TordaRen.ProcessCommunication.ServiceProxy;
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 /// <summary>
 /// Serves "query" requests by looking up a handler from the request's "type" header; registrations

@@ -1,6 +1,6 @@
 using System.Collections;
 
-namespace TordaRen.ProcessCommunication.Contract.PipeSub;
+namespace TordaRen.Rpc.Contract.PipeSub;
 
 internal readonly record struct TypeHandler(
     Func<string, ArrayList, Task> AdapterCall)

@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Factory;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Factory;
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// A thread-heavy class that manages pipe pool within itself.

@@ -1,7 +1,7 @@
 using System.IO.Pipes;
-using TordaRen.ProcessCommunication.Contract.PInvoke;
+using TordaRen.Rpc.Contract.PInvoke;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// A pipe client that serves particular message exchange.

@@ -1,7 +1,7 @@
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Factory;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Factory;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// The connection was performed, but foreign host has denied the connection for some right reasons.

@@ -1,6 +1,6 @@
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// A wrapper around specific low-level exception, concerning parts of named-pipe communication.

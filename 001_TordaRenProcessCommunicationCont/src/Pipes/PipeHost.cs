@@ -1,12 +1,12 @@
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Server;
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// A host that manages the lifecycle of a <see cref="NamedPipeServer"/>, handling pipe naming conflicts and replacement requests.

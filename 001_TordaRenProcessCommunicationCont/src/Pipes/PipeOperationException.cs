@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 public abstract partial class PipeOperationException : PipeException
 {

@@ -1,6 +1,6 @@
-using TordaRen.ProcessCommunication.Contract.PInvoke;
+using TordaRen.Rpc.Contract.PInvoke;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 public readonly record struct PipePublicName(string baseName) : IEquatable<PipePublicName>
 {

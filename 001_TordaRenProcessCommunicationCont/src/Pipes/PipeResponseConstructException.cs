@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 public sealed class PipeResponseConstructException : PipeOperationException
 {

@@ -1,8 +1,8 @@
 using System.Text;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Extensions;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Extensions;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// <para>Used between named-pipe server and client.</para>

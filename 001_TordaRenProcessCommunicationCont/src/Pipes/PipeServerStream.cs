@@ -1,8 +1,8 @@
 using System.IO.Pipes;
-using TordaRen.ProcessCommunication.Contract.PInvoke;
+using TordaRen.Rpc.Contract.PInvoke;
 using Microsoft.Win32.SafeHandles;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// Server end of a named pipe that exposes the connected client's process id to the base class.

@@ -1,7 +1,7 @@
 using System.IO.Pipes;
 using Microsoft.Win32.SafeHandles;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// Wraps a framework pipe so callers read and write through arrays and can learn which process sits

@@ -1,4 +1,4 @@
-namespace TordaRen.ProcessCommunication.Contract.Pipes;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// Log level follows PipeOperationException: cancellation, broken pipe, otherwise error.

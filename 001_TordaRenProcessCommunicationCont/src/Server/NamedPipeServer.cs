@@ -1,15 +1,15 @@
 using System.Reflection;
 using TordaRen.ProcessCommunication.Common.Exceptions;
 using TordaRen.ProcessCommunication.Common.Extensions;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Factory;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Factory;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Serves one public pipe name, dispatching each request to the first handler whose IsFit accepts

@@ -1,7 +1,7 @@
 using System.Security.Principal;
-using TordaRen.ProcessCommunication.Contract.Common;
+using TordaRen.Rpc.Contract.Common;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// An empty allowed list falls back to authenticated users plus local system.

@@ -1,7 +1,7 @@
 using System.Security.Principal;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Server name and the accounts granted read-write on its pipe; an empty list leaves the default

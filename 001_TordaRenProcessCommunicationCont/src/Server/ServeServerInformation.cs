@@ -1,10 +1,10 @@
 using System.Text.Json;
 using TordaRen.ProcessCommunication.Common.Extensions;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Answers "info" requests with a JSON ServerInfoData built from every registered provider.

@@ -1,7 +1,7 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// A record to store useful information about the running server instance

@@ -1,15 +1,15 @@
 using TordaRen.ProcessCommunication.Common.Extensions;
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Client.Extensions;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.Extensions;
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Client.Extensions;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.Extensions;
+using TordaRen.Rpc.Contract.Pipes;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Caches server descriptions by pipe base name until

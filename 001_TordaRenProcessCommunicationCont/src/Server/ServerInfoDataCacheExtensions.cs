@@ -1,8 +1,8 @@
-using TordaRen.ProcessCommunication.Contract.Data;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.Extensions;
+using TordaRen.Rpc.Contract.Data;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.Extensions;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Each check is false when the cache holds no info for the pipe, so an unreachable server reports

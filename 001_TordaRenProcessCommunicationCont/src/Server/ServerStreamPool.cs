@@ -1,12 +1,12 @@
 using TordaRen.ProcessCommunication.Common.Extensions;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Encryption;
-using TordaRen.ProcessCommunication.Contract.Factory;
-using TordaRen.ProcessCommunication.Contract.Pipes;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Encryption;
+using TordaRen.Rpc.Contract.Factory;
+using TordaRen.Rpc.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
 using Microsoft.Extensions.Logging;
 
-namespace TordaRen.ProcessCommunication.Contract.Server;
+namespace TordaRen.Rpc.Contract.Server;
 
 /// <summary>
 /// Runs several concurrent accept loops on one public pipe name and hands each connected pipe to

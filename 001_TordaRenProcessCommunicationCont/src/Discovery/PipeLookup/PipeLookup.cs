@@ -1,6 +1,6 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 
-namespace TordaRen.ProcessCommunication.Contract.Discovery.PipeLookup;
+namespace TordaRen.Rpc.Contract.Discovery.PipeLookup;
 
 public sealed class PipeLookup : IPipeLookup
 {

@@ -1,7 +1,7 @@
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Data;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Data;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes.Extensions;
+namespace TordaRen.Rpc.Contract.Pipes.Extensions;
 
 public static class ServerInfoDataExtensions
 {

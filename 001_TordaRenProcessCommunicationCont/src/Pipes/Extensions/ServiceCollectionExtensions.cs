@@ -1,14 +1,14 @@
 using TordaRen.ProcessCommunication.Common.Exceptions;
-using TordaRen.ProcessCommunication.Contract.Client;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Discovery.PipeLookup;
-using TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
-using TordaRen.ProcessCommunication.Contract.Server;
+using TordaRen.Rpc.Contract.Client;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Discovery.PipeLookup;
+using TordaRen.Rpc.Contract.Pipes.ReadWrite;
+using TordaRen.Rpc.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Server;
 using Microsoft.Extensions.DependencyInjection;
-using TordaRen.ProcessCommunication.Contract.Encryption;
+using TordaRen.Rpc.Contract.Encryption;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes.Extensions;
+namespace TordaRen.Rpc.Contract.Pipes.Extensions;
 
 /// <summary>
 /// Registration helpers for the pipe layer. Every service is a singleton, so one process shares one

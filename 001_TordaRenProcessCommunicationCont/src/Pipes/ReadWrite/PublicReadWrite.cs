@@ -1,9 +1,9 @@
 using System.Buffers;
 using System.Text.Json;
-using TordaRen.ProcessCommunication.Contract.Common;
-using TordaRen.ProcessCommunication.Contract.Encryption;
+using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Encryption;
 
-namespace TordaRen.ProcessCommunication.Contract.Pipes.ReadWrite;
+namespace TordaRen.Rpc.Contract.Pipes.ReadWrite;
 
 /// <summary>
 /// Sends JSON unencrypted to any peer, each message prefixed with its length.

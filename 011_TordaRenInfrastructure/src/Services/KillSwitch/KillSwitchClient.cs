@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.ProcessCommunication.ServiceProxy.KillSwitch;
 
 namespace TordaRen.Infrastructure.Services.KillSwitch;

@@ -1,7 +1,7 @@
 using TordaRen.Core.Interfaces.Statistics;
 using TordaRen.Contract.Exceptions;
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.ProcessCommunication.ServiceProxy.Connection;
 
 namespace TordaRen.Infrastructure.Services.Statistics;

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
 using TordaRen.Core.Interfaces.VPN;
-using TordaRen.ProcessCommunication.Contract.Enums;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Enums;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.VPN.Contract.Notifications;
 
 namespace TordaRen.Infrastructure.Services.VPN;

@@ -1,5 +1,5 @@
-using TordaRen.ProcessCommunication.Contract.Constants;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.Constants;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.ProcessCommunication.ServiceProxy;
 using TordaRen.ProcessCommunication.ServiceProxy.ServiceChannelStatus;
 using Microsoft.Extensions.Logging;

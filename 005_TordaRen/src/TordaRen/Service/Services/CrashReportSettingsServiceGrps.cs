@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.ProcessCommunication.ServiceProxy.Settings;
 using TordaRen.Service.Settings;
 

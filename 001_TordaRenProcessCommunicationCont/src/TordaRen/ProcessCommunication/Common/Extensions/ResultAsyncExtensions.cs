@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.Pipes;
+using TordaRen.Rpc.Contract.Pipes;
 
 namespace TordaRen.ProcessCommunication.Common.Extensions;
 

@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.Service.Services.Statistics;
 using TordaRen.ProcessCommunication.ServiceProxy.Connection;
 

@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.Service.Interfaces.KillSwitch;
 using TordaRen.Service.Settings;
 using TordaRen.ProcessCommunication.ServiceProxy.KillSwitch;

@@ -1,4 +1,4 @@
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System.ServiceProcess;

@@ -2,7 +2,7 @@ using System.Net;
 using TordaRen.Common.Extensions;
 using TordaRen.Common.Concurrency;
 using TordaRen.Common.Logging;
-using TordaRen.ProcessCommunication.Contract.PipeSub;
+using TordaRen.Rpc.Contract.PipeSub;
 using TordaRen.VPN.Contract.Entities;
 using TordaRen.VPN.Contract.Notifications;
 using TordaRen.VPN.Contract.Interfaces;
