@@ -2,9 +2,9 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-namespace TordaRen.Rpc.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common.Extensions;
 
-internal static class PipeSecurityExtensions 
+public static class PipeSecurityExtensions 
 {
     /// <summary>
     /// One SecurityIdentifier per SID type, in the same order. The domain SID is null, so only
@@ -18,7 +18,7 @@ internal static class PipeSecurityExtensions
     /// <summary>
     /// Adds an allow ReadWrite rule per identifier to the same object and returns it for chaining.
     /// </summary>
-    internal static PipeSecurity WithAllowReadWrite(this PipeSecurity security, SecurityIdentifier[] identifiers)
+    public static PipeSecurity WithAllowReadWrite(this PipeSecurity security, params IEnumerable<SecurityIdentifier> identifiers)
     {
         foreach(var identifie in identifiers)
         {
@@ -27,7 +27,7 @@ internal static class PipeSecurityExtensions
         return security;
     }
 
-    internal static PipeSecurity With(this PipeSecurity security, PipeAccessRule rule)
+    public static PipeSecurity With(this PipeSecurity security, PipeAccessRule rule)
     {
         security.AddAccessRule(rule);
         return security;

@@ -8,7 +8,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace TordaRen.Rpc.Contract.Common;
+namespace TordaRen.Rpc.Contract.Common.Extensions;
 
 /// <summary>
 /// Provides extension methods to use with a named pipe server.
@@ -19,7 +19,7 @@ public static class PipeStreamExtensions
     /// Reads the owning group SID of the pipe handle. The SecurityIdentifier must be built inside
     /// the using block, before the returned handle is disposed.
     /// </summary>
-    internal static SecurityIdentifier GetGroupSid(this PipeStream stream)
+    public static SecurityIdentifier GetGroupSid(this PipeStream stream)
     {
         Win32.GetSecurityInfo(
             stream.SafePipeHandle,
@@ -84,7 +84,7 @@ public static class PipeStreamExtensions
     {
         try
         {
-            await client.ConnectAsync(ct).ConfigureAwait(false);
+            await client.Connect(ct).ConfigureAwait(false);
             return true;
         }
         catch (Exception exception)

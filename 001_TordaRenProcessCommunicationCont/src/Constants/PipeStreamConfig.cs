@@ -49,7 +49,7 @@ public class PipeStreamConfig
 
     public const string LocalMachineServerName = ".";
 
-    public const int PublicKeyLength = 32;
+    public const int PublicKeyLength = 64;
 
     public const int PrivateNameByteLength = sizeof(long) * 4;
 

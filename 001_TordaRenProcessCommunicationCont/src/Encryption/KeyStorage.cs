@@ -23,9 +23,9 @@ public class KeyStorage : IKeyStorage
 
     // stores and widens the untrust timeout if re-tried again and again
     private readonly ConcurrentExpiringBag<int> _untrusted = new(new GrowingTimeSpan<int>(
-        initValue: PipeStreamConfig.UntrustTimeoutInitial,
+        initial: PipeStreamConfig.UntrustTimeoutInitial,
         increment: PipeStreamConfig.UntrustTimeoutIncrement,
-        maxValue: PipeStreamConfig.UntrustTimeoutMax)
+        max: PipeStreamConfig.UntrustTimeoutMax)
     );
 
     public KeyStorage(ICertificateHashStorage certStorage)
@@ -38,7 +38,7 @@ public class KeyStorage : IKeyStorage
         LocalProcessInfo = localProcSource.ToLogInfo();
         var hash = localProcSource.GetCertHash();
         _certStorage.Add(hash);
-        _keyStorage.TryAdd(localProcSource.Id, _localKeyPair.GetSharedKey(_localKeyPair.PublicKey));
+        _keyStorage.TryAdd(localProcSource.Id, _localKeyPair.GetSharedKey(_localKeyPair.PublicKey, []));
     }
 
     public ProcessLogInfo LocalProcessInfo { get; }
@@ -77,19 +77,19 @@ public class KeyStorage : IKeyStorage
         return false;
     }
 
-    public bool TryTrust(int foreignProcessId, SecurityIdentifier foreignOwnerGroup, byte[] foreignPublicKey)
+    public bool TryTrust(int foreignProcessId, SecurityIdentifier? foreignOwnerGroup, byte[] foreignPublicKey, byte[] salt)
     {
-        if (foreignOwnerGroup.IsWellKnown(WellKnownSidType.LocalSystemSid))
+        if (foreignOwnerGroup?.IsWellKnown(WellKnownSidType.LocalSystemSid) == true)
         {
             // skip trust check only when foreign process runs as LocalSystem
             // LocalSystem already has full access to all processes on the machine,
             // so additional trust verification adds no security value
-            return _keyStorage.TryAdd(foreignProcessId, _localKeyPair.GetSharedKey(foreignPublicKey));
+            return _keyStorage.TryAdd(foreignProcessId, _localKeyPair.GetSharedKey(foreignPublicKey, salt));
         }
 
         if (!TryUntrustOrContinue(foreignProcessId) || foreignPublicKey.Length == 0) return false;
 
-        return _keyStorage.TryAdd(foreignProcessId, _localKeyPair.GetSharedKey(foreignPublicKey))
+        return _keyStorage.TryAdd(foreignProcessId, _localKeyPair.GetSharedKey(foreignPublicKey, salt))
             || _keyStorage.ContainsKey(foreignProcessId);
     }
 

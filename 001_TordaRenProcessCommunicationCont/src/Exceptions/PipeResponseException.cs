@@ -17,8 +17,8 @@ public sealed class PipeResponseException
     /// <param name="message">The error message.</param>
     public PipeResponseException(string message)
         : base(message,
-            frames: null,
-            additionalProperties: new Dictionary<string, string> { { "OriginalExceptionType", nameof(PipeResponseException) } })
+            exception: null,
+            info: new Dictionary<string, string> { { "OriginalExceptionType", nameof(PipeResponseException) } })
     {
     }
 }

@@ -146,7 +146,7 @@ public sealed class ClientPipeConnect : IPipeConnect
 
         // Send request
         
-        var noWrite = (await _publicReadWrite.TryWrite(streamPublic, new PublicRequest(publicKey), _ => { }, stoppingToken)
+        var noWrite = (await _publicReadWrite.TryWrite(streamPublic, new PublicRequest(publicKey, []), _ => { }, stoppingToken)
                 .ConfigureAwait(false))
             .UnwrapAs(
                 _ => ConnectErrorInfo.None,
@@ -195,15 +195,15 @@ public sealed class ClientPipeConnect : IPipeConnect
         // Save key?
         if (isTrusted == false)
         {
-            // The server key must be exactly 32 bytes. Any other length is refused before trust is
+            // The server key must be exactly PublicKeyLength bytes. Any other length is refused before trust is
             // stored.
-            if (response.PublicKey.Length != 32)
+            if (response.PublicKey.Length != PipeStreamConfig.PublicKeyLength)
             {
                 return new ConnectErrorInfo(ConnectError.SuppliedPublicKeyIsInvalid, info, "Public key supplied is invalid or already trusted.");
             }
             
             // Trust is recorded only after a usable response, keyed by server PID and group SID.
-            if (_keyStorage.TryTrust(serverProcessId, streamPublic.GetGroupSid(), response.PublicKey) == false)
+            if (_keyStorage.TryTrust(serverProcessId, streamPublic.GetGroupSid(), response.PublicKey, []) == false)
             {
                 return new ConnectErrorInfo(ConnectError.TrustCouldNotBeEstablished, info, "Not trusted.");
             }

@@ -10,7 +10,7 @@ namespace TordaRen.Rpc.Contract.Factory;
 /// <param name="ForeignProcessInfo"></param>
 /// <param name="Message"></param>
 /// <param name="Exception"></param>
-public record struct ConnectErrorInfo(ConnectError Error, ProcessLogInfo? ForeignProcessInfo, string Message, Exception? Exception)
+public record struct ConnectErrorInfo(ConnectError Error, ProcessLogInfo? ForeignProcessInfo, string Message, Exception? Exception = null)
 {
 	/// <summary>
 	/// IsNone looks only at Error, so any value with ConnectError.None counts as none, whatever its

@@ -1,6 +1,7 @@
-namespace TordaRen.Rpc.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Factory.Data;
 
 /// <summary>
-/// Record equality compares the key array by reference, not by its bytes.
+/// Record equality compares the arrays by reference, not by their bytes. The salt is mixed into
+/// the shared key; the older bus sends it empty.
 /// </summary>
-public record PublicRequest(byte[] PublicKey);
+public record PublicRequest(byte[] PublicKey, byte[] Salt);

@@ -1,4 +1,4 @@
-namespace TordaRen.Rpc.Contract.Factory;
+namespace TordaRen.Rpc.Contract.Pipes;
 
 /// <summary>
 /// A discriminated union of a passing <see cref="TValue"/> or an error <see cref="TError"/>.  

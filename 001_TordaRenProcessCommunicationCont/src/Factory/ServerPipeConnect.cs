@@ -149,11 +149,12 @@ internal class ServerPipeConnect(
         }
 
         var response = new PublicResponse(
-            sharedKeyCountRequest: 1,
-            privatePipeNames: Enumerable.Range(1, 2)
+            Version: 1,
+            PrivatePipeNames: Enumerable.Range(1, 2)
                 .Select(_ => _getName.GetNextName())
                 .ToArray(),
-            serverPublicKey: publicKey);
+            PublicKey: publicKey,
+            Salt: []);
 
         PipeServerStream[] streamsPrivate = response.PrivatePipeNames.SelectAs(_serverCreate.CreatePrivate);
 
@@ -358,7 +359,7 @@ internal class ServerPipeConnect(
 
         ProcessLogInfo? info = _keyStorage.TryGetLogInfo(clientProcessId);
 
-        if (request.PublicKey.Length != 32)
+        if (request.PublicKey.Length != PipeStreamConfig.PublicKeyLength)
         {
             return new ConnectErrorInfo(
                 ConnectError.SuppliedPublicKeyIsInvalid,
@@ -366,7 +367,7 @@ internal class ServerPipeConnect(
                 $"Public key was not supplied while still untrusted.");
         }
 
-        if (_keyStorage.TryTrust(clientProcessId, foreignOwnerGroup, request.PublicKey))
+        if (_keyStorage.TryTrust(clientProcessId, foreignOwnerGroup, request.PublicKey, request.Salt))
         {
             return _keyStorage.GetLocalPublicKey();
         }

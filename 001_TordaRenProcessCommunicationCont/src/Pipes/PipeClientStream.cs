@@ -24,7 +24,7 @@ public sealed class PipeClientStream : PipeStream, IDisposable
 		_stream.Dispose();
 	}
 
-	public Task ConnectAsync(CancellationToken ct)
+	public Task Connect(CancellationToken ct)
 	{
 		return _stream.ConnectAsync(ct);
 	}

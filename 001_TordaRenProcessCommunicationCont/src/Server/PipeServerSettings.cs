@@ -9,7 +9,7 @@ namespace TordaRen.Rpc.Contract.Server;
 /// </summary>
 public class PipeServerSettings
 {
-    public PipePublicName? ServerNamePublic { get; set; }
+    public PipePublicName ServerNamePublic { get; set; }
 
     public SecurityIdentifier[] AllowedReadWrite { get; set; } = [];
 }

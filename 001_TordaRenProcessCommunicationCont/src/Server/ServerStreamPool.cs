@@ -1,5 +1,6 @@
 using TordaRen.ProcessCommunication.Common.Extensions;
 using TordaRen.Rpc.Contract.Common;
+using TordaRen.Rpc.Contract.Constants;
 using TordaRen.Rpc.Contract.Encryption;
 using TordaRen.Rpc.Contract.Factory;
 using TordaRen.Rpc.Contract.Pipes;

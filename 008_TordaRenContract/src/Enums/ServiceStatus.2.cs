@@ -9,4 +9,5 @@ public enum ServiceStatus
     Waiting,
     Running,
     AllChannelsReady,
+    Unknown,
 }

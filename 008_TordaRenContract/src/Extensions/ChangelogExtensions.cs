@@ -85,7 +85,7 @@ public static class ChangelogExtensions
     /// <see cref="ApplicationLanguage.None"/>); the first entry with a given
     /// text wins.
     /// </summary>
-    public static Changelog Merge(IEnumerable<Changelog> changelogs)
+    public static Changelog Merge(this IEnumerable<Changelog> changelogs)
     {
         // Buckets and seen-sets are both keyed by every category, so a text seen under Added does
         // not suppress the same text under Fixed.

@@ -9,7 +9,7 @@ public static class JwtExtensions
     /// Turns server-supplied <see cref="AuthInfo"/> into the <see cref="Token"/> and the
     /// e-mail taken from the access token's <c>email</c> claim.
     /// </summary>
-    public static (Token Token, string Email) FromAuthInfo(AuthInfo authInfo)
+    public static (Token Token, string Email) FromAuthInfo(this AuthInfo authInfo)
     {
         var token = new Token(authInfo.AccessToken, authInfo.RefreshToken);
         return (token, GetEmail(token));
@@ -26,6 +26,6 @@ public static class JwtExtensions
     /// refresh_at must be a Unix time in whole seconds, e.g. 1700000000 maps to 2023-11-14 22:13:20
     /// UTC; a non-numeric claim makes long.Parse throw FormatException.
     /// </summary>
-    public static DateTimeOffset GetTimeToRefresh(string jwtTokenString) => DateTimeOffset.FromUnixTimeSeconds(long.Parse(new JwtSecurityTokenHandler()
+    public static DateTimeOffset GetTimeToRefresh(this string jwtTokenString) => DateTimeOffset.FromUnixTimeSeconds(long.Parse(new JwtSecurityTokenHandler()
         .ReadJwtToken(jwtTokenString).Claims.First(c => c.Type == "refresh_at").Value));
 }

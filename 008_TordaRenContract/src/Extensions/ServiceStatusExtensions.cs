@@ -6,8 +6,8 @@ public static class ServiceStatusExtensions
 {
     extension(ServiceStatus serviceStatus)
     {
-        // Reconnecting counts as ready, so callers keep treating the service as usable during
-        // reconnects.
-        public bool IsServiceReady => serviceStatus is ServiceStatus.Online or ServiceStatus.Reconnecting;
+        // A running service counts as ready before all its channels are, so callers keep treating
+        // it as usable while they come up.
+        public bool IsServiceReady => serviceStatus is ServiceStatus.Running or ServiceStatus.AllChannelsReady;
     }
 }

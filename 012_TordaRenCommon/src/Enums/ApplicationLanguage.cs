@@ -62,10 +62,22 @@ public enum ApplicationLanguage : byte
 
     [LanguageCulture("uk-UA")]
     Ukrainian,
+
+    /// <summary>
+    /// No particular language: the key of a text's default form. Last, so stored numbers keep their meaning.
+    /// </summary>
+    [LanguageCulture("")]
+    None,
 }
 
 public static class ApplicationLanguageExtensions
 {
+    extension(ApplicationLanguage)
+    {
+        /// <summary>The language used when none has been chosen or the stored one is unknown.</summary>
+        public static ApplicationLanguage Default => ApplicationLanguage.English;
+    }
+
     private static readonly Dictionary<ApplicationLanguage, string> UrlSegments = BuildUrlSegments();
 
     public static string UrlSegment(this ApplicationLanguage language)

@@ -4,7 +4,10 @@ namespace TordaRen.Common.Extensions;
 
 public static class TaskExtensions
 {
-    public static void SafeIgnore(this Task task, ILogger logger, LogLevel logLevel = LogLevel.Error)
+    /// <summary>
+    /// Returns the task it was given, so a call site may also discard it with <c>_ =</c>.
+    /// </summary>
+    public static Task SafeIgnore(this Task task, ILogger logger, LogLevel logLevel = LogLevel.Error)
     {
         // Only faulted tasks are logged. Success and cancellation pass silently, so Exception is
         // never null inside.
@@ -15,5 +18,6 @@ public static class TaskExtensions
                 logger.Log(logLevel, ex, "Exception ignored in fire-and-forget task");
             },
             TaskContinuationOptions.OnlyOnFaulted);
+        return task;
     }
 }

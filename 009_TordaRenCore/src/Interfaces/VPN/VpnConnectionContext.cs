@@ -23,9 +23,10 @@ public record VpnConnectionContext(
     public bool IsAutoConnect { get; set; }
 
     /// <summary>
-    /// Must be set at construction, including for Switch and pause or resume contexts.
+    /// Set at construction when the context adopts a connection that is already up; false for new,
+    /// Switch and pause or resume contexts.
     /// </summary>
-    public required bool IsAdopted { get; init; }
+    public bool IsAdopted { get; init; }
 }
 
 public record PauseResumeVpnConnectionContext(

@@ -91,13 +91,13 @@ public sealed class JsonFileSettingStorage(
         {
             if (_settingsDictionary.TryRemove(key, out _))
             {
-                _saveSettingsSemaphore.ReleaseIfNecessary();
+                _saveSettingsSemaphore.ReleaseIfNecessary(1);
             }
         }
         else
         {
             _settingsDictionary.AddOrUpdate(key, value, (_, _) => value);
-            _saveSettingsSemaphore.ReleaseIfNecessary();
+            _saveSettingsSemaphore.ReleaseIfNecessary(1);
         }
     }
 

@@ -1,0 +1,6 @@
+namespace TordaRen.Rpc.Contract.Factory;
+
+public interface IGetName
+{
+    string GetNextName();
+}

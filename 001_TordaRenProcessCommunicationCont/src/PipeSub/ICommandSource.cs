@@ -1,0 +1,6 @@
+namespace TordaRen.Rpc.Contract.PipeSub;
+
+public interface ICommandSource
+{
+    Task Command<TCommand>(TCommand command, CancellationToken token = default);
+}

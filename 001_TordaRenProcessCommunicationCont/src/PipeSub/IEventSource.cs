@@ -1,0 +1,6 @@
+namespace TordaRen.Rpc.Contract.PipeSub;
+
+public interface IEventSource
+{
+    Task Publish<TEvent>(TEvent eventData, CancellationToken token = default);
+}
