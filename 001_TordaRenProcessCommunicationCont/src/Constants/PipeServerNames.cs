@@ -13,6 +13,10 @@ public class PipeServerNames
     public static string WindowsServiceServerBaseName => $@"{PipesPrefix}{WindowsServiceServerCapabilities}\Server";
     public static string AppServerBaseName => $@"{PipesPrefix}{AppServerCapabilities}\Server";
 
+    // The names the RPC hosts and clients use for the same two pipes.
+    public static string WindowsServiceRpcPipeName => WindowsServiceServerBaseName;
+    public static string AppRpcPipeName => AppServerBaseName;
+
     public static PipePublicName AppServer => new(AppServerBaseName);
     public static PipePublicName ServiceServer => new(WindowsServiceServerBaseName);
 }

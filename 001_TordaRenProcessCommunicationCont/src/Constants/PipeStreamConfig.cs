@@ -78,6 +78,8 @@ public class PipeStreamConfig
 
         PublicTimeoutRead = TimeSpan.FromMilliseconds(128), // low priority, but all its data is derived from pipe metadata, very quickly
 
+        ServerAcceptBackoffDelay = TimeSpan.FromMilliseconds(512), // pause after a failed accept, so a failing pipe does not spin
+
         ServerInfoDataAbsoluteExpiration = TimeSpan.FromSeconds(20), // retrieve service information or stop trying to connect
         PipeConnectedTimeToLiveAboveDesired = TimeSpan.FromSeconds(45),
         PipeConnectedTimeToLiveAboveMax = TimeSpan.FromSeconds(5);

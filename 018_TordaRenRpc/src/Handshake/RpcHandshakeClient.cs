@@ -118,11 +118,12 @@ internal sealed class RpcHandshakeClient(
             }
 
             // Shared-key lookup follows connecting, so the private pipe is disposed explicitly if
-            // the key is missing.
+            // the key is missing. The key is copied out, because the secure buffer is wiped when
+            // WithSharedKey returns.
             var shared =
                 keyStorage.WithSharedKey(
                     serverPid,
-                    static (SecureByteArray sb) => sb.Buffer);
+                    static (SecureByteArray sb) => sb.Buffer.ToArray());
             if (shared is null)
             {
                 privateNamed.Dispose();

@@ -68,12 +68,11 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
             return null;
         }
 
-        // The group SID is read before the mirror exchange, while the pipe state matches the PID
-        // just checked.
-        SecurityIdentifier? clientSid = publicPipe.GetGroupSid();
         // The mirror step must pass before the request is read, so key material is only taken from
-        // a client whose PID was confirmed over a second pipe.
-        if (!await VerifyMirrorAsync(publicPipe, clientPid.Value, ct).ConfigureAwait(false))
+        // a client whose PID was confirmed over a second pipe. The client's SID is the owning group
+        // of that mirror pipe, which the client created; the public pipe is the server's own.
+        SecurityIdentifier? clientSid = await VerifyMirrorAsync(publicPipe, clientPid.Value, ct).ConfigureAwait(false);
+        if (clientSid is null)
         {
             return null;
         }
@@ -164,9 +163,10 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
                 return null;
             }
 
+            // The key is copied out of the secure buffer, which is wiped when WithSharedKey returns.
             // A null here means no shared key is stored for this PID despite TryTrust succeeding;
             // that is treated as an error, not a warning.
-            byte[]? aesKey = _keyStorage.WithSharedKey(clientPid.Value, static sb => sb.Buffer);
+            byte[]? aesKey = _keyStorage.WithSharedKey(clientPid.Value, static sb => sb.Buffer.ToArray());
             if (aesKey is null)
             {
                 _logger.LogError("RPC handshake: shared key missing after TryTrust for {Pid}.", clientPid.Value);
@@ -188,7 +188,7 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
     /// The server sends a random pipe name and connects to it as a client, so whichever process
     /// creates that pipe must be the same PID that opened the public pipe.
     /// </summary>
-    private async Task<bool> VerifyMirrorAsync(PipeServerStream publicPipe, int expectedClientPid, CancellationToken ct)
+    private async Task<SecurityIdentifier?> VerifyMirrorAsync(PipeServerStream publicPipe, int expectedClientPid, CancellationToken ct)
     {
         PipeMirrorName mirrorName = (PipeMirrorName)GenerateMirrorPipeName();
         try
@@ -198,13 +198,13 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
                     .ConfigureAwait(false))
             {
                 _logger.LogWarning("RPC handshake: mirror name write returned false.");
-                return false;
+                return null;
             }
         }
         catch (Exception e)
         {
             _logger.LogWarning(e, "RPC handshake: mirror name write failed.");
-            return false;
+            return null;
         }
 
         // Anonymous impersonation level keeps the mirror owner from acting under the server's
@@ -228,7 +228,7 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
             catch (Exception e)
             {
                 _logger.LogWarning(e, "RPC handshake: connecting to mirror pipe failed.");
-                return false;
+                return null;
             }
 
             PipeClientStream mirror = new(mirrorClient);
@@ -241,7 +241,7 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
                     _logger.LogWarning(
                         "RPC handshake: mirror PID mismatch (got {Got}, expected {Expected}).",
                         mirror.ForeignProcessId, expectedClientPid);
-                    return false;
+                    return null;
                 }
 
                 string ack;
@@ -254,18 +254,18 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
                 catch (Exception e)
                 {
                     _logger.LogWarning(e, "RPC handshake: mirror ack read failed.");
-                    return false;
+                    return null;
                 }
 
                 // Ordinal comparison: only the exact lowercase string counts as an
                 // acknowledgement.
                 if (string.Equals(ack, "ack", StringComparison.Ordinal))
                 {
-                    return true;
+                    return mirror.GetGroupSid();
                 }
 
                 _logger.LogWarning("RPC handshake: mirror ack mismatch (got '{Ack}').", ack);
-                return false;
+                return null;
             }
             finally
             {
