@@ -3,6 +3,7 @@ using TordaRen.IpSec.Algos.Integrity;
 using TordaRen.IpSec.Ike.Auth.Keys;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using Microsoft.Extensions.Logging;
 
 namespace TordaRen.IpSec.Esp;
 
@@ -61,6 +62,32 @@ internal sealed class EspAesCbcSession : EspSession
         hash.CopyTo(output.AsSpan(CbcPayloadOffset + plainText.Length));
 
         return output;
+    }
+
+    protected override byte[] Decrypt(ReadOnlySpan<byte> frame, uint seqNum)
+    {
+        // SPI(4) + seq(4) + IV(16) + ciphertext + 16-byte ICV; the ciphertext is whole blocks.
+        var cipherLen = frame.Length - CbcPayloadOffset - CbcIvLen;
+        if (cipherLen <= 0 || cipherLen % CbcIvLen != 0)
+        {
+            Interlocked.Increment(ref InDecryptFail);
+            _logger.LogWarning("ESP IN: CBC ciphertext length {L} is not whole blocks — discarded", cipherLen);
+            return null!;
+        }
+
+        // Encrypt-then-MAC: the ICV is checked over SPI..ciphertext before anything is decrypted.
+        Span<byte> icv = stackalloc byte[CbcIvLen];
+        _hmacCbcIn.GetHash(frame[..(CbcPayloadOffset + cipherLen)], icv);
+        if (!CryptographicOperations.FixedTimeEquals(icv, frame.Slice(CbcPayloadOffset + cipherLen, CbcIvLen)))
+        {
+            Interlocked.Increment(ref InDecryptFail);
+            _logger.LogWarning("ESP IN: CBC ICV mismatch SeqNum={Seq} — discarded", seqNum);
+            return null!;
+        }
+
+        using var rentScope = RentedArray<byte>.Create(cipherLen, out var plainText);
+        _aesCbcIn.Decrypt(frame.Slice(EspHeaderSize, CbcIvLen), frame.Slice(CbcPayloadOffset, cipherLen), plainText);
+        return StripTrailer(plainText)!;
     }
 
     public override void Dispose()

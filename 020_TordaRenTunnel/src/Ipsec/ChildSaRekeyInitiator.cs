@@ -1,7 +1,6 @@
 using TordaRen.Common.Concurrency;
 using TordaRen.IpSec.Constants;
 using TordaRen.IpSec.Esp;
-using TordaRen.IpSec.Exceptions;
 using TordaRen.IpSec.Ike.Message;
 using TordaRen.IpSec.Ike.Session;
 using TordaRen.IpSec.Sockets;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using TordaRen.Common.Concurrency;
 using TordaRen.IpSec.Constants;
 using TordaRen.IpSec.Esp;
-using TordaRen.IpSec.Exceptions;
 using TordaRen.IpSec.Ike.Message;
 using TordaRen.IpSec.Ike.Session;
 using TordaRen.IpSec.Sockets;
@@ -75,7 +74,7 @@ internal sealed class ChildSaRekeyResponder(
                 _logger.LogWarning(ex, "IPsec: server-initiated rekey could not be accepted (MsgID={M}) — rejecting NO_PROPOSAL_CHOSEN", serverMsgId);
                 // The rejection is cached too, so a retransmit of the same request gets the same
                 // NO_PROPOSAL_CHOSEN rather than a second attempt.
-                var rejection = _ike.BuildCreateChildSaErrorResponse(serverMsgId, NotifyType.NO_PROPOSAL_CHOSEN);
+                var rejection = _ike.BuildCreateChildSaErrorResponse(serverMsgId, NotifyType.NoProposalChosen);
                 CacheServerChildSaRekeyResponse(serverMsgId, rejection);
                 await SendBestEffortAsync(rejection, serverMsgId, ct);
                 return;

@@ -78,7 +78,7 @@ internal sealed class IkeInboundParser
             var content = _ike.ParseInformational(ikeData.Span);
             switch (content.Kind)
             {
-                case InformationalKind.DeletedIke:
+                case InformationalKind.IkeSaDelete:
                     // Runs for every IKE SA delete, whether or not a rekey is in progress.
                     onIkeSaDeleteDetected();
                     if (childSaRekeyInProgress)
@@ -91,11 +91,11 @@ internal sealed class IkeInboundParser
                         hdr.MessageId);
                     return new IkeInboundMessage.IkeSaDeleteReceived(DuringRekey: false);
 
-                case InformationalKind.DeletedChild:
+                case InformationalKind.ChildSaDelete:
                     _logger.LogInformation(
                         "IPsec: CHILD_SA DELETE received (INFORMATIONAL MsgID={M}) ServerSPI={SPI} — retiring old SA",
                         hdr.MessageId, Convert.ToHexString(content.DeletedChildSaSpi!));
-                    // DeletedChildSaSpi is assumed to be non-null whenever Kind is DeletedChild.
+                    // DeletedChildSaSpi is assumed to be non-null whenever Kind is ChildSaDelete.
                     return new IkeInboundMessage.ChildSaDeleteReceived(content.DeletedChildSaSpi!);
 
                 case InformationalKind.Fragmented:
@@ -103,7 +103,7 @@ internal sealed class IkeInboundParser
                         hdr.MessageId);
                     return new IkeInboundMessage.UnhandledRequest();
 
-                case InformationalKind.Unreadable:
+                case InformationalKind.Unauthenticated:
                     return new IkeInboundMessage.Ignored();
 
                 default:

@@ -12,7 +12,7 @@ public sealed class IpsecTunnelConfiguration : TunnelConfiguration
     public X509Certificate2? CaCertificate { get; init; }
 
     /// <summary>
-    /// The identity type is always Email and the final auth key source always Snca for this
+    /// The identity type is always Email and the final AUTH is always keyed by the EAP MSK for this
     /// configuration.
     /// </summary>
     public override Task<ITunnelTransport> CreateTransport(
@@ -24,7 +24,7 @@ public sealed class IpsecTunnelConfiguration : TunnelConfiguration
             EapPassword,
             IdType.Email,
             loggerFactory,
-            IkeFinalAuthKeySource.Snca,
+            IkeFinalAuthKeySource.EapMsk,
             CaCertificate,
             ct);
 }

@@ -92,6 +92,7 @@ namespace TordaRen.IpSec.Constants
     {
         Ipv4Address = 1,
         Fqdn = 2,
+        Email = 3, // ID_RFC822_ADDR
         DerAsn1Dn = 9,
         KeyId = 11,
     }
@@ -146,7 +147,7 @@ namespace TordaRen.IpSec.Constants
         NatDetectionDestinationIp = 16389,
 
         // RFC 7296
-        HttpCertLookupSupported = 16395,
+        HttpCertLookupSupported = 16392,
 
         // RFC 4555
         MobikeSupported = 16396,

@@ -63,7 +63,7 @@ public class IkeAuthFinal
         return ikeSa.BuildEncryptedMessage(
             payloads,
             messageId: messageId,
-            exchangeType: ExchangeType.IkeAuth,
+            exchange: ExchangeType.IkeAuth,
             flags: IkeFlags.Initiator);
     }
 

@@ -51,14 +51,14 @@ public class IkeAuthInit
     // Builds inner (plaintext) payloads for the first IKE_AUTH request.
     private List<IkePayload> BuildFirstAuthInner() => new()
     {
-        ToPayload(PayloadType.Idi, _idBody),         // 1. IDi
+        PayloadType.Idi.ToPayload(_idBody),          // 1. IDi
         BuildCertReq(),                              // 2. CERTREQ
         BuildEapOnlyNotify(),                        // 3. EAP_ONLY_AUTHENTICATION
         BuildEmptyNotify(NotifyType.Ikev2FragmentationSupported), // 4. IKEV2_FRAG
         BuildEmptyNotify(NotifyType.InitialContact),              // 5. INITIAL_CONTACT
         BuildEmptyNotify(NotifyType.HttpCertLookupSupported),     // 6. HTTP_CERT_LOOKUP_SUPPORTED
         BuildEmptyNotify(NotifyType.MobikeSupported),             // 7. MOBIKE_SUPPORTED
-        ToPayload(PayloadType.Config, CpPayload.BuildRequest()),
+        PayloadType.Config.ToPayload(CpPayload.BuildRequest()),
         NegotiatedEspAlgorithms.BuildProposal(LocalSpi),
         BuildTsi(),
         BuildTsr(),
@@ -80,7 +80,7 @@ public class IkeAuthInit
         {
             BuildRekeySaNotify(replacedLocalSpi), // Notify(REKEY_SA) for the SPI being replaced
             esp.BuildRekeyProposal(newLocalSpi),  // SA proposal from the negotiated algorithms
-            ToPayload(PayloadType.Nonce, ni),
+            PayloadType.Nonce.ToPayload(ni),
             BuildTsi(),
             BuildTsr(),
         };

@@ -163,7 +163,7 @@ public sealed partial class IkeSa : IDisposable
         if (kePayload is not null)
         {
             // 256 bytes is the MODP-2048 public value length.
-            if (!KePayload.IsValidKeyData(kePayload.Data, minSize: 256))
+            if (!KePayload.IsValidKeyData(kePayload.Data, minKeyBytes: 256))
                 throw new InvalidDataException("PFS CREATE_CHILD_SA: KE payload too short");
 
             var requestedGroup = (DhGroup)KePayload.GetDhGroup(kePayload.Data);
@@ -253,6 +253,8 @@ public sealed partial class IkeSa : IDisposable
 
         // Split the key material into outbound and inbound keys.
         static ChildSaKeys DeriveKeySet(
+            byte[]      localSpi,
+            byte[]      remoteSpi,
             Span<byte>  mat,
             int         perDirectionLen,
             int         encKeyBytes,
@@ -264,6 +266,8 @@ public sealed partial class IkeSa : IDisposable
             {
                 return new CbcChildSaKeys
                 {
+                    LocalSpi     = localSpi,
+                    RemoteSpi    = remoteSpi,
                     EncKeyOut    = mat[offsetOut..( offsetOut + encKeyBytes)].ToArray(),
                     EncKeyIn     = mat[offsetIn ..( offsetIn  + encKeyBytes)].ToArray(),
                     IntegKeyOut  = mat[(offsetOut + encKeyBytes)..(offsetOut + perDirectionLen)].ToArray(),
@@ -272,6 +276,8 @@ public sealed partial class IkeSa : IDisposable
             }
             return new GcmChildSaKeys
             {
+                LocalSpi  = localSpi,
+                RemoteSpi = remoteSpi,
                 EncKeyOut = mat[offsetOut..(offsetOut + encKeyBytes)].ToArray(),
                 EncKeyIn  = mat[offsetIn ..(offsetIn  + encKeyBytes)].ToArray(),
                 SaltOut   = mat[(offsetOut + encKeyBytes)..(offsetOut + perDirectionLen)].ToArray(),
@@ -279,10 +285,7 @@ public sealed partial class IkeSa : IDisposable
             };
         }
 
-        var result = DeriveKeySet(keyMat, perDirectionLen, encKeyBytes, offsetOut, offsetIn, isGcm);
-        result.LocalSpi  = localSpi;
-        result.RemoteSpi = remoteSpi;
-        return result;
+        return DeriveKeySet(localSpi, remoteSpi, keyMat, perDirectionLen, encKeyBytes, offsetOut, offsetIn, isGcm);
     }
 
     public static IkeSa CreateFromRawResponse(IkeSaInit ikeSaInit, ReadOnlySpan<byte> rawResponse)
@@ -321,7 +324,7 @@ public sealed partial class IkeSa : IDisposable
         var kePayload = message.Find(PayloadType.Ke)
             ?? throw new InvalidDataException("IKE_SA_INIT response missing KE");
 
-        if (!KePayload.IsValidKeyData(kePayload.Data, minSize: 256))
+        if (!KePayload.IsValidKeyData(kePayload.Data, minKeyBytes: 256))
             throw new InvalidDataException("KE payload too short");
 
         var peerPublicKey = KePayload.GetKeyData(kePayload.Data);

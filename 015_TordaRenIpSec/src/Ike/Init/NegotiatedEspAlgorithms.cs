@@ -42,22 +42,22 @@ public class NegotiatedEspAlgorithms
     /// </summary>
     public IkePayload BuildRekeyProposal(byte[] newLocalSpi)
     {
-        // The encryption transform goes first. The proposal ends with ESN, which uses more: true.
-        // The other transforms use more: false, so the builder's flag does not map directly to the
+        // The encryption transform goes first. The proposal ends with ESN, which uses last: true.
+        // The other transforms use last: false, so the builder's flag does not map directly to the
         // last-transform marker.
         var transforms = new List<byte[]>
         {
-            IkePayloadBuilder.BuildSaTransform(TransformType.Encryption, (ushort)EncryptionAlgorithm, EncKeyBits, more: false)
+            IkePayloadBuilder.BuildSaTransform(TransformType.Encryption, (ushort)EncryptionAlgorithm, EncKeyBits, last: false)
         };
         // If a transform was not negotiated it is left out, so an AEAD suite does not offer an
         // Integrity transform on rekey.
         if (IntegrityAlgorithm is { } ia)
-            transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.Integrity, (ushort)ia, 0, more: false));
+            transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.Integrity, (ushort)ia, 0, last: false));
         // A DH transform is offered only if the original suite carried one, so PFS on rekey
         // follows what was first negotiated.
         if (DhGroup is { } dg)
-            transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.DiffieHellman, (ushort)dg, 0, more: false));
-        transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.Esn, (ushort)Esn, 0, more: true));
+            transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.DiffieHellman, (ushort)dg, 0, last: false));
+        transforms.Add(IkePayloadBuilder.BuildSaTransform(TransformType.Esn, (ushort)Esn, 0, last: true));
         return PayloadExt.ToPayload(PayloadType.Sa, IkePayloadBuilder.BuildSaProposal(1, ProtocolId.Esp, newLocalSpi, transforms.ToArray(), isLast: true));
     }
 
@@ -71,9 +71,9 @@ public class NegotiatedEspAlgorithms
             spi: localSpi,
             transforms:
             [
-                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesGcm16, keyLengthBits: 256, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   0, 0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                             0, more: true)
+                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesGcm16, keyLen: 256, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   0, 0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                             0, last: true)
             ],
             isLast: false);
 
@@ -85,9 +85,9 @@ public class NegotiatedEspAlgorithms
             spi: localSpi,
             transforms:
             [
-                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesGcm16, keyLengthBits: 128, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   0, 0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                             0, more: true)
+                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesGcm16, keyLen: 128, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   0, 0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                             0, last: true)
             ],
             isLast: false);
 
@@ -97,9 +97,9 @@ public class NegotiatedEspAlgorithms
             spi: localSpi,
             transforms:
             [
-                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc, keyLengthBits: 256, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha256_128, 0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                                   0, more: true)
+                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc, keyLen: 256, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha2_256_128, 0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                                   0, last: true)
             ],
             isLast: false);
 
@@ -111,9 +111,9 @@ public class NegotiatedEspAlgorithms
             spi: localSpi,
             transforms:
             [
-                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc, keyLengthBits: 128, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha256_128, 0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                                   0, more: true)
+                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc, keyLen: 128, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha2_256_128, 0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Esn,         (ushort)EsnType.No,                                   0, last: true)
             ],
             isLast: true);
 

@@ -37,10 +37,10 @@ public class NegotiatedIkeSaAlgorithms
             spi: [],
             transforms:
             [
-                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc,    keyLengthBits: 128, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Prf,         (ushort)TordaRen.IpSec.Algos.Prf.PrfAlgorithm.HmacSha256,     0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha256_128, 0, more: false),
-                IkePayloadBuilder.BuildSaTransform(TransformType.DiffieHellman, (ushort)TordaRen.IpSec.Algos.Dh.DhGroup.Modp2048,     0, more: true)
+                IkePayloadBuilder.BuildSaTransform(TransformType.Encryption,  (ushort)TordaRen.IpSec.Algos.Encryption.EncryptionAlgorithm.AesCbc,    keyLen: 128, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Prf,         (ushort)TordaRen.IpSec.Algos.Prf.PrfAlgorithm.HmacSha2_256,     0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.Integrity,   (ushort)TordaRen.IpSec.Algos.Integrity.IntegrityAlgorithm.HmacSha2_256_128, 0, last: false),
+                IkePayloadBuilder.BuildSaTransform(TransformType.DiffieHellman, (ushort)TordaRen.IpSec.Algos.Dh.DhGroup.Modp2048,     0, last: true)
             ],
             isLast: true);
 

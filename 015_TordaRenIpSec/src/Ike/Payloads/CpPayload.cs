@@ -36,7 +36,7 @@ internal static class CpPayload
         var buf = new byte[PayloadHeaderSize + attrs.Length * AttrHeaderSize];
 
         // Configuration header
-        buf[0] = (byte)CfgType.Request;
+        buf[0] = (byte)CfgType.CfgRequest;
 
         // Attributes start right after cfg-type and the three reserved bytes, which stay zero from
         // allocation.
@@ -62,7 +62,7 @@ internal static class CpPayload
     {
         // Despite the summary, byte 0 is read as the cfg-type and attributes start at offset 4, so
         // the buffer must begin with the configuration header.
-        if (data.Length < PayloadHeaderSize || (CfgType)data[0] != CfgType.Reply)
+        if (data.Length < PayloadHeaderSize || (CfgType)data[0] != CfgType.CfgReply)
             return (null, null);
 
         IPAddress? addr = null;

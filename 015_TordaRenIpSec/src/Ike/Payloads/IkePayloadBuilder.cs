@@ -80,7 +80,7 @@ public static class IkePayloadBuilder
     public static IkePayload BuildAuthPayload(byte[] authData)
     {
         var payload = new byte[AuthHeaderSize + authData.Length];
-        payload[0] = (byte)AuthMethod.SharedKeyMessageIntegrityCode;
+        payload[0] = (byte)AuthMethod.SharedKeyMic;
         authData.CopyTo(payload, AuthHeaderSize);
         return PayloadExt.ToPayload(PayloadType.Auth, payload);
     }
@@ -113,7 +113,7 @@ public static class IkePayloadBuilder
         ReadOnlySpan<byte> spiI, NotifyType type,
         IPEndPoint subject, ReadOnlySpan<byte> spiR)
     {
-        var payload = new byte[NotifyPayload.HeaderSize + Sha1.Size];
+        var payload = new byte[NotifyPayload.HeaderSize + Sha1.HashSizeInBytes];
         NotifyPayload.WriteHeader(payload, type);
         ComputeNatHash(spiI, spiR, subject, payload.AsSpan(NotifyPayload.HeaderSize));
         return PayloadExt.ToPayload(PayloadType.Notify, payload);
@@ -137,7 +137,7 @@ public static class IkePayloadBuilder
         ReadOnlySpan<byte> spiI, ReadOnlySpan<byte> spiR,
         IPEndPoint local, IPEndPoint remote)
     {
-        Span<byte> expected = stackalloc byte[Sha1.Size];
+        Span<byte> expected = stackalloc byte[Sha1.HashSizeInBytes];
 
         foreach (var p in payloads)
         {
@@ -146,7 +146,7 @@ public static class IkePayloadBuilder
                 continue;
             }
             var data = NotifyPayload.GetData(p.Data);
-            if (data.Length < Sha1.Size)
+            if (data.Length < Sha1.HashSizeInBytes)
             {
                 continue;
             }
@@ -160,7 +160,7 @@ public static class IkePayloadBuilder
             var subject = type == NotifyType.NatDetectionSourceIp ? remote : local;
             ComputeNatHash(spiI, spiR, subject, expected);
 
-            if (!data[..Sha1.Size].SequenceEqual(expected))
+            if (!data[..Sha1.HashSizeInBytes].SequenceEqual(expected))
             {
                 return true;
             }
@@ -169,7 +169,7 @@ public static class IkePayloadBuilder
 
         return false;
     }
-    internal static byte[] BuildSaProposal(byte propNum, ProtocolId proto, ReadOnlySpan<byte> spi, ReadOnlySpan<byte[]> transforms, bool last)
+    internal static byte[] BuildSaProposal(byte proposalNum, ProtocolId protocol, ReadOnlySpan<byte> spi, ReadOnlySpan<byte[]> transforms, bool isLast)
     {
         var totalInnerLen = 0;
         foreach (var t in transforms)
@@ -189,10 +189,10 @@ public static class IkePayloadBuilder
         var proposalHeaderSize = 8 + spi.Length;
         var result = new byte[proposalHeaderSize + inner.Length];
 
-        result[0] = last ? (byte)0 : (byte)2;
+        result[0] = isLast ? (byte)0 : (byte)2;
         BinaryPrimitives.WriteUInt16BigEndian(result.AsSpan(2), (ushort)(proposalHeaderSize + inner.Length));
-        result[4] = propNum;
-        result[5] = (byte)proto;
+        result[4] = proposalNum;
+        result[5] = (byte)protocol;
         result[6] = (byte)spi.Length;
         result[7] = (byte)transforms.Length;
         spi.CopyTo(result.AsSpan(8));

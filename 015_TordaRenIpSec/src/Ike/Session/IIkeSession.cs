@@ -117,6 +117,15 @@ public enum CreateChildSaKind
 
     /// <summary>Request that could not be authenticated.</summary>
     Unauthenticated,
+
+    /// <summary>CREATE_CHILD_SA without a REKEY_SA notify: a new CHILD_SA, which this client does not take.</summary>
+    ChildSaNoRekeyOption,
+
+    /// <summary>CHILD_SA rekey carrying a KE payload (PFS).</summary>
+    Dh,
+
+    /// <summary>Request whose payloads could not be read.</summary>
+    Unparseable,
 }
 
 /// <summary>

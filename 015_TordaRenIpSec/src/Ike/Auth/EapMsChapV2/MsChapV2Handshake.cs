@@ -14,7 +14,7 @@ namespace TordaRen.IpSec.Ike.Auth.EapMsChapV2;
 internal sealed class MsChapV2Handshake
 {
     internal const int HeaderSize = 2;
-    internal const int EapHeaderSize = EapPacket.HeaderSize;
+    internal const int EapHeaderSize = 4; // Code, Identifier and the 2-byte Length
     private const int ChallengeHeaderSize = 6;
     private const int SuccessHeaderSize = 5;
     private const int PeerChallengeSize = 16;
@@ -121,8 +121,8 @@ internal sealed class MsChapV2Handshake
         var buf = RentedArray<byte>.Create(totalLen, out msBody);
         var offset = 0;
 
-        msBody[offset++] = ProtocolConstants.EapTypeMsChapV2;
-        msBody[offset++] = ProtocolConstants.MsChapV2OpCodeResponse;
+        msBody[offset++] = EapType.MsChapV2;
+        msBody[offset++] = MsChapV2Op.Response;
         msBody[offset++] = msChapId;
         BinaryPrimitives.WriteUInt16BigEndian(msBody[offset..], (ushort)(totalLen - 1));
         offset += HeaderSize;
@@ -159,14 +159,14 @@ internal sealed class MsChapV2Handshake
         // MSK is derived only after the server's authenticator verifies.
         _msk = MsChapV2Crypto.DeriveMsk(_ntHash, _ntResponse);
 
-        return BuildEapResponse(eapId, [ProtocolConstants.EapTypeMsChapV2, ProtocolConstants.MsChapV2OpCodeSuccess]);
+        return BuildEapResponse(eapId, [EapType.MsChapV2, MsChapV2Op.Success]);
     }
 
     internal static byte[] BuildEapResponse(byte id, ReadOnlySpan<byte> typeAndData)
     {
         var total = EapHeaderSize + typeAndData.Length;
         var packet = new byte[total];
-        packet[0] = ProtocolConstants.EapCodeResponse;
+        packet[0] = EapCode.Response;
         packet[1] = id;
         // Length is at offset 2 (half the 4-byte header) and counts the whole packet, header
         // included.
