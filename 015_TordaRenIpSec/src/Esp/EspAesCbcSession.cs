@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace TordaRen.IpSec.Esp;
 
 /// <summary>
-/// Outgoing ESP with AES-CBC and HMAC-SHA-256 truncated to 16 bytes; the base class gets 16 as
+/// ESP with AES-CBC and HMAC-SHA-256 truncated to 16 bytes; the base class gets 16 as
 /// block alignment and header plus ICV overhead.
 /// </summary>
 internal sealed class EspAesCbcSession : EspSession

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace TordaRen.IpSec.Esp;
 
 /// <summary>
-/// Outgoing ESP with AES-GCM; needs only 4-byte alignment, and the tag serves as the ICV.
+/// ESP with AES-GCM; needs only 4-byte alignment, and the tag serves as the ICV.
 /// </summary>
 internal sealed class EspAesGcmSession : EspSession
 {
