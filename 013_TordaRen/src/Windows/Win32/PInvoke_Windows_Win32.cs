@@ -54,11 +54,11 @@ namespace Windows.Win32
 
         internal readonly int Length => SpanLength;
 
-        [System.Diagnostics.CodeAnalysis.UnscopedRef]
-        internal System.Span<byte> AsSpan() => global::System.Runtime.InteropServices.MemoryMarshal.CreateSpan(ref this.Value.FixedElementField, SpanLength);
+        [global::System.Diagnostics.CodeAnalysis.UnscopedRef]
+        internal global::System.Span<byte> AsSpan() => global::System.Runtime.InteropServices.MemoryMarshal.CreateSpan(ref this.Value.FixedElementField, SpanLength);
 
-        [System.Diagnostics.CodeAnalysis.UnscopedRef]
-        internal readonly System.ReadOnlySpan<byte> AsReadOnlySpan() => global::System.Runtime.InteropServices.MemoryMarshal.CreateReadOnlySpan(in global::System.Runtime.CompilerServices.Unsafe.AsRef(in this.Value.FixedElementField), SpanLength);
+        [global::System.Diagnostics.CodeAnalysis.UnscopedRef]
+        internal readonly global::System.ReadOnlySpan<byte> AsReadOnlySpan() => global::System.Runtime.InteropServices.MemoryMarshal.CreateReadOnlySpan(in global::System.Runtime.CompilerServices.Unsafe.AsRef(in this.Value.FixedElementField), SpanLength);
 
         internal readonly bool Equals(global::System.ReadOnlySpan<byte> value) => this.AsReadOnlySpan().SequenceEqual(value);
 

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using TordaRen.Build.Variables;
 using TordaRen.Common.Network;
+using TordaRen.Service.NetworkFiltering.Interop;
 using TordaRen.Service.NetworkFiltering.Models;
 using TordaRen.Service.NetworkFiltering.Models.Filters;
 using Windows.Win32;
@@ -243,6 +244,154 @@ internal sealed class FilterEngine : IFilterEngine, IDisposable
         {
             NetworkUtils.ThrowIfFailed(winError);
         }
+    }
+
+    /// <summary>
+    /// A persistent filter goes into the permanent session, provider and sublayer; a dynamic one into the
+    /// dynamic session and its sublayer, unless <paramref name="permanentSublayer"/> asks for the permanent one.
+    /// </summary>
+    public unsafe void CreateFilter(Filter filter, bool persistent, bool throwIfAlreadyExists = true, bool permanentSublayer = false)
+    {
+        // FWPM_FILTER_FLAG_PERSISTENT
+        const uint persistentFlag = 1u;
+
+        var conditions = filter.GetConditions();
+        var nativeConditions = new FWPM_FILTER_CONDITION0[conditions.Length];
+        for(var i = 0; i < conditions.Length; i++)
+        {
+            nativeConditions[i] = new FWPM_FILTER_CONDITION0
+            {
+                fieldKey = conditions[i].FieldKey,
+                matchType = (FWP_MATCH_TYPE)conditions[i].MatchType,
+                conditionValue = ToNative(conditions[i].ConditionValue)
+            };
+        }
+
+        var providerKey = persistent ? BuildConfig.PermanentProviderGuid : _dynamicProviderKey;
+        var callout = filter as CalloutFilter;
+
+        fixed(char* namePtr = filter.DisplayData.Name)
+        fixed(char* descriptionPtr = filter.DisplayData.Description)
+        fixed(FWPM_FILTER_CONDITION0* conditionsPtr = nativeConditions)
+        {
+            var nativeFilter = new FWPM_FILTER0
+            {
+                filterKey = filter.Key,
+                displayData = new FWPM_DISPLAY_DATA0 { name = namePtr, description = descriptionPtr },
+                flags = (uint)filter.Flags | (persistent ? persistentFlag : 0u),
+                providerKey = &providerKey,
+                layerKey = filter.LayerKey,
+                subLayerKey = persistent || permanentSublayer ? BuildConfig.PermanentSublayerGuid : _dynamicSublayerKey,
+                weight = new FWP_VALUE0
+                {
+                    type = FWP_DATA_TYPE.FWP_UINT8,
+                    Anonymous = new FWP_CONDITION_VALUE0._Anonymous_e__Union { uint8 = filter.Weight }
+                },
+                numFilterConditions = (uint)nativeConditions.Length,
+                filterCondition = nativeConditions.Length > 0 ? conditionsPtr : null,
+                action = new FWPM_ACTION0 { type = (uint)filter.Action }
+            };
+
+            if(callout is not null)
+            {
+                nativeFilter.action.Anonymous.calloutKey = callout.CalloutKey;
+                if(callout.ProviderContextKey is { } contextKey)
+                {
+                    nativeFilter.Anonymous.providerContextKey = contextKey;
+                }
+            }
+
+            var winError = PInvoke.FwpmFilterAdd0(
+                persistent ? _permanentSessionHandle : _dynamicSessionHandle,
+                in nativeFilter,
+                default(PSECURITY_DESCRIPTOR),
+                out _);
+
+            if(winError == (uint)HRESULT.FWP_E_ALREADY_EXISTS && !throwIfAlreadyExists)
+            {
+                return;
+            }
+
+            NetworkUtils.ThrowIfFailed(winError);
+        }
+
+        // The condition values point into memory they own; keep them alive until WFP has copied them.
+        GC.KeepAlive(conditions);
+    }
+
+    /// <summary>
+    /// True when a persistent filter of this product remains in the permanent sublayer, e.g. a kill switch
+    /// that was on when the service last stopped.
+    /// </summary>
+    public unsafe bool HasPermanentFilters()
+    {
+        // FWPM_FILTER_FLAG_PERSISTENT
+        const uint persistentFlag = 1u;
+        const uint batchSize = 256;
+
+        NetworkUtils.ThrowIfFailed(PInvoke.FwpmFilterCreateEnumHandle0(_permanentSessionHandle, null, out var enumHandleValue));
+        using var enumHandle = new SafeFilterEnumHandle(_permanentSessionHandle, enumHandleValue);
+
+        while(true)
+        {
+            NetworkUtils.ThrowIfFailed(PInvoke.FwpmFilterEnum0(_permanentSessionHandle, enumHandleValue, batchSize, out var entries, out var returned));
+            try
+            {
+                for(var i = 0; i < returned; i++)
+                {
+                    if(entries[i]->subLayerKey == BuildConfig.PermanentSublayerGuid
+                        && (entries[i]->flags & persistentFlag) != 0)
+                    {
+                        return true;
+                    }
+                }
+            }
+            finally
+            {
+                if(entries != null)
+                {
+                    void* ptr = entries;
+                    PInvoke.FwpmFreeMemory0(ref ptr);
+                }
+            }
+
+            if(returned < batchSize)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Small integers travel inside the union; wider values by the pointer the condition value holds.
+    /// </summary>
+    private static unsafe FWP_CONDITION_VALUE0 ToNative(in Models.Filters.ConditionValue value)
+    {
+        var native = new FWP_CONDITION_VALUE0 { type = (FWP_DATA_TYPE)value.Type };
+        switch(value.Type)
+        {
+            case DataType.Uint8:
+                native.Anonymous.uint8 = *(byte*)value.ValuePtr;
+                break;
+            case DataType.Uint16:
+                native.Anonymous.uint16 = *(ushort*)value.ValuePtr;
+                break;
+            case DataType.Uint32:
+                native.Anonymous.uint32 = *(uint*)value.ValuePtr;
+                break;
+            case DataType.Uint64:
+                native.Anonymous.uint64 = (ulong*)value.ValuePtr;
+                break;
+            case DataType.ByteBlob:
+                native.Anonymous.byteBlob = (FWP_BYTE_BLOB*)value.ValuePtr;
+                break;
+            case DataType.Ipv4AddressAndMask:
+                native.Anonymous.v4AddrMask = (FWP_V4_ADDR_AND_MASK*)value.ValuePtr;
+                break;
+            default:
+                throw new NotSupportedException(value.Type.ToString());
+        }
+        return native;
     }
 
     public void Dispose()

@@ -38,16 +38,16 @@ internal sealed class Firewall(
 
         if (hasPermanentFilters)
         {
-            _appFilters.ApplyPermit(isPersistent: true);
-            _dnsFilters.ApplyPermit(isPersistent: true);
+            _appFilters.ApplyPermit(persistent: true);
+            _dnsFilters.ApplyPermit(persistent: true);
         }
         else
         {
-            _appFilters.ApplyPermit(isPersistent: false);
-            _dnsFilters.ApplyPermit(isPersistent: false);
+            _appFilters.ApplyPermit(persistent: false);
+            _dnsFilters.ApplyPermit(persistent: false);
             // Private-network permits are applied only here; in the persistent branch they are not
             // reapplied.
-            _privateNetworkFilters.ApplyPermit(isPersistent: false);
+            _privateNetworkFilters.ApplyPermit(persistent: false);
         }
 
         return Task.CompletedTask;

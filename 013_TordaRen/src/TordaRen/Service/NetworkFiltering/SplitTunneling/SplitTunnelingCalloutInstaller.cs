@@ -86,7 +86,7 @@ internal sealed class SplitTunnelingCalloutInstaller(IFilterEngine filterEngine)
         Common.Enums.SplitTunnelingMode mode)
     {
         // Include mode installs no soft blocks, so the soft-block list stays empty.
-        if (mode != Common.Enums.SplitTunnelingMode.Exclude)
+        if (mode != Common.Enums.SplitTunnelingMode.ExcludeSelectedApps)
         {
             return;
         }
@@ -159,7 +159,7 @@ internal sealed class SplitTunnelingCalloutInstaller(IFilterEngine filterEngine)
 
         try
         {
-            if (mode != Common.Enums.SplitTunnelingMode.Exclude)
+            if (mode != Common.Enums.SplitTunnelingMode.ExcludeSelectedApps)
             {
                 InstallIncludeFilters(newKeys);
             }

@@ -33,7 +33,7 @@ internal abstract class AppFilter : Filter
                 new FilterCondition(
                     fieldKey: PInvoke.FWPM_CONDITION_ALE_APP_ID,
                     matchType: MatchType.Equal,
-                    value: new ConditionValue(DataType.ByteBlob, appIdSpan.ToArray()))
+                    conditionValue: new ConditionValue(DataType.ByteBlob, appIdSpan.ToArray()))
             ];
         }
         finally

@@ -30,7 +30,7 @@ internal sealed partial class CalloutFilter : Filter
                 new FilterCondition(
                         fieldKey: PInvoke.FWPM_CONDITION_ALE_APP_ID,
                         matchType: MatchType.Equal,
-                        value: new ConditionValue(DataType.ByteBlob, appIdSpan.ToArray()))
+                        conditionValue: new ConditionValue(DataType.ByteBlob, appIdSpan.ToArray()))
             ];
         }
         finally

@@ -19,16 +19,16 @@ internal readonly unsafe struct ConditionValue
         if(type == DataType.Ipv4AddressAndMask)
         {
             // The value must be a PrivateNetworkV4Descriptor here; any other object throws.
-            var descriptor = (value as PrivateNetworkV4Descriptor)!.Value;
+            var descriptor = (value as PrivateNetworkV4Descriptor)!;
             var addressAndMask = new FWP_V4_ADDR_AND_MASK()
             {
-                addr = descriptor.Network,
-                mask = descriptor.SubnetMask
+                addr = descriptor.IpAddress,
+                mask = descriptor.Mask
             };
             
-            // Stack memory ends with this constructor, so ValuePtr is valid only within the frame
-            // that built the value.
-            var data = stackalloc byte[sizeof(FWP_V4_ADDR_AND_MASK)];
+            // The memory is pinned and owned by this value, so ValuePtr stays valid as long as the
+            // value is alive.
+            var data = Allocate(sizeof(FWP_V4_ADDR_AND_MASK), out _storage);
             // Cannot convert types due to alignment constraints
             Unsafe.WriteUnaligned(data, addressAndMask);
 
@@ -43,7 +43,7 @@ internal readonly unsafe struct ConditionValue
             // A value of any other boxed type becomes 0, for example an int 53 passed as Uint64.
             ulong dataValue = (value as ulong?) ?? 0;
 
-            var data = stackalloc ulong[1];
+            var data = (ulong*)Allocate(sizeof(ulong), out _storage);
             data[0] = dataValue;
 
             Size = sizeof(ulong);
@@ -57,7 +57,7 @@ internal readonly unsafe struct ConditionValue
             // Only a boxed uint is accepted; a boxed int falls back to 0.
             uint dataValue = (value as uint?) ?? 0;
 
-            var data = stackalloc byte[sizeof(uint)];
+            var data = Allocate(sizeof(uint), out _storage);
             Unsafe.WriteUnaligned(data, dataValue);
 
             Size = sizeof(uint);
@@ -70,7 +70,7 @@ internal readonly unsafe struct ConditionValue
         {
             ushort dataValue = (value as ushort?) ?? 0;
 
-            var data = stackalloc byte[sizeof(ushort)];
+            var data = Allocate(sizeof(ushort), out _storage);
             Unsafe.WriteUnaligned(data, dataValue);
 
             Size = sizeof(ushort);
@@ -81,7 +81,7 @@ internal readonly unsafe struct ConditionValue
 
         if(type == DataType.Uint8)
         {
-            var data = stackalloc byte[sizeof(byte)];
+            var data = Allocate(sizeof(byte), out _storage);
             // A boxed non-byte value throws on this cast instead of falling back to 0.
             data[0] = (byte)(value ?? 0);
 
@@ -93,24 +93,22 @@ internal readonly unsafe struct ConditionValue
 
         if(type == DataType.ByteBlob)
         {
-            // The value must be a ReadOnlyMemory of bytes; an empty buffer is rejected because WFP
-            // needs data to match.
-            var buffer = (ReadOnlyMemory<byte>)value;
+            // The value must be a byte array; an empty buffer is rejected because WFP needs data to
+            // match.
+            var buffer = new ReadOnlySpan<byte>((byte[])value);
             if(buffer.Length == 0)
             {
                 throw new ArgumentException("Must not be empty!");
             }
 
-            var data = stackalloc FWP_BYTE_BLOB[sizeof(FWP_BYTE_BLOB)];
+            // One pinned block holds the blob header followed by the bytes it points at.
+            var data = (FWP_BYTE_BLOB*)Allocate(sizeof(FWP_BYTE_BLOB) + buffer.Length, out _storage);
 
             ref var blobRef = ref data[0];
             
             blobRef.size = (uint)buffer.Length;
-
-            // Pinning keeps the buffer in place while the blob points at it; the pin handle is not
-            // kept.
-            var bufferHandle = buffer.Pin();
-            blobRef.data = (byte*)bufferHandle.Pointer;
+            blobRef.data = (byte*)data + sizeof(FWP_BYTE_BLOB);
+            buffer.CopyTo(new Span<byte>(blobRef.data, buffer.Length));
 
             Size = (uint)sizeof(FWP_BYTE_BLOB);
             ValuePtr = (nint)(void*)data;
@@ -120,6 +118,18 @@ internal readonly unsafe struct ConditionValue
 
         throw new NotSupportedException(type.ToString());
     }
+
+    /// <summary>
+    /// A zeroed block on the pinned object heap; the array is kept in <see cref="_storage"/> so the
+    /// address outlives the constructor.
+    /// </summary>
+    private static byte* Allocate(int size, out byte[] storage)
+    {
+        storage = GC.AllocateArray<byte>(size, pinned: true);
+        return (byte*)Unsafe.AsPointer(ref storage[0]);
+    }
+
+    private readonly byte[] _storage;
 
     public DataType Type { get; }
 

@@ -15,7 +15,7 @@ internal sealed class PermitLoopbackFilter : Filter
         var isLoopbackCondition = new FilterCondition(
             fieldKey: PInvoke.FWPM_CONDITION_FLAGS,
             matchType: MatchType.AllFlagsSet,
-            value: new ConditionValue(DataType.Uint32, (uint)0x00000001));
+            conditionValue: new ConditionValue(DataType.Uint32, (uint)0x00000001));
         return [isLoopbackCondition];
     }
 }

@@ -14,7 +14,7 @@ internal sealed class PermitNetworkInterfaceFilter(Guid key, Guid layerKey, Disp
         var localInterfaceCondition = new FilterCondition(
             fieldKey: PInvoke.FWPM_CONDITION_IP_LOCAL_INTERFACE,
             matchType: MatchType.Equal,
-            value: new ConditionValue(DataType.Uint64, _interfaceLuid));
+            conditionValue: new ConditionValue(DataType.Uint64, _interfaceLuid));
         return [localInterfaceCondition];
     }
 }

@@ -1,3 +1,4 @@
+using TordaRen.Service.NetworkFiltering.Configuration;
 using System.Net.Sockets;
 using Windows.Win32;
 using Windows.Win32.Networking.WinSock;
@@ -11,6 +12,16 @@ namespace TordaRen.Service.NetworkFiltering.Models.Filters;
 internal sealed class PermitPrivateNetworkV4Filter : Filter
 {
     readonly PrivateNetworkV4Descriptor _privateNetworkDescriptor;
+
+    /// <summary>
+    /// Permits outbound connections to one private IPv4 network, under the key the descriptor carries.
+    /// </summary>
+    public PermitPrivateNetworkV4Filter(DisplayData displayData, PrivateNetworkV4Descriptor privateNetworkDescriptor)
+        : base(privateNetworkDescriptor.Key, PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4, displayData, FilterAction.Permit,
+            FilterFlags.ClearActionRight, FilterWeights.PrivateNetworkFilterWeight)
+    {
+        _privateNetworkDescriptor = privateNetworkDescriptor;
+    }
 
     public override FilterCondition[] GetConditions()
     {

@@ -26,7 +26,7 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN permit DNS", "Permit UDP 53"),
                 FilterAction.Permit,
                 weight: 4,
-                ip_protocol: IPPROTO.IPPROTO_UDP,
+                protocol: IPPROTO.IPPROTO_UDP,
                 port: DNS_PORT),
             persistent);
 
@@ -37,7 +37,7 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN permit DNS over TCP", "Permit TCP 53"),
                 FilterAction.Permit,
                 weight: 4,
-                ip_protocol: IPPROTO.IPPROTO_TCP,
+                protocol: IPPROTO.IPPROTO_TCP,
                 port: DNS_PORT),
             persistent);
     }
@@ -58,7 +58,7 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN block DNS outside tunnel", "Block UDP 53 outside VPN tunnel"),
                 FilterAction.Block,
                 weight: 3,
-                ip_protocol: IPPROTO.IPPROTO_UDP,
+                protocol: IPPROTO.IPPROTO_UDP,
                 port: DNS_PORT),
             persistent);
 
@@ -69,7 +69,7 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN block DNS over TCP outside tunnel", "Block TCP 53 outside VPN tunnel"),
                 FilterAction.Block,
                 weight: 3,
-                ip_protocol: IPPROTO.IPPROTO_TCP,
+                protocol: IPPROTO.IPPROTO_TCP,
                 port: DNS_PORT),
             persistent);
     }

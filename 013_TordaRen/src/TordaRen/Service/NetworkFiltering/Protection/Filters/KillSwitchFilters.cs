@@ -27,7 +27,7 @@ internal class KillSwitchFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN block LLMNR", "Block UDP 5355 outside VPN tunnel"),
                 FilterAction.Block,
                 weight: 3,
-                ip_protocol: IPPROTO.IPPROTO_UDP,
+                protocol: IPPROTO.IPPROTO_UDP,
                 port: LLMNR_UDP_PORT),
             persistent);
 

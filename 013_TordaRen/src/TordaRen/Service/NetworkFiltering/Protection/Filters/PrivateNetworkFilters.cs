@@ -43,7 +43,7 @@ internal class PrivateNetworkFilters(IFilterEngine filterEngine)
                 displayData: new DisplayData("TordaRen VPN permit DHCP", "Permit 67 UDP port"),
                 FilterAction.Permit,
                 weight: 4,
-                ip_protocol: IPPROTO.IPPROTO_UDP,
+                protocol: IPPROTO.IPPROTO_UDP,
                 port: DHCP_UDP_PORT),
             persistent,
             true);
