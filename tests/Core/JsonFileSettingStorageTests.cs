@@ -23,7 +23,7 @@ public class JsonFileSettingStorageTests : IDisposable
             await storage.LoadSettings();
             storage.Set("KillSwitchEnabled", true);
             storage.Set("Servers", new[] { "de-fra", "nl-ams" });
-            await WaitUntil(() => File.ReadAllText(FileName).Contains("nl-ams"));
+            await WaitUntil(() => FileText().Contains("nl-ams"));
         }
 
         using var reloaded = new JsonFileSettingStorage(FileName, NullLogger<JsonFileSettingStorage>.Instance);
@@ -39,10 +39,10 @@ public class JsonFileSettingStorageTests : IDisposable
         using var storage = new JsonFileSettingStorage(FileName, NullLogger<JsonFileSettingStorage>.Instance);
         await storage.LoadSettings();
         storage.Set("Email", "user@example.com");
-        await WaitUntil(() => File.ReadAllText(FileName).Contains("Email"));
+        await WaitUntil(() => FileText().Contains("Email"));
 
         storage.Set<string?>("Email", null);
-        await WaitUntil(() => !File.ReadAllText(FileName).Contains("Email"));
+        await WaitUntil(() => !FileText().Contains("Email"));
         Assert.Null(storage.Get<string>("Email"));
     }
 
@@ -62,6 +62,15 @@ public class JsonFileSettingStorageTests : IDisposable
         using var storage = new JsonFileSettingStorage(FileName, NullLogger<JsonFileSettingStorage>.Instance);
         Assert.ThrowsAny<Exception>(() => storage.Get<bool>("KillSwitchEnabled"));
         Assert.ThrowsAny<Exception>(() => storage.Set("KillSwitchEnabled", true));
+    }
+
+    /// <summary>
+    /// Reads without taking a lock, so polling never makes the storage's own save fail.
+    /// </summary>
+    private string FileText()
+    {
+        using var stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return new StreamReader(stream).ReadToEnd();
     }
 
     private static async Task WaitUntil(Func<bool> condition)
