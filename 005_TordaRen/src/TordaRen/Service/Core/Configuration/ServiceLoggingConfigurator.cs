@@ -28,7 +28,7 @@ public static class ServiceLoggingConfigurator
             .UseLogLevel(LogLevel.Information)
             .IncludeBoundedContext("TordaRen VPN Service")
             .ToFiles(ServicePaths.LogsDirectoryPath,
-                new FileConfiguration("service"))
+                [new FileConfiguration("service")])
             .ToEventLog("CytaBex", LogLevel.Error)
             .ToSentry(new SentryLoggerConfiguration(serviceOptions.Sentry.Dsn));
     }

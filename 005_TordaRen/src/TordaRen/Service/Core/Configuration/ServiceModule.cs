@@ -18,8 +18,6 @@ using TordaRen.Service.Features.SplitTunneling.Configuration;
 using TordaRen.Service.Features.Statistics;
 using TordaRen.Service.Features.Update;
 using TordaRen.Service.Features.Vpn.ConnectionLifecycle.Rpc;
-using TordaRen.Service.Features.Vpn.EventHandlers;
-using TordaRen.Service.Features.Vpn.EventHandlers.LocalEvents;
 using TordaRen.Service.Features.Vpn.ServerManagement;
 using TordaRen.Service.Infrastructure;
 using TordaRen.Service.Rpc;

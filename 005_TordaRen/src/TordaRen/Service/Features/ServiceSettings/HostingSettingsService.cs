@@ -3,15 +3,15 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
+using TordaRen.Build.Variables;
 using TordaRen.Rpc.Hosting;
-using TordaRen.Rpc.Messages;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 namespace TordaRen.Service.Features.ServiceSettings;
 
 /// <summary>
-/// Implements hosting operations that modify CytaBex Service registry settings.
+/// Implements hosting operations that modify this service's registry settings.
 /// </summary>
 public class HostingSettingsService : IHostingSettingsService
 {
@@ -21,7 +21,7 @@ public class HostingSettingsService : IHostingSettingsService
     /// Registry path of this service's own entry. SetServiceStartType writes its "Start" value
     /// directly rather than going through the service control manager.
     /// </summary>
-    private const string RegistryKey = @"SYSTEM\CurrentControlSet\Services\cytabex-service";
+    private const string RegistryKey = @"SYSTEM\CurrentControlSet\Services\" + BuildConfig.ServiceName;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="HostingSettingsService" /> class.
@@ -47,7 +47,7 @@ public class HostingSettingsService : IHostingSettingsService
         {
             // Looks the service up by name instead of constructing a ServiceController directly.
             // If it is not installed, the result is null and nothing happens.
-            var serviceName = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "cytabex-service");
+            var serviceName = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == BuildConfig.ServiceName);
 
             serviceName?.Stop();
         }

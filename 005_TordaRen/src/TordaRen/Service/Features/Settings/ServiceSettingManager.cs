@@ -46,7 +46,7 @@ public class ServiceSettingManager : IServiceSettingManager
         set => Set(value);
     }
 
-    public SplitTunnelingMode SplitTunnelingMode => SplitTunnelingMode.BypassVpn;
+    public SplitTunnelingMode SplitTunnelingMode => SplitTunnelingMode.ExcludeSelectedApps;
 
     public ImmutableArray<string> SplitTunnelingExcludedApps
     {
@@ -74,7 +74,12 @@ public class ServiceSettingManager : IServiceSettingManager
 
     public ImmutableArray<string> SplitTunnelingIps
     {
-        get => ImmutableArray<string>.Empty;
+        // Never a default array: callers enumerate it.
+        get
+        {
+            var value = Get<ImmutableArray<string>>();
+            return value.IsDefault ? ImmutableArray<string>.Empty : value;
+        }
         set => Set(value);
     }
 

@@ -79,7 +79,7 @@ internal sealed class SplitTunnelingService
     public void ApplySplitTunnelingSettings() {
         // Fire-and-forget: route refresh errors are logged rather than thrown, and the per-app
         // settings below are applied without waiting for it.
-        _ = routeCoordinator.Refresh(CancellationToken.None, refreshBaseline: true, throwOnCancel: true)
+        _ = routeCoordinator.Refresh(CancellationToken.None, flushDnsCache: true, flushTcpSessions: true)
             .SafeIgnore(logger, LogLevel.Error);
         appEnforcer.ApplySettings();
     }

@@ -626,7 +626,7 @@ internal sealed class VpnConnectionService(
 
         var physicalIpBefore = connection.Descriptor.PhysicalIpV4;
         var outcome = await connection.TryReconnectInPlace(reason, force, ct);
-        if (outcome == ReconnectOutcome.Succeeded)
+        if (outcome == ReconnectOutcome.Settled)
         {
             // A recovery onto a different physical network never changes the connection state,
             // so announce the new physical IP explicitly.

@@ -58,7 +58,7 @@ public sealed class DriverClient : IDriverClient
 
         var header = new TordaRenConfigHeader
         {
-            Version = TordaRenConfigHeader.Version1,
+            Version = DriverProtocol.Version,
             AppCount = (uint)apps.Count,
             PhysicalIpV4 = physicalIpV4HostOrder,
             Mode = (byte)mode,

@@ -13,4 +13,5 @@ internal enum ReconnectReason
     TransportSocketFailed,
     TransportDead,
     InternetLost,
+    FallbackTick,
 }

@@ -148,7 +148,7 @@ internal sealed class Ikev2VpnConnection : IVpnConnection, IServerDisconnectRepo
         // Any cause not listed maps to TransportDead.
         var reason = message.Cause switch
         {
-            TransportReconnectCause.TransportSocketFailed => ReconnectReason.TransportSocketFailed,
+            TransportReconnectCause.SocketFailed => ReconnectReason.TransportSocketFailed,
             TransportReconnectCause.InternetLost => ReconnectReason.InternetLost,
             _ => ReconnectReason.TransportDead,
         };
@@ -249,7 +249,7 @@ internal sealed class Ikev2VpnConnection : IVpnConnection, IServerDisconnectRepo
             await splitTunnelCoordinator.OnVpnConnected(networkContext, ct);
             // Existing TCP sessions were opened over the physical link; flushing them makes
             // applications reconnect through the tunnel.
-            tcpSessions.FlushTcpSessions(state.ServerIp);
+            tcpSessions.FlushTcpSessions([state.ServerIp]);
 
             return new Ikev2VpnConnection(
                 state,
@@ -324,7 +324,7 @@ internal sealed class Ikev2VpnConnection : IVpnConnection, IServerDisconnectRepo
                 _configurator.UpdateAssignedIp(assignedIp, TunnelPrefixLength);
 
             _configurator.RefreshDns();
-            _tcpSessions.FlushTcpSessions(_state.ServerIp);
+            _tcpSessions.FlushTcpSessions([_state.ServerIp]);
             _logger.LogInformation("VPN reconnected in place ({Reason})", reason);
             return ReconnectOutcome.Settled;
         }
@@ -346,10 +346,9 @@ internal sealed class Ikev2VpnConnection : IVpnConnection, IServerDisconnectRepo
         ReconnectReason reason,
         PhysicalRoute? route)
     {
-        // The && binds tighter than the or-pattern, so the route check applies only to
-        // InternetLost; NetworkPathChanged and FallbackTick dereference the route even when it is
-        // null.
-        return reason is ReconnectReason.NetworkPathChanged
+        // The pattern reads (NetworkChanged or FallbackTick or InternetLost) && route is { }, so
+        // any of these reasons without a physical route gives null.
+        return reason is ReconnectReason.NetworkChanged
             or ReconnectReason.FallbackTick
             or ReconnectReason.InternetLost &&
             route is { } physical
@@ -359,7 +358,7 @@ internal sealed class Ikev2VpnConnection : IVpnConnection, IServerDisconnectRepo
 
     public Task PrepareForFinalTeardown()
     {
-        _tcpSessions.FlushTcpSessions(_state.ServerIp);
+        _tcpSessions.FlushTcpSessions([_state.ServerIp]);
         return Task.CompletedTask;
     }
 

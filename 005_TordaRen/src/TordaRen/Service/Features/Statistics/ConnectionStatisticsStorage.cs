@@ -1,13 +1,13 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.Messaging;
-using TordaRen.VPN.Contract.Notifications;
-using TordaRen.VPN.Contract.Enums;
+using TordaRen.Rpc.Contract.Enums;
+using TordaRen.Service.Features.Vpn.SharedEvents;
 using System.Globalization;
 
-namespace TordaRen.Service.Services.Statistics;
+namespace TordaRen.Service.Features.Statistics;
 
-internal sealed class ConnectionStatisticsStorage : IConnectionStatisticsStorage, IRecipient<ConnectionStateChangedArgs>
+internal sealed class ConnectionStatisticsStorage : IConnectionStatisticsStorage, IRecipient<ConnectionStateChangedMessage>
 {
     private const string LastConnectionTimeRegistryKey = "LastConnectionTime";
     private const string RegPath = @"SOFTWARE\TordaRen\CytaBex";
@@ -30,7 +30,7 @@ internal sealed class ConnectionStatisticsStorage : IConnectionStatisticsStorage
         return null;
     }
 
-    public void Receive(ConnectionStateChangedArgs message)
+    public void Receive(ConnectionStateChangedMessage message)
     {
         if (message.Status == VpnConnectionStatus.Connected)
         {
