@@ -11,6 +11,7 @@ using TordaRen.Rpc.Contract.Constants;
 using TordaRen.Rpc.Hosting;
 using TordaRen.Service.Core.Configuration;
 using TordaRen.Service.Rpc;
+using TordaRen.Stubs.WindowsHost;
 
 namespace TordaRen.Service;
 
@@ -62,6 +63,10 @@ internal sealed class ServiceHost(ServiceOptions options) : IHostedService
                 TargetTypes = [typeof(RpcContractController)]
             }
         ]));
+
+        // Off Windows, stand-ins take the place of WFP and the pipe handshake (stubs/WindowsHost).
+        if (!OperatingSystem.IsWindows())
+            services.AddWindowsHostStandIns();
 
         _container = ServiceContainerBuilder.Build(services, options);
         _logger = _container.Resolve<ILogger<ServiceHost>>();

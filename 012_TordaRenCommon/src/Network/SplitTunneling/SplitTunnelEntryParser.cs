@@ -49,15 +49,14 @@ public static class SplitTunnelEntryParser
         && address.AddressFamily == AddressFamily.InterNetwork
         && text.Count(c => c == '.') == 3;
 
-    /// <summary>Labels of letters, digits and inner hyphens, at least two of them, the last not numeric.</summary>
+    /// <summary>Labels of letters, digits and inner hyphens, the last not numeric; a single label is a local name.</summary>
     private static bool IsDomainName(string text)
     {
         if (text.Length > 253)
             return false;
 
         var labels = text.TrimEnd('.').Split('.');
-        return labels.Length >= 2
-            && labels.All(label => label.Length is > 0 and <= 63
+        return labels.All(label => label.Length is > 0 and <= 63
                                    && label.All(c => char.IsAsciiLetterOrDigit(c) || c == '-')
                                    && label[0] != '-' && label[^1] != '-')
             && !labels[^1].All(char.IsAsciiDigit);

@@ -13,7 +13,8 @@ public sealed class NetworkFilterModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        builder.RegisterType<FilterEngine>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<FilterEngine>().AsImplementedInterfaces().SingleInstance()
+            .IfNotRegistered(typeof(IFilterEngine));
         builder.RegisterType<Firewall>().AsImplementedInterfaces().SingleInstance();
 
         builder.RegisterType<SplitTunnelingCalloutInstaller>().AsImplementedInterfaces().SingleInstance();

@@ -8,10 +8,12 @@ internal delegate Task ReconnectProcedure(ReconnectReason reason, CancellationTo
 internal enum ReconnectReason
 {
     None,
+    // A periodic re-check with nothing observed to have failed: the lowest priority, since the mailbox
+    // keeps the highest-valued reason posted.
+    FallbackTick,
     NetworkChanged,
     SystemResumed,
     TransportSocketFailed,
     TransportDead,
     InternetLost,
-    FallbackTick,
 }
