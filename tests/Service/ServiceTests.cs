@@ -52,8 +52,18 @@ public class ServiceTests
     private sealed class RecordingFilterEngine : IFilterEngine
     {
         public Dictionary<Guid, (Filter Filter, bool Persistent)> Filters { get; } = [];
-        public void CreateFilter(Filter filter, bool persistent, bool throwIfAlreadyExists = true, bool permanentSublayer = false) =>
+        public List<string> Duplicates { get; } = [];
+        public void CreateFilter(Filter filter, bool persistent, bool throwIfAlreadyExists = true, bool permanentSublayer = false)
+        {
+            // As the engine: a duplicate key is an error unless the caller says it is not.
+            if (Filters.ContainsKey(filter.Key))
+            {
+                if (throwIfAlreadyExists)
+                    Duplicates.Add(filter.DisplayData.Name);
+                return;
+            }
             Filters[filter.Key] = (filter, persistent);
+        }
         public void DeleteFiltersIfExist(ReadOnlySpan<Guid> filterKeys)
         {
             foreach (var key in filterKeys)
@@ -114,6 +124,7 @@ public class ServiceTests
         killSwitch.ApplyInternetKillSwitchSettingsChange();
         Assert.True(engine.Filters[FilterIds.BlockIPV4Id].Persistent);
         Assert.False(Has(FilterIds.PermitServerAddressId));
+        Assert.Empty(engine.Duplicates);
     }
 
     private sealed class RecordingEnforcer : ISplitTunnelRouteEnforcer

@@ -15,6 +15,9 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
     private readonly IFilterEngine _filterEngine = filterEngine;
     private const int DNS_PORT = 53;
 
+    /// <summary>
+    /// Like the blocks, re-applied on state changes; filters already in place are kept.
+    /// </summary>
     public void ApplyPermit(bool persistent)
     {
         // Permit filters use weight 4 and block filters use weight 3, so when both sets are
@@ -28,7 +31,8 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 weight: 4,
                 protocol: IPPROTO.IPPROTO_UDP,
                 port: DNS_PORT),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
 
         _filterEngine.CreateFilter(
             new RemotePortFilter(
@@ -39,7 +43,8 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 weight: 4,
                 protocol: IPPROTO.IPPROTO_TCP,
                 port: DNS_PORT),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
     }
 
     public void RemovePermit()
@@ -60,7 +65,8 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 weight: 3,
                 protocol: IPPROTO.IPPROTO_UDP,
                 port: DNS_PORT),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
 
         _filterEngine.CreateFilter(
             new RemotePortFilter(
@@ -71,7 +77,8 @@ internal sealed class DnsFilters(IFilterEngine filterEngine)
                 weight: 3,
                 protocol: IPPROTO.IPPROTO_TCP,
                 port: DNS_PORT),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
     }
 
     public void RemoveBlock()

@@ -18,6 +18,9 @@ internal class KillSwitchFilters(IFilterEngine filterEngine)
     /// </summary>
     private const int LLMNR_UDP_PORT = 5355;
 
+    /// <summary>
+    /// Re-applied on every state change; a block already in place is the state asked for, not an error.
+    /// </summary>
     public void ApplyBlock(bool persistent)
     {
         _filterEngine.CreateFilter(
@@ -29,7 +32,8 @@ internal class KillSwitchFilters(IFilterEngine filterEngine)
                 weight: 3,
                 protocol: IPPROTO.IPPROTO_UDP,
                 port: LLMNR_UDP_PORT),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
 
         // The layer-wide blocks carry weight 1, the lowest used here, so every weighted permit
         // filter still outranks them.
@@ -38,14 +42,16 @@ internal class KillSwitchFilters(IFilterEngine filterEngine)
                 FilterIds.BlockIPV4Id,
                 PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4,
                 displayData: new DisplayData("TordaRen VPN block IPv4", "Block all IPv4 traffic")),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
 
         _filterEngine.CreateFilter(
             new BlockLayerFilter(
                 FilterIds.BlockIPV6Id,
                 PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6,
                 displayData: new DisplayData("TordaRen VPN block IPv6", "Block all IPv6 traffic")),
-            persistent);
+            persistent,
+            throwIfAlreadyExists: false);
     }
 
     /// <summary>
