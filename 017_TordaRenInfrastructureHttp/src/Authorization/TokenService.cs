@@ -8,7 +8,6 @@ using TordaRen.Contract.Enums;
 using TordaRen.Contract.Entities.Authentication;
 using TordaRen.Core.Interfaces.Authentication;
 using TordaRen.Core.Interfaces.Token;
-using TordaRen.Core.Utils;
 using TordaRen.Infrastructure.Http.Authorization.Refresh;
 using TordaRen.Lifecycle.Events;
 using CommunityToolkit.Mvvm.Messaging;
@@ -110,15 +109,15 @@ public sealed class TokenService : ITokenService, IAfterInit, IAppEvent, IRecipi
 
         switch (refreshResult.Status)
         {
-            case TokenRefreshStatus.Plain:
+            case TokenRefreshStatus.Ok:
                 _lastRefreshTime = DateTime.Now;
                 await _userAuthInfoStorage.SetAuthTokenAsync(refreshResult.Token).ConfigureAwait(false);
                 ArmRefreshTimer(refreshResult.TimeToRefresh - DateTimeOffset.UtcNow);
                 _messenger.Send(RefreshTokenUpdatedMessage.Instance);
                 break;
-            // Relogin does not re-arm the timer, so no refresh is scheduled until a new login
+            // Expired does not re-arm the timer, so no refresh is scheduled until a new login
             // message arrives.
-            case TokenRefreshStatus.Relogin:
+            case TokenRefreshStatus.Expired:
                 _messenger.Send(RefreshTokenExpiredMessage.Instance);
                 break;
         }

@@ -1,4 +1,5 @@
 using Autofac;
+using DeviceId;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -38,7 +39,7 @@ public sealed class HttpModule : Module
     /// </summary>
     private static readonly string DeviceId = new global::DeviceId.DeviceIdBuilder()
         .AddMachineName()
-        .AddOSVersion()
+        .AddOsVersion()
         .AddUserName().OnWindows(windows => windows.AddProcessorId().AddMotherboardSerialNumber())
         .AddApplicationName("TordaRen.Vpn")
         .AddApplicationDirectory()

@@ -11,4 +11,11 @@ public sealed class HttpErrorResponseException : Exception
 {
     public ErrorMessage Error { get; }
     public HttpStatusCode StatusCode { get; }
+
+    public HttpErrorResponseException(ErrorMessage error, HttpStatusCode statusCode)
+        : base($"[{error.Code}] {error.Message} (HTTP {(int)statusCode})")
+    {
+        Error = error;
+        StatusCode = statusCode;
+    }
 }

@@ -59,6 +59,12 @@ internal static class HttpRequestCommandExtensions
         return command;
     }
 
+    public static TCommand WithCloseConnection<TCommand>(this TCommand command) where TCommand : HttpRequestCommand
+    {
+        command.Data.CloseConnection = true;
+        return command;
+    }
+
     public static TCommand AnycastEndpoint<TCommand>(this TCommand command) where TCommand : HttpRequestCommand
     {
         command.Config.Anycast = true;

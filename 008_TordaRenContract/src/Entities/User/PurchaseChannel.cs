@@ -8,4 +8,8 @@ public enum PurchaseChannel
     Web,
     GooglePlay,
     ApplePay,
+    /// <summary>
+    /// A channel this client does not know.
+    /// </summary>
+    None,
 }

@@ -14,6 +14,11 @@ internal sealed class HttpRequestData
     public List<QueryParameter> QueryParameters { get; set; } = [];
     public required HttpMethod Method { get; init; }
     public HttpRequestBody? Body { get; set; }
+
+    /// <summary>
+    /// Asks for "Connection: close", so no pooled connection outlives the call.
+    /// </summary>
+    public bool CloseConnection { get; set; }
     
     
     /// <summary>

@@ -1,0 +1,8 @@
+using System.Text.Json;
+
+namespace TordaRen.Infrastructure.Http.Json;
+
+internal interface IHttpJsonOptionsProvider
+{
+    JsonSerializerOptions Options { get; }
+}
