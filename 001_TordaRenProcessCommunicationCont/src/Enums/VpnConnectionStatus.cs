@@ -26,5 +26,6 @@ public enum VpnConnectionStatus
     ConnectionError,
     RebootRequired,
     Defined,
-    Idle
+    Idle,
+    Authentication
 }

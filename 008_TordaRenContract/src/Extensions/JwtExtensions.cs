@@ -19,7 +19,7 @@ public static class JwtExtensions
     /// Only reads the token; the signature is not validated. First() throws
     /// InvalidOperationException when no email claim is present.
     /// </summary>
-    public static string GetEmail(Token token) => new JwtSecurityTokenHandler()
+    public static string GetEmail(this Token token) => new JwtSecurityTokenHandler()
         .ReadJwtToken(token.AccessToken).Claims.First(c => c.Type == "email").Value;
 
     /// <summary>

@@ -16,7 +16,6 @@ public interface IAppSettings
     string? CustomAutoConnectIdentifier { get; set; }
     ApplicationTheme? PreferredApplicationTheme { get; set; }
     bool KillSwitchEnabled { get; set; }
-    bool ReenableKillSwitchAfterLogin { get; set; }
     ApplicationLanguage ApplicationLanguage { get; set; }
     UpdateChannel UpdateChannel { get; set; }
     bool CheckForUpdates { get; set; }

@@ -40,10 +40,10 @@ public static class LogsConfigurator
       .Configure()
       .IncludeBoundedContext("TordaRen VPN App")
       .ToFiles(ApplicationPaths.LogsDirectoryPath, [
-        new FileConfiguration(FilenameBase: "app", LogLevel.Information),
-        new FileConfiguration(FilenameBase: "app-errors", LogLevel.Error),
+        new FileConfiguration(fileName: "app", LogLevel.Information),
+        new FileConfiguration(fileName: "app-errors", LogLevel.Error),
       ])
-      .ToEventLog(sourceName: "TordaRenVPN", LogLevel.Critical)
+      .ToEventLog(appName: "TordaRenVPN", LogLevel.Critical)
       .ToSentry(new SentryLoggerConfiguration(appConfig.Sentry.Dsn));
   }
 }

@@ -122,10 +122,10 @@ public sealed partial class AutoConnect(
 
         ConnectParameters? connectParameters = mode switch
         {
-            AutoConnectConnectionType.Fastest => new ConnectParameters.Smart(),
+            AutoConnectConnectionType.ToFastestServer => new ConnectParameters.Smart(),
             // Named server: a country (mode 1) or a specific city (mode 2).
-            AutoConnectConnectionType.Custom or AutoConnectConnectionType.Last24Hours
-                => ResolveCustomServer(toCountry: mode == AutoConnectConnectionType.Custom),
+            AutoConnectConnectionType.ToCountry or AutoConnectConnectionType.ToCity
+                => ResolveCustomServer(toCountry: mode == AutoConnectConnectionType.ToCountry),
             _ => throw new UnreachableException()
         };
 

@@ -25,7 +25,8 @@ public sealed class BackendServersAvailabilityService(
             // second limit, so a full check can take about 10 seconds.
             if (dataCenterService.CurrentGateway is null)
             {
-                await dataCenterService.ReloadAvailableGatewaysAsync(_serversAvailabilityCheckTimeout);
+                using var reloadCts = new CancellationTokenSource(_serversAvailabilityCheckTimeout);
+                await dataCenterService.ReloadAvailableGatewaysAsync(reloadCts.Token);
             }
 
             using var timeoutCts = new CancellationTokenSource(

@@ -60,7 +60,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { /*ignore*/ }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "toggle crash reports"); }
         finally
         {
             // The field is cleared only if it still holds this call's source, so a newer request's
@@ -89,7 +89,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { /*ignore*/ }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "toggle split tunneling"); }
         finally
         {
             Interlocked.CompareExchange(ref _splitTunnelingCts, null, currentCts);
@@ -114,7 +114,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { /*ignore*/ }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "set split tunnel apps"); }
         finally
         {
             Interlocked.CompareExchange(ref _splitTunnelingCts, null, currentCts);
@@ -140,7 +140,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { return false; }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); return false; }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "set split tunnel IPs"); return false; }
         finally
         {
             Interlocked.CompareExchange(ref _splitTunnelingCts, null, currentCts);
@@ -178,7 +178,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { /*ignore*/ }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "toggle background processes"); }
         finally
         {
             Interlocked.CompareExchange(ref _backgroundProcessesCts, null, currentCts);
@@ -198,7 +198,7 @@ public sealed class SynchronizedSettingsManager(
         }
         catch (ServiceUnavailableException) { /*ignore*/ }
         catch (OperationCanceledException) { /*ignore*/ }
-        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex); }
+        catch (Exception ex) { exceptionHandler.HandleExceptionWithLogging(ex, "toggle kill switch"); }
         finally
         {
             Interlocked.CompareExchange(ref _killSwitchCts, null, currentCts);

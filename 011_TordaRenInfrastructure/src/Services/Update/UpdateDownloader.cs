@@ -92,14 +92,14 @@ public sealed class UpdateDownloader
 			// A partial file is deleted on both failure paths so no truncated installer is left on
 			// disk.
 			UpdateFile.TryDelete(savePath, logger);
-			PublishStatus(UpdateStatus.Available);
+			PublishStatus(UpdateStatus.UpdateAvailable);
 			return false;
 		}
 		catch (Exception ex)
 		{
 			logger.LogError(ex, "Error while downloading update file");
 			UpdateFile.TryDelete(savePath, logger);
-			PublishStatus(UpdateStatus.Error);
+			PublishStatus(UpdateStatus.DownloadFailed);
 			return false;
 		}
 		finally
@@ -138,5 +138,5 @@ public sealed class UpdateDownloader
 	}
 
 	private void PublishStatus(UpdateStatus status, Version? version = null) =>
-		messenger.SendOnBackgroundThread(new UpdateStateChangedMessage(status, version));
+		messenger.SendOnBackgroundThread(new UpdateStateChangedMessage(status, version, isUpdateRequired: false, changelog: null));
 }

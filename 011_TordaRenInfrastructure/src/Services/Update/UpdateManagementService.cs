@@ -192,7 +192,7 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
 
         _logger.LogInformation("Starting update cycle");
 
-        PublishUpdateStatusChanged(UpdateStatus.CheckingForUpdate);
+        PublishUpdateStatusChanged(UpdateStatus.Checking);
 
         using var updateClient = CreateUpdateClient();
 
@@ -212,14 +212,14 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
             // HTTP failures are usually network trouble and are logged as warnings. Anything else,
             // such as a malformed manifest, is logged as an error.
             _logger.Log(e is HttpRequestException ? LogLevel.Warning : LogLevel.Error, e, "Error while checking for update");
-            PublishUpdateStatusChanged(UpdateStatus.UnableToCheckForUpdate);
+            PublishUpdateStatusChanged(UpdateStatus.CheckFailed);
             return;
         }
 
         if (fetchedUpdateInfo is not { } updateInfo)
         {
             _logger.LogWarning("Unable to find update info for channel {UpdateChannel}", updateChannel);
-            PublishUpdateStatusChanged(UpdateStatus.UnableToCheckForUpdate);
+            PublishUpdateStatusChanged(UpdateStatus.CheckFailed);
             return;
         }
 
@@ -243,7 +243,7 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
         // Kept so DownloadAvailableUpdateAsync can fetch it later without asking the manifest
         // again.
         _availableUpdateInfo = updateInfo;
-        PublishUpdateStatusChanged(UpdateStatus.NewUpdateAvailable, updateInfo.Version, IsUpdateRequired(updateInfo), updateInfo.Changelog);
+        PublishUpdateStatusChanged(UpdateStatus.UpdateAvailable, updateInfo.Version, IsUpdateRequired(updateInfo), updateInfo.Changelog);
     }
 
     private async Task<bool> TryUseExistingUpdateFileAsync(UpdateInfo updateInfo)
@@ -265,7 +265,7 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
             LatestUpdateInstallerPath = downloadFilePath;
             LatestUpdateInstallerChecksum = updateInfo.Checksum;
 
-            PublishUpdateStatusChanged(UpdateStatus.UpdateReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
+            PublishUpdateStatusChanged(UpdateStatus.ReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
                 updateInfo.Changelog);
             return true;
         }
@@ -372,14 +372,14 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
                     UpdateFile.TryDelete(downloadFilePath, _logger);
                     LatestUpdateInstallerPath = null;
                     LatestUpdateInstallerChecksum = null;
-                    PublishUpdateStatusChanged(UpdateStatus.UpdateNotReadyToInstall);
+                    PublishUpdateStatusChanged(UpdateStatus.VerificationFailed);
                     return;
                 }
 
                 // The fresh file replaces the one unlocked above, so it is locked again and its
                 // path published.
                 LockUpdateFile(downloadFilePath);
-                PublishUpdateStatusChanged(UpdateStatus.UpdateReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
+                PublishUpdateStatusChanged(UpdateStatus.ReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
                     updateInfo.Changelog);
                 return;
             }
@@ -389,11 +389,11 @@ public sealed class UpdateManagementService : IUpdateManagementService, IAfterIn
             UpdateFile.TryDelete(downloadFilePath, _logger);
             LatestUpdateInstallerPath = null;
             LatestUpdateInstallerChecksum = null;
-            PublishUpdateStatusChanged(UpdateStatus.UpdateNotReadyToInstall);
+            PublishUpdateStatusChanged(UpdateStatus.VerificationFailed);
             return;
         }
 
-        PublishUpdateStatusChanged(UpdateStatus.UpdateReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
+        PublishUpdateStatusChanged(UpdateStatus.ReadyToInstall, updateInfo.Version, IsUpdateRequired(updateInfo),
             updateInfo.Changelog);
 
         void LockUpdateFile(string path)

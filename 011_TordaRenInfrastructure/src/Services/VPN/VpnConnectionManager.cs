@@ -111,7 +111,7 @@ public sealed partial class VpnConnectionManager(
     private async Task ExecuteConnectionPipeline(VpnConnectionContext context)
     {
         errorLogReporter.BeginSession();
-        vpnConnectionStateService.UpdateState(VpnConnectionStatus.Connecting, parameters: context.ConnectParameters);
+        vpnConnectionStateService.UpdateState(VpnConnectionStatus.Connecting, vpnServer: null, connectParameters: context.ConnectParameters);
 
         var startingTimestamp = Stopwatch.GetTimestamp();
         var result = await pipeline.Execute(context).ConfigureAwait(false);

@@ -171,10 +171,12 @@ public sealed class VpnConnectionStateService : IVpnConnectionStateService
             case VpnConnectionStatus.Paused:
                 OnPaused(message);
                 break;
-            // Every status the enum adds must be handled here, or updating to it throws after
-            // CurrentState has already changed.
+            // Other statuses (authentication, cancelling, reconnecting, a paused or failed tunnel
+            // the service reports) are published as they are.
             default:
-                throw new ArgumentOutOfRangeException(nameof(vpnState));
+                _logger.LogInformation("{Status}: {CityCode}", message.Status, message.ConnectionCountry?.CityCode);
+                _messenger.SendOnBackgroundThread(message);
+                break;
         }
     }
 

@@ -26,7 +26,7 @@ public sealed class Win32ServiceController(
 
         return serviceController.Status switch
         {
-            ServiceControllerStatus.StartPending or ServiceControllerStatus.ContinuePending => ServiceStatus.StartPending,
+            ServiceControllerStatus.StartPending or ServiceControllerStatus.ContinuePending => ServiceStatus.Waiting,
             ServiceControllerStatus.Running => ServiceStatus.Running,
             _ => ServiceStatus.Unknown
         };
@@ -41,7 +41,7 @@ public sealed class Win32ServiceController(
             return;
         }
 
-        if(status == ServiceStatus.StartPending)
+        if(status == ServiceStatus.Waiting)
         {
             await WaitForRunning(timeout);
             return;
@@ -97,7 +97,7 @@ public sealed class Win32ServiceController(
 
         if(remaining <= TimeSpan.Zero)
         {
-            throw new TimeoutException("Timeout while starting service process");
+            throw new System.TimeoutException("Timeout while starting service process");
         }
 
         await WaitForRunning(remaining);
@@ -127,7 +127,7 @@ public sealed class Win32ServiceController(
         catch(System.ServiceProcess.TimeoutException toe)
         {
             // Converted to System.TimeoutException so callers catch one timeout type.
-            throw new TimeoutException("Timeout while waiting for service status", toe);
+            throw new System.TimeoutException("Timeout while waiting for service status", toe);
         }
     }
 }

@@ -45,9 +45,9 @@ public sealed class VpnAsaFailoverBehavior(
         // Published before the credential fetch so the UI shows authentication while the up to two
         // 5-second attempts run.
         vpnConnectionStateService.UpdateState(
-            status: Rpc.Contract.Enums.VpnConnectionStatus.Authentication,
-            server: null,
-            connectionParameters: context.ConnectParameters);
+            connectionStatus: Rpc.Contract.Enums.VpnConnectionStatus.Authentication,
+            vpnServer: null,
+            connectParameters: context.ConnectParameters);
 
         var request = BuildConnectRequest(context.ConnectParameters);
         // Pins the API call to the gateway already in use when there is one; null leaves gateway
@@ -117,7 +117,7 @@ public sealed class VpnAsaFailoverBehavior(
         // uses Reconnect rather than Switch.
         var (operation, fetch) = context switch
         {
-            { IsReconnect: true } => ("reconnect", () => webApiService.Reconnect(request, apiGateways, attemptCts.Token)),
+            { IsReconnect: true } => ("reconnect", (Func<Task<ServerCredentials>>)(() => webApiService.Reconnect(request, apiGateways, attemptCts.Token))),
             VpnConnectionContext.Switch switchContext => ("switch", () => webApiService.Switch(ToSwitchRequest(request, switchContext), apiGateways, attemptCts.Token)),
             _ => ("connect", () => webApiService.GetConnectInfo(request, apiGateways, attemptCts.Token)),
         };

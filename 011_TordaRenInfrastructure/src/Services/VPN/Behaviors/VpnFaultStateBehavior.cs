@@ -88,7 +88,7 @@ public sealed class VpnFaultStateBehavior(
 
     private void SendDisconnectState(VpnConnectionContext context) =>
         vpnConnectionStateService.UpdateState(
-            status: Rpc.Contract.Enums.VpnConnectionStatus.Disconnected,
-            server: null,
-            connectionParameters: context.ConnectParameters);
+            connectionStatus: Rpc.Contract.Enums.VpnConnectionStatus.Disconnected,
+            vpnServer: null,
+            connectParameters: context.ConnectParameters);
 }
