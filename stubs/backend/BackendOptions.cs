@@ -37,7 +37,7 @@ public sealed class BackendOptions
     {
         public string Country { get; set; } = string.Empty;
         public string CountryCode { get; set; } = string.Empty;
-        public string Alpha3 { get; set; } = string.Empty;
+        public string Alpha2 { get; set; } = string.Empty;
         public string City { get; set; } = string.Empty;
         public string Code { get; set; } = string.Empty;
         public double Lat { get; set; }

@@ -50,6 +50,8 @@ public static class StubBackend
         MapApi(app.MapGroup("/v1"), app);
         MapPushChannel(app);
         MapUpdates(app, options);
+        // A connectivity-check endpoint, for runs where the app's probes point at this machine.
+        app.MapGet("/generate_204", () => Results.NoContent());
         return app;
     }
 
@@ -117,8 +119,8 @@ public static class StubBackend
             .Select(g => new
             {
                 name = g.First().Country,
-                alpha2 = g.Key,
-                alpha3 = g.First().Alpha3,
+                alpha2 = g.First().Alpha2,
+                alpha3 = g.Key,
                 is_available_login = true,
                 is_available_registration = true,
             })));

@@ -12,8 +12,11 @@ public static class InternetConnectivityChecker
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan WaitPollInterval = TimeSpan.FromSeconds(2);
 
-    // Each answers a plain GET with 204 or 200 and a tiny body.
-    private static readonly Uri[] HttpProbes =
+    /// <summary>
+    /// The probe endpoints; each answers a plain GET with 204 or 200 and a tiny body. A setting, so a
+    /// machine without internet access (a test run) can point it at a local endpoint.
+    /// </summary>
+    public static Uri[] HttpProbes { get; set; } =
     [
         new("http://connectivitycheck.gstatic.com/generate_204"),
         new("http://www.msftconnecttest.com/connecttest.txt"),

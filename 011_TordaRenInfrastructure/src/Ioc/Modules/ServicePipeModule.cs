@@ -33,7 +33,8 @@ public sealed class ServicePipeModule : Module
 
         // Only VpnLifecycleNotificationsRpc is served on the app pipe. A type served there must be
         // added to TargetTypes.
-        services.AddSingleton(new RpcHostingFleetSegments([
+        // Built when the fleet is, as the service's segments are.
+        services.AddSingleton(_ => new RpcHostingFleetSegments([
             new()
             {
                 Options = new(PipeServerNames.AppRpcPipeName),

@@ -1,0 +1,299 @@
+using System.Collections.Immutable;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using Autofac;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.Extensions.DependencyInjection;
+using TordaRen.Backend.Stub;
+using TordaRen.Common.FileSystem;
+using TordaRen.Common.Network;
+using TordaRen.Contract.Entities.Authentication;
+using TordaRen.Contract.Entities.Connection;
+using TordaRen.Core.Interfaces.Authentication;
+using TordaRen.Core.Interfaces.Configuration;
+using TordaRen.Core.Interfaces.Diagnostics;
+using TordaRen.Core.Interfaces.Http;
+using TordaRen.Core.Interfaces.Resiliency;
+using TordaRen.Core.Interfaces.Settings;
+using TordaRen.Core.Interfaces.State;
+using TordaRen.Core.Interfaces.Update;
+using TordaRen.Core.Interfaces.VPN;
+using TordaRen.Core.Settings.Json;
+using TordaRen.Infrastructure.Constants;
+using TordaRen.Infrastructure.Grpc;
+using TordaRen.Infrastructure.Http.DataCenter;
+using TordaRen.Infrastructure.Ioc;
+using TordaRen.Infrastructure.Services.Configuration;
+using TordaRen.Infrastructure.Services.Update;
+using TordaRen.Infrastructure.Services.VPN;
+using TordaRen.Infrastructure.Services.VPN.Behaviors;
+using TordaRen.Lifecycle.Events;
+using TordaRen.Rpc.Contract.Entities.Connection;
+using TordaRen.Rpc.Contract.Pipes.Exceptions;
+using TordaRen.Rpc.Contracts;
+using Xunit;
+
+namespace TordaRen.Tests.Infrastructure;
+
+/// <summary>
+/// The stub backend on the ports app.appsettings.json names, with a short access-token lifetime.
+/// </summary>
+public sealed class BackendFixture : IAsyncLifetime
+{
+    public const string Email = "tester@tordaren.test";
+    public const string Password = "Portal-Test-Passw0rd";
+
+    public WebApplication App { get; private set; } = null!;
+    public BackendState State => App.Services.GetRequiredService<BackendState>();
+    public string[] Gateways => StubBackend.Gateways(App.Services.GetRequiredService<IServer>());
+    public string UpdateFile { get; } = Path.Combine(Path.GetTempPath(), $"TordaRenVPN-Setup-{Guid.NewGuid():N}.exe");
+
+    public async Task InitializeAsync()
+    {
+        await File.WriteAllBytesAsync(UpdateFile, RandomNumberGenerator.GetBytes(300_000));
+        App = StubBackend.Create([], o =>
+        {
+            o.Host = "127.0.0.1";
+            o.HttpsPorts = [5443, 5444];
+            o.HttpPort = 5080;
+            o.AccessTokenLifetime = TimeSpan.FromSeconds(3);
+            o.Users = [new() { Email = Email, Password = Password }];
+            o.Cities =
+            [
+                new() { Country = "Germany", CountryCode = "DEU", Alpha2 = "DE", City = "Berlin", Code = "de-ber" },
+                new() { Country = "United States", CountryCode = "USA", Alpha2 = "US", City = "New York", Code = "us-nyc" },
+            ];
+            o.Tunnel = new() { UserName = "tunnel-user", Password = "tunnel-pass", Servers = [new() { Ip = "127.0.0.1", Domain = "vpn.tordaren.test" }] };
+            o.Update = new() { Version = "99.0.0", MinSupportedVersion = "1.0", FilePath = UpdateFile };
+        });
+        await App.StartAsync();
+        // This machine has no internet access: the connectivity probes ask the stub instead.
+        InternetConnectivityChecker.HttpProbes = [new("http://localhost:5080/generate_204")];
+    }
+
+    public async Task DisposeAsync()
+    {
+        await App.DisposeAsync();
+        File.Delete(UpdateFile);
+    }
+
+    /// <summary>
+    /// In place of the portal page: signs in and hands back the exchange code of the app link.
+    /// </summary>
+    public async Task<string> SignInOnPortal()
+    {
+        using var client = new HttpClient(TrustingHandler());
+        var response = await client.PostAsJsonAsync($"https://{Gateways[0]}/portal/sign-in", new { email = Email, password = Password });
+        var link = (string)(await response.Content.ReadFromJsonAsync<JsonObject>())!["link"]!;
+        return link[(link.IndexOf('=') + 1)..];
+    }
+
+    /// <summary>
+    /// Trusts the certificate this stub made at start; the app trusts the real backend's through
+    /// the system store.
+    /// </summary>
+    public HttpMessageHandler TrustingHandler()
+    {
+        var certificate = App.Services.GetRequiredService<System.Security.Cryptography.X509Certificates.X509Certificate2>();
+        return new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c!.Thumbprint == certificate.Thumbprint };
+    }
+}
+
+public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<BackendFixture>
+{
+    private sealed class MemoryAuthInfoStorage : IUserAuthInfoStorage
+    {
+        private Token? _token;
+        public Token GetAuthToken() => _token!;
+        public Task SetAuthTokenAsync(Token token) { _token = token; return Task.CompletedTask; }
+        public void DropAuthToken() => _token = null;
+    }
+
+    private sealed record Harness(IContainer Container, Fake<IRpcContractController> Rpc) : IAsyncDisposable
+    {
+        public T Get<T>() where T : notnull => Container.Resolve<T>();
+        public ValueTask DisposeAsync() => Container.DisposeAsync();
+    }
+
+    /// <summary>
+    /// ContainerBuild as App joins it, with the registrations App's own modules add for these
+    /// classes. The test supplies what needs Windows or the service: the DPAPI token storage, the
+    /// service's RPC controller and health check, and trust in the stub's certificate.
+    /// </summary>
+    private async Task<Harness> Build()
+    {
+        var appConfig = ReadAppConfiguration();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IAppConfiguration>(appConfig);
+        services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(backend.TrustingHandler));
+
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance<IMessenger>(new StrongReferenceMessenger());
+        ContainerBuild.RegisterServices(builder, services);
+
+        builder.RegisterType<VpnServerProvider>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<VpnConnectionStateService>().AsSelf().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<TordaRen.Infrastructure.Services.VPN.Handler.VpnConnectionDisconnectHandler>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<VpnFaultStateBehavior>().AsSelf();
+        builder.RegisterType<VpnServerGatewayFailoverBehavior>().AsSelf();
+        builder.RegisterType<AsaEndpointWalker>().AsSelf();
+        builder.RegisterType<VpnAsaFailoverBehavior>().AsSelf();
+        builder.RegisterType<UpdateDownloader>().AsSelf().SingleInstance();
+        builder.RegisterType<UpdateManagementService>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<FileLockService>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<ServiceRpcRequestingExceptionHandler>().AsSelf().SingleInstance();
+        builder.RegisterType<JsonFileSettingStorage>().AsImplementedInterfaces()
+            .WithParameter(TypedParameter.From(Path.Combine(Path.GetTempPath(), $"tordaren-settings-{Guid.NewGuid():N}.json")))
+            .SingleInstance();
+
+        builder.RegisterType<MemoryAuthInfoStorage>().As<IUserAuthInfoStorage>().SingleInstance();
+        builder.RegisterInstance(Fake<IVolatileStateHolder>.Create().Instance);
+        builder.RegisterInstance(Fake<TordaRen.Core.Interfaces.Application.IStartupCommandHandler>.Create().Instance);
+        var (health, healthFake) = Fake<IServiceHealthChecker>.Create();
+        healthFake.Set(nameof(IServiceHealthChecker.IsServiceReady), true);
+        builder.RegisterInstance(health);
+        var (rpc, rpcFake) = Fake<IRpcContractController>.Create();
+        builder.RegisterInstance(rpc);
+        var container = builder.Build();
+        await container.Resolve<ISettingsStorage>().LoadSettings();
+        return new Harness(container, rpcFake);
+    }
+
+    private static AppConfiguration ReadAppConfiguration()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir!.FullName, "016_TordaRenApp", "app.appsettings.json")))
+            dir = dir.Parent;
+        var options = new JsonSerializerOptions();
+        options.Converters.Add(new JsonStringEnumConverter());
+        using var stream = File.OpenRead(Path.Combine(dir.FullName, "016_TordaRenApp", "app.appsettings.json"));
+        return JsonSerializer.Deserialize<AppConfiguration>(stream, options)!;
+    }
+
+    private static async Task SignIn(Harness app, BackendFixture backend)
+        => await app.Get<IUserAuthenticator>().AuthenticateAsync(await backend.SignInOnPortal());
+
+    [Fact]
+    public async Task Sign_in_exchanges_the_code_for_tokens_and_a_401_refreshes_once_and_repeats_the_call()
+    {
+        await using var app = await Build();
+        await SignIn(app, backend);
+
+        var storage = app.Get<IUserAuthInfoStorage>();
+        var signedIn = storage.GetAuthToken();
+        Assert.True(app.Get<IUserAuthenticator>().IsAuthenticated);
+        Assert.Equal(BackendFixture.Email, app.Get<IVolatileStateHolder>().Email);
+
+        // The access token outlives its 3 s; the next call gets 401, refreshes and is repeated.
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
+        var state = await app.Get<IWebApiService>().GetUserState();
+
+        Assert.False(state.HasActiveSubscription);
+        var refreshed = storage.GetAuthToken();
+        Assert.NotEqual(signedIn.RefreshToken, refreshed.RefreshToken);
+        Assert.NotEqual(signedIn.AccessToken, refreshed.AccessToken);
+        // The spent refresh token no longer works: the refresh happened at the backend.
+        Assert.Null(backend.State.Refresh(signedIn.RefreshToken));
+    }
+
+    [Fact]
+    public async Task The_server_list_loads_from_the_backend_and_sorts_by_geography()
+    {
+        await using var app = await Build();
+        await ((IAfterInit)app.Get<IVpnServerProvider>()).OnAfterInit();
+
+        var provider = app.Get<IVpnServerProvider>();
+        Assert.Equal(2, provider.AllServers.Count);
+        Assert.Equal(["us-nyc", "de-ber"], provider.SortedByLocationPublicServers.Select(s => s.CityCode));
+        Assert.Equal(backend.Gateways, provider.AllServers[0].ApiGateways);
+    }
+
+    [Fact]
+    public async Task A_connect_gets_credentials_from_the_backend_hands_them_to_the_service_and_skips_an_unavailable_gateway()
+    {
+        await using var app = await Build();
+        await backend.State.SetSubscription(BackendFixture.Email, DateTime.UtcNow.AddDays(30));
+        await SignIn(app, backend);
+        await app.Get<IDataCenterService>().ReloadAvailableGatewaysAsync();
+        await ((IAfterInit)app.Get<IVpnServerProvider>()).OnAfterInit();
+        backend.State.UnavailableGateways[backend.Gateways[0]] = true;
+
+        var pipeline = new VpnConnectionPipeline(app.Get<IErrorLogReporter>(),
+            app.Get<IVpnPhaseContext>(),
+            app.Get<Microsoft.Extensions.Logging.ILogger<VpnConnectionPipeline>>());
+        pipeline.Use(app.Get<VpnFaultStateBehavior>());
+        pipeline.Use(app.Get<VpnServerGatewayFailoverBehavior>());
+        pipeline.Use(app.Get<VpnAsaFailoverBehavior>());
+        try
+        {
+            var context = new VpnConnectionContext(new ConnectParameters.City("de-ber"));
+            var result = await pipeline.Execute(context);
+
+            Assert.IsType<VpnConnectPipelineResult.SuccessVpnConnectPipelineResult>(result);
+            Assert.Equal(backend.Gateways[1], context.ActiveServerGateway);
+            var connect = Assert.Single(app.Rpc.Calls, c => c.Name == nameof(IRpcContractController.Connect));
+            var request = (ConnectionRequest<VpnCredentials>)connect.Args[0]!;
+            Assert.Equal("de-ber", request.CityCode);
+            Assert.Equal(("tunnel-user", "tunnel-pass", "127.0.0.1"),
+                (request.Credentials.UserName, request.Credentials.Password, request.Credentials.Servers.Single().Ip));
+        }
+        finally
+        {
+            backend.State.UnavailableGateways.Clear();
+            await backend.State.SetSubscription(BackendFixture.Email, null);
+        }
+    }
+
+    [Fact]
+    public async Task An_update_is_found_downloaded_and_kept_only_when_its_SHA512_matches()
+    {
+        await using var app = await Build();
+        var updates = app.Get<IUpdateManagementService>();
+        var original = await File.ReadAllBytesAsync(backend.UpdateFile);
+        try
+        {
+            // The file changes between the manifest and the download: the checksum check drops it.
+            await updates.CheckForUpdateAsync();
+            await File.WriteAllBytesAsync(backend.UpdateFile, RandomNumberGenerator.GetBytes(1000));
+            await updates.DownloadAvailableUpdateAsync();
+            Assert.Null(updates.LatestUpdateInstallerPath);
+
+            await File.WriteAllBytesAsync(backend.UpdateFile, original);
+            await updates.CheckForUpdateAsync();
+            await updates.DownloadAvailableUpdateAsync();
+
+            Assert.NotNull(updates.LatestUpdateInstallerPath);
+            Assert.Equal(Convert.ToHexStringLower(SHA512.HashData(original)), updates.LatestUpdateInstallerChecksum, ignoreCase: true);
+            await using var downloaded = new FileStream(updates.LatestUpdateInstallerPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            Assert.Equal(original.Length, downloaded.Length);
+        }
+        finally
+        {
+            updates.CancelDownload();
+        }
+    }
+
+    [Fact]
+    public async Task A_setting_held_by_the_service_is_saved_only_after_the_service_accepted_it()
+    {
+        await using var app = await Build();
+        var settings = app.Get<ISynchronizedSettingsManager>();
+        var appSettings = app.Get<IAppSettings>();
+
+        app.Rpc.Failure = name => name == nameof(IRpcContractController.SetKillSwitchEnabled) ? new ServiceUnresponsiveException("down") : null;
+        await settings.ToggleKillSwitchSetting();
+        Assert.False(appSettings.KillSwitchEnabled);
+
+        app.Rpc.Failure = _ => null;
+        await settings.ToggleKillSwitchSetting();
+        Assert.True(appSettings.KillSwitchEnabled);
+        // The refused change is asked for again, since the stored value never moved.
+        Assert.Equal([true, true], app.Rpc.Calls.Where(c => c.Name == nameof(IRpcContractController.SetKillSwitchEnabled)).Select(c => (bool)c.Args[0]!));
+    }
+}
