@@ -123,7 +123,8 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
     /// <summary>
     /// ContainerBuild as App joins it, with the registrations App's own modules add for these
     /// classes. The test supplies what needs Windows or the service: the DPAPI token storage, the
-    /// service's RPC controller and health check, and trust in the stub's certificate.
+    /// service's RPC controller and health check, and trust in the stub's certificate; and the
+    /// app's own pieces these classes take (startup commands, paths, user and session state).
     /// </summary>
     private async Task<Harness> Build()
     {
@@ -144,6 +145,16 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         builder.RegisterType<VpnServerGatewayFailoverBehavior>().AsSelf();
         builder.RegisterType<AsaEndpointWalker>().AsSelf();
         builder.RegisterType<VpnAsaFailoverBehavior>().AsSelf();
+        builder.Register(c =>
+        {
+            var pipeline = new VpnConnectionPipeline(c.Resolve<IErrorLogReporter>(), c.Resolve<IVpnPhaseContext>(),
+                c.Resolve<Microsoft.Extensions.Logging.ILogger<VpnConnectionPipeline>>());
+            pipeline.Use(c.Resolve<VpnFaultStateBehavior>());
+            pipeline.Use(c.Resolve<VpnServerGatewayFailoverBehavior>());
+            pipeline.Use(c.Resolve<VpnAsaFailoverBehavior>());
+            return pipeline;
+        }).AsSelf().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<VpnConnectionManager>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<UpdateDownloader>().AsSelf().SingleInstance();
         builder.RegisterType<UpdateManagementService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<FileLockService>().AsImplementedInterfaces().SingleInstance();
@@ -154,6 +165,8 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
 
         builder.RegisterType<MemoryAuthInfoStorage>().As<IUserAuthInfoStorage>().SingleInstance();
         builder.RegisterInstance(Fake<IVolatileStateHolder>.Create().Instance);
+        builder.RegisterInstance(Fake<TordaRen.Common.AppPaths.IAppPathsProvider>.Create().Instance);
+        builder.RegisterInstance(Fake<IUserStateService>.Create().Instance);
         builder.RegisterInstance(Fake<TordaRen.Core.Interfaces.Application.IStartupCommandHandler>.Create().Instance);
         var (health, healthFake) = Fake<IServiceHealthChecker>.Create();
         healthFake.Set(nameof(IServiceHealthChecker.IsServiceReady), true);
@@ -178,6 +191,21 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
 
     private static async Task SignIn(Harness app, BackendFixture backend)
         => await app.Get<IUserAuthenticator>().AuthenticateAsync(await backend.SignInOnPortal());
+
+    [Fact]
+    public async Task Every_service_the_app_container_registers_resolves()
+    {
+        await using var app = await Build();
+        var failures = app.Container.ComponentRegistry.Registrations
+            .SelectMany(r => r.Services.OfType<Autofac.Core.IServiceWithType>())
+            .Select(s => s.ServiceType)
+            // The named-pipe handshake and hosting need Windows (pipe ACLs, DPAPI); tests/Rpc covers them.
+            .Where(t => !t.ContainsGenericParameters && !t.FullName!.StartsWith("TordaRen.Rpc.", StringComparison.Ordinal))
+            .Select(t => { try { app.Container.Resolve(t); return null; } catch (Exception e) { return $"{t}: {e.InnerException?.Message ?? e.Message}"; } })
+            .OfType<string>()
+            .ToList();
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
 
     [Fact]
     public async Task Sign_in_exchanges_the_code_for_tokens_and_a_401_refreshes_once_and_repeats_the_call()
@@ -224,12 +252,7 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         await ((IAfterInit)app.Get<IVpnServerProvider>()).OnAfterInit();
         backend.State.UnavailableGateways[backend.Gateways[0]] = true;
 
-        var pipeline = new VpnConnectionPipeline(app.Get<IErrorLogReporter>(),
-            app.Get<IVpnPhaseContext>(),
-            app.Get<Microsoft.Extensions.Logging.ILogger<VpnConnectionPipeline>>());
-        pipeline.Use(app.Get<VpnFaultStateBehavior>());
-        pipeline.Use(app.Get<VpnServerGatewayFailoverBehavior>());
-        pipeline.Use(app.Get<VpnAsaFailoverBehavior>());
+        var pipeline = app.Get<VpnConnectionPipeline>();
         try
         {
             var context = new VpnConnectionContext(new ConnectParameters.City("de-ber"));

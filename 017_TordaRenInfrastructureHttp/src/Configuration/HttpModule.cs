@@ -148,5 +148,6 @@ public sealed class HttpModule : Module
         services.AddHandler<PipeLine.ResponseDeserializationBehavior>();
         services.AddHandler<PipeLine.HttpStatusGuardBehavior>();
         services.AddHandler<PipeLine.HttpRequestExecutor>();
+        services.AddTransient<PipeLine.Headers.IRequestHeaderSetter, PipeLine.Headers.ConnectionCloseHeaderSetter>();
     }
 }
