@@ -1,5 +1,6 @@
 using TordaRen.Build.Variables;
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using System.IO.Pipes;
 using System.Windows.Threading;
 
