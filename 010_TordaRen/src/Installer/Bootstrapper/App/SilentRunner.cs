@@ -88,7 +88,7 @@ public sealed class SilentRunner : IDisposable
         _ = RunPipeServer(_pipeServerCts.Token);
 
         var action = _bootstrapper.Action;
-        _bootstrapper.Engine.Plan(action, BundleScope.Default);
+        _bootstrapper.Engine.Plan(action);
         _completeInstallEvent.Wait();
         // Waits for the reporter too, so queued progress is written before Run returns.
         _completeReportEvent.Wait();

@@ -8,7 +8,6 @@ using TordaRen.Installer.Bootstrapper.App.Extensions;
 using TordaRen.Installer.Bootstrapper.App.Models;
 using TordaRen.Installer.Bootstrapper.App.Navigation;
 using TordaRen.Installer.Bootstrapper.App.Services;
-using TordaRen.UI.Shared.Extensions;
 using TordaRen.UI.Shared.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
