@@ -32,6 +32,9 @@ using TordaRen.Infrastructure.Services.Configuration;
 using TordaRen.Infrastructure.Services.Update;
 using TordaRen.Infrastructure.Services.VPN;
 using TordaRen.Infrastructure.Services.VPN.Behaviors;
+using TordaRen.Infrastructure.WebSockets;
+using TordaRen.Contract.Messages;
+using TordaRen.Core.Interfaces.Connections;
 using TordaRen.Lifecycle.Events;
 using TordaRen.Rpc.Contract.Entities.Connection;
 using TordaRen.Rpc.Contract.Pipes.Exceptions;
@@ -114,7 +117,7 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         public void DropAuthToken() => _token = null;
     }
 
-    private sealed record Harness(IContainer Container, Fake<IRpcContractController> Rpc) : IAsyncDisposable
+    private sealed record Harness(IContainer Container, Fake<IRpcContractController> Rpc, Fake<IUserStateService> UserState) : IAsyncDisposable
     {
         public T Get<T>() where T : notnull => Container.Resolve<T>();
         public ValueTask DisposeAsync() => Container.DisposeAsync();
@@ -166,7 +169,8 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         builder.RegisterType<MemoryAuthInfoStorage>().As<IUserAuthInfoStorage>().SingleInstance();
         builder.RegisterInstance(Fake<IVolatileStateHolder>.Create().Instance);
         builder.RegisterInstance(Fake<TordaRen.Common.AppPaths.IAppPathsProvider>.Create().Instance);
-        builder.RegisterInstance(Fake<IUserStateService>.Create().Instance);
+        var (userState, userStateFake) = Fake<IUserStateService>.Create();
+        builder.RegisterInstance(userState);
         builder.RegisterInstance(Fake<TordaRen.Core.Interfaces.Application.IStartupCommandHandler>.Create().Instance);
         var (health, healthFake) = Fake<IServiceHealthChecker>.Create();
         healthFake.Set(nameof(IServiceHealthChecker.IsServiceReady), true);
@@ -175,7 +179,7 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         builder.RegisterInstance(rpc);
         var container = builder.Build();
         await container.Resolve<ISettingsStorage>().LoadSettings();
-        return new Harness(container, rpcFake);
+        return new Harness(container, rpcFake, userStateFake);
     }
 
     private static AppConfiguration ReadAppConfiguration()
@@ -228,6 +232,37 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         Assert.NotEqual(signedIn.AccessToken, refreshed.AccessToken);
         // The spent refresh token no longer works: the refresh happened at the backend.
         Assert.Null(backend.State.Refresh(signedIn.RefreshToken));
+    }
+
+    [Fact]
+    public async Task The_push_channel_signs_in_with_the_access_token_and_a_payment_refreshes_the_user_state()
+    {
+        await using var app = await Build();
+        var network = app.Get<INetworkConnectionStatusService>();
+        await ((IAfterInit)network).OnAfterInit();
+        for (var i = 0; i < 50 && !network.HasInternetAccess; i++)
+            await Task.Delay(100);
+
+        await SignIn(app, backend);
+        var channel = app.Get<IEnumerable<IRecipient<UserAuthStateChangedMessage>>>().OfType<WebSocketConnectionService>().Single();
+        channel.Receive(new NetworkConnectionStatusChangedMessage(true));
+        channel.Receive(new UserAuthStateChangedMessage(true));
+        try
+        {
+            // The backend pushes to the account's open channels; it is asked again until the app's is open.
+            for (var i = 0; i < 40 && !app.UserState.Calls.Any(); i++)
+            {
+                await backend.State.SetSubscription(BackendFixture.Email, DateTime.UtcNow.AddDays(30));
+                await Task.Delay(250);
+            }
+
+            Assert.Contains(app.UserState.Calls, c => c.Name == nameof(IUserStateService.UpdateStateAsync) && (bool)c.Args[0]! );
+        }
+        finally
+        {
+            channel.Receive(new UserAuthStateChangedMessage(false));
+            await backend.State.SetSubscription(BackendFixture.Email, null);
+        }
     }
 
     [Fact]
