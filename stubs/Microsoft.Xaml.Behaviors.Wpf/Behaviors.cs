@@ -18,12 +18,15 @@ namespace Microsoft.Xaml.Behaviors
         void Detach();
     }
 
-    public abstract class Behavior : Animatable, IAttachedObject
+    /// <summary>
+    /// What behaviors and trigger actions share: attaching to one element of the type they are made for.
+    /// </summary>
+    public abstract class AttachableObject : Animatable, IAttachedObject
     {
         private readonly Type _associatedType;
         private DependencyObject? _associatedObject;
 
-        protected Behavior(Type associatedType) => _associatedType = associatedType;
+        protected AttachableObject(Type associatedType) => _associatedType = associatedType;
 
         DependencyObject? IAttachedObject.AssociatedObject => _associatedObject;
 
@@ -56,53 +59,19 @@ namespace Microsoft.Xaml.Behaviors
 
         protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType())!;
     }
+
+    public abstract class Behavior(Type associatedType) : AttachableObject(associatedType);
 
     public abstract class Behavior<T>() : Behavior(typeof(T)) where T : DependencyObject
     {
         protected T AssociatedObject => (T)AssociatedObjectCore!;
     }
 
-    public abstract class TriggerAction : Animatable, IAttachedObject
+    public abstract class TriggerAction(Type associatedType) : AttachableObject(associatedType)
     {
-        private readonly Type _associatedType;
-        private DependencyObject? _associatedObject;
-
-        protected TriggerAction(Type associatedType) => _associatedType = associatedType;
-
-        DependencyObject? IAttachedObject.AssociatedObject => _associatedObject;
-
-        protected DependencyObject? AssociatedObjectCore => _associatedObject;
-
-        public void Attach(DependencyObject dependencyObject)
-        {
-            if (!_associatedType.IsInstanceOfType(dependencyObject))
-            {
-                throw new InvalidOperationException($"{GetType().Name} attaches to {_associatedType.Name}, not {dependencyObject.GetType().Name}.");
-            }
-
-            _associatedObject = dependencyObject;
-            OnAttached();
-        }
-
-        public void Detach()
-        {
-            OnDetaching();
-            _associatedObject = null;
-        }
-
         internal void CallInvoke(object parameter) => Invoke(parameter);
 
         protected abstract void Invoke(object parameter);
-
-        protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
-        {
-        }
-
-        protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType())!;
     }
 
     public abstract class TriggerAction<T>() : TriggerAction(typeof(T)) where T : DependencyObject
