@@ -181,6 +181,14 @@ public sealed class BackendState
         public bool HasActiveSubscription => PaidUntilUtc > DateTime.UtcNow;
         public ConcurrentDictionary<WebSocket, bool> Sockets { get; } = new();
         public List<TunnelSession> TunnelSessions { get; } = [];
+
+        public void EndTunnelSessions()
+        {
+            foreach (var open in TunnelSessions.Where(t => t.EndUtc is null))
+            {
+                open.EndUtc = DateTime.UtcNow;
+            }
+        }
     }
 
     public sealed class Session(string id, Account account)

@@ -200,11 +200,7 @@ public static class StubBackend
 
         api.MapPost("/disconnect", Authorized((session, _) =>
         {
-            foreach (var open in session.Account.TunnelSessions.Where(t => t.EndUtc is null))
-            {
-                open.EndUtc = DateTime.UtcNow;
-            }
-
+            session.Account.EndTunnelSessions();
             return Task.FromResult(Results.Ok());
         }));
 
@@ -246,10 +242,7 @@ public static class StubBackend
         }
 
         // A reconnect or switch ends the session it replaces.
-        foreach (var open in session.Account.TunnelSessions.Where(t => t.EndUtc is null))
-        {
-            open.EndUtc = DateTime.UtcNow;
-        }
+        session.Account.EndTunnelSessions();
 
         session.Account.TunnelSessions.Add(new BackendState.TunnelSession(city.Code, DateTime.UtcNow));
         context.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("Connect")
