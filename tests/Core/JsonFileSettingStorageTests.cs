@@ -65,7 +65,8 @@ public class JsonFileSettingStorageTests : IDisposable
     }
 
     /// <summary>
-    /// Reads without taking a lock, so polling never makes the storage's own save fail.
+    /// Reads while the storage may be writing; the test project turns file locking off, so polling
+    /// never makes the storage's own save fail.
     /// </summary>
     private string FileText()
     {
