@@ -11,10 +11,11 @@ using TordaRen.Core.Interfaces.Diagnostics;
 using TordaRen.Core.Interfaces.Settings;
 using TordaRen.Core.Internal;
 using TordaRen.Lifecycle.Executors;
-using TordaRen.Rpc.Contract.Common.Extensions;
+using TordaRen.Rpc.Contract.Extensions;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -69,7 +70,7 @@ public partial class App : Application
         }
         else
         {
-            _sentrySubscription = Resolve<Core.Diagnostics.SentryIntegration>().Initialize(sentry);
+            _sentrySubscription = Resolve<TordaRen.Core.Diagnostics.SentryIntegration>().Initialize(sentry);
         }
 
         OnStartupAsync()
@@ -80,7 +81,7 @@ public partial class App : Application
     {
         // Called before anything in the try block, so the restart registration happens even when
         // initialization fails.
-        Core.Internal.Win32ApplicationRestart.RegisterApplicationForRestart();
+        TordaRen.Core.Internal.Win32ApplicationRestart.RegisterApplicationForRestart();
 
         SplashScreen? splashScreen = null;
         try
@@ -123,7 +124,7 @@ public partial class App : Application
 
             // Any other startup failure is reported as fatal, and the process exits with the
             // exception's HResult as its exit code.
-            _crashReporter!.Report(e, CrashSeverity.Fatal, "Fatal error occurred when initializing the app");
+            _crashReporter!.Report(e, CrashSeverity.Critical, "Fatal error occurred when initializing the app");
             MessageBox.Show("Application failed to initialize. A fatal error occurred during startup: " + e.Message,
                 "Fatal error", MessageBoxButton.OK, MessageBoxImage.Error);
             Environment.Exit(e.HResult);
@@ -200,14 +201,14 @@ public partial class App : Application
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
             AggregateException exception = e.Exception;
-            _crashReporter!.Report(exception, CrashSeverity.Warning, "Unobserved task exception");
+            _crashReporter!.Report(exception, CrashSeverity.Error, "Unobserved task exception");
             e.SetObserved();
         };
 
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
             Exception exception = (Exception)args.ExceptionObject;
-            _crashReporter!.Report(exception, CrashSeverity.Fatal, "Unhandled exception");
+            _crashReporter!.Report(exception, CrashSeverity.Critical, "Unhandled exception");
         };
 
         Resolve<IApplicationLifeManager>().ApplicationShutdownRequested += async (_, _) => await OnShutdown();

@@ -65,7 +65,7 @@ public sealed class NavigationService : INavigationService, IRecipient<UserAuthS
 
         // Navigating to the splash screen records it as the last screen of its section, so the
         // clear has to come after it to leave no memory behind.
-        NavigateTo(GeneralScreens.Splash);
+        NavigateTo(GeneralScreens.Map);
         _lastScreenBySection.Clear();
     }
 }

@@ -70,11 +70,11 @@ public sealed partial class CheckIpPopupViewModel : ModalWindowViewModelBase
 
     [RelayCommand]
     private async Task OpenIpLocation()
-        => await OpenBrowserWithCheckIpUrl(_webApiService.ReportOpenIpLocationPageAsync, _navigabaleUrls.IpLocationSite);
+        => await OpenBrowserWithCheckIpUrl(_webApiService.SendIpLocationReport, _navigabaleUrls.IpLocation);
 
     [RelayCommand]
     private async Task OpenCloudflareRadar()
-        => await OpenBrowserWithCheckIpUrl(_webApiService.ReportOpenCloudflareRadarAsync, _navigabaleUrls.CloudflareRadar);
+        => await OpenBrowserWithCheckIpUrl(_webApiService.SendCloudflareReport, _navigabaleUrls.CloudflareRadar);
 
     private async Task OpenBrowserWithCheckIpUrl(Func<CheckIpRequest, CancellationToken, Task> endpoint, INavigatableUrl providerUrl)
     {

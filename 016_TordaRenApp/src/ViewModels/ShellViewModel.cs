@@ -63,7 +63,7 @@ public sealed partial class ShellViewModel : ObservableObject,
     /// </summary>
     public void Initialize()
     {
-        _navigationService.NavigateTo(GeneralScreens.VpnMap);
+        _navigationService.NavigateTo(GeneralScreens.Map);
         VpnConnectionStatusBarViewModel.Activate();
     }
 

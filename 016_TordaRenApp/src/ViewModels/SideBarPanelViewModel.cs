@@ -70,5 +70,5 @@ public sealed class SideBarPanelViewModel : SingleItemHostViewModelBase,
     /// <summary>
     /// True only when signed out and not on the VPN map.
     /// </summary>
-    private bool MustNavigateToLogin() => !_isLoggedIn && _currentScreen != GeneralScreens.VpnMap;
+    private bool MustNavigateToLogin() => !_isLoggedIn && _currentScreen != GeneralScreens.Map;
 }

@@ -5,10 +5,10 @@ namespace TordaRen.App.Views;
 /// <summary>
 /// Interaction logic for CheckIpPopupView.xaml
 /// </summary>
-public partial class CheckIpPopupView : PopupBase
+public partial class CheckIpPopupView : PopupWindow
 {
     /// <summary>
-    /// Behaviour comes from PopupBase and the XAML; this only loads the markup.
+    /// Behaviour comes from PopupWindow and the XAML; this only loads the markup.
     /// </summary>
     public CheckIpPopupView()
     {

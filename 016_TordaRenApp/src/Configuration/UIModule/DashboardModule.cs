@@ -1,5 +1,6 @@
 using Autofac;
 using TordaRen.App.ViewModels;
+using TordaRen.App.ViewModels.Map.VpnConnectionPanel;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Favorites;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Resents;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.States;
@@ -38,6 +39,8 @@ public sealed class DashboardModule : Module
         builder.RegisterType<ConnectedStatusViewModel>().AsSelf().SingleInstance().SubscribeOnEventsWhenActivating();
         builder.RegisterType<OfflineStatusViewModel>().AsSelf().SingleInstance().SubscribeOnEventsWhenActivating();
         builder.RegisterType<PausedStatusViewModel>().AsSelf().SingleInstance().SubscribeOnEventsWhenActivating();
+        builder.RegisterType<CancellingConnectionStatusViewModel>().AsSelf().SingleInstance();
+        builder.RegisterType<DisconnectingStatusViewModel>().AsSelf().SingleInstance();
         
         builder.RegisterType<VpnConnectionStateDisconnectedViewModel>().AsSelf().SingleInstance();
         builder.RegisterType<VpnConnectionStateConnectingViewModel>().AsSelf().SingleInstance();

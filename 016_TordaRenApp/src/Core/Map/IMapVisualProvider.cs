@@ -1,4 +1,3 @@
-using TordaRen.Core.Services.Map;
 
 namespace TordaRen.App.Core.Map;
 

@@ -32,7 +32,7 @@ internal sealed class MapVisualProvider : IMapVisualProvider, IRecipient<ThemeCh
     {
         // Hands the work to the UI thread, where theme resources are read and the build state is
         // kept.
-        _ = UiThreadDispatcher.Post(() => PrepareForTheme(message.Theme));
+        UiThreadDispatcher.Post(() => PrepareForTheme(message.Theme));
     }
 
     private void PrepareForTheme(ApplicationTheme theme)

@@ -7,7 +7,7 @@ namespace TordaRen.App.Messages.ContactUs;
 /// Screen and ResetHistory repeat Value's tuple; with no arguments it opens the homepage and keeps
 /// history.
 /// </summary>
-public class ContactUsNavigationMessage(ContactUsScreen screen = ContactUsScreen.Homepage, bool resetHistory = false) : ValueChangedMessage<(ContactUsScreen Screen, bool ResetHistory)>((screen, resetHistory))
+public class ContactUsNavigationMessage(ContactUsScreen screen = ContactUsScreen.SelectAction, bool resetHistory = false) : ValueChangedMessage<(ContactUsScreen Screen, bool ResetHistory)>((screen, resetHistory))
 {
     public ContactUsScreen Screen { get; } = screen;
     

@@ -32,7 +32,7 @@ public sealed class OnboardingOverlayService(
         // continues while it is shown.
         if (userAuthInfoStorage.GetAuthToken() is null)
         {
-            _ = modalService.ShowOverlay<OnboardingViewModel>().SafeIgnore(logger, LogLevel.Error);
+            modalService.ShowOverlay<OnboardingViewModel>().SafeIgnore(logger, LogLevel.Error);
         }
 
         return Task.CompletedTask;
@@ -45,7 +45,7 @@ public sealed class OnboardingOverlayService(
         // Login messages never close the overlay here.
         if (!message.IsLoggedIn && _started)
         {
-            _ = modalService.ShowOverlay<OnboardingViewModel>().SafeIgnore(logger, LogLevel.Error);
+            modalService.ShowOverlay<OnboardingViewModel>().SafeIgnore(logger, LogLevel.Error);
         }
     }
 }

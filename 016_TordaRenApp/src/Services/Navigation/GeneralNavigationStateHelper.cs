@@ -43,34 +43,34 @@ public static class GeneralNavigationStateHelper
     private static readonly FrozenDictionary<GeneralScreens, (NavigationState State, NavigationButtons Section)> _states =
         new Dictionary<GeneralScreens, (NavigationState, NavigationButtons)>
         {
-            [GeneralScreens.VpnMapScreen] = (new(
+            [GeneralScreens.Map] = (new(
                 typeof(VpnMapViewModel), typeof(VpnConnectionViewModel)), NavigationButtons.Map),
 
-            [GeneralScreens.StatisticScreen] = (new(
+            [GeneralScreens.Statistics] = (new(
                 typeof(StatisticViewModel), typeof(StatisticsNavigationViewModel)), NavigationButtons.Statistics),
 
-            [GeneralScreens.ProfileScreen] = (new(
+            [GeneralScreens.ProfileOverview] = (new(
                 typeof(ProfileOverviewViewModel), typeof(ProfileNavigationViewModel)), NavigationButtons.Profile),
 
-            [GeneralScreens.ContactUsScreen] = (new(
+            [GeneralScreens.ContactUs] = (new(
                 typeof(ContactUsNavigationViewModel), typeof(ProfileNavigationViewModel)), NavigationButtons.Profile),
 
-            [GeneralScreens.ReferFriendScreen] = (new(
+            [GeneralScreens.ReferAFriend] = (new(
                 typeof(ReferFriendViewModel), typeof(ProfileNavigationViewModel)), NavigationButtons.Profile),
 
-            [GeneralScreens.SettingsScreen] = (new(
+            [GeneralScreens.GeneralSettings] = (new(
                 typeof(GeneralSettingsViewModel), typeof(SettingsNavigationViewModel)), NavigationButtons.Settings),
 
-            [GeneralScreens.AutoConnectScreen] = (new(
+            [GeneralScreens.AutoConnectSettings] = (new(
                 typeof(AutoConnectSettingsViewModel), typeof(SettingsNavigationViewModel)), NavigationButtons.Settings),
 
-            [GeneralScreens.AppearanceScreen] = (new(
+            [GeneralScreens.AppearanceSettings] = (new(
                 typeof(AppearanceSettingsViewModel), typeof(SettingsNavigationViewModel)), NavigationButtons.Settings),
 
-            [GeneralScreens.SplitTunnelingScreen] = (new(
+            [GeneralScreens.SplitTunnelingSettings] = (new(
                 typeof(SplitTunnelingSettingsViewModel), typeof(SettingsNavigationViewModel)), NavigationButtons.Settings),
 
-            [GeneralScreens.LanguageScreen] = (new(
+            [GeneralScreens.LanguageSettings] = (new(
                 typeof(LanguageSettingsViewModel), typeof(SettingsNavigationViewModel)), NavigationButtons.Settings),
         }.ToFrozenDictionary();
 
@@ -100,10 +100,10 @@ public static class GeneralNavigationStateHelper
     private static readonly FrozenDictionary<NavigationButtons, GeneralScreens> _defaultScreenBySection =
         new Dictionary<NavigationButtons, GeneralScreens>
         {
-            [NavigationButtons.Map] = GeneralScreens.VpnMapScreen,
-            [NavigationButtons.Statistics] = GeneralScreens.StatisticScreen,
-            [NavigationButtons.Profile] = GeneralScreens.ProfileScreen,
-            [NavigationButtons.Settings] = GeneralScreens.SettingsScreen,
+            [NavigationButtons.Map] = GeneralScreens.Map,
+            [NavigationButtons.Statistics] = GeneralScreens.Statistics,
+            [NavigationButtons.Profile] = GeneralScreens.ProfileOverview,
+            [NavigationButtons.Settings] = GeneralScreens.GeneralSettings,
         }.ToFrozenDictionary();
 
     /// <summary>

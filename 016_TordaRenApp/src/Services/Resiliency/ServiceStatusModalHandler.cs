@@ -46,7 +46,7 @@ public sealed class ServiceStatusModalHandler(
 
         // Fire-and-forget because Receive is synchronous; faults are logged instead of going
         // unobserved.
-        _ = ShowServiceFailureDialogIfNeeded(message.Status, message.IsServiceReady)
+        ShowServiceFailureDialogIfNeeded(message.Status, message.IsServiceReady)
             .SafeIgnore(logger, LogLevel.Error);
     }
 

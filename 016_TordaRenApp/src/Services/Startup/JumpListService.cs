@@ -42,7 +42,7 @@ public sealed class JumpListService
     private static JumpTask SmartConnectJumpTask => new()
     {
         Title = Resources.smart_connection,
-        Arguments = $"{UrlScheme}://{StartupCommand.SmartConnection}",
+        Arguments = $"{UrlScheme}://{StartupCommand.Connect}",
     };
 
     private static JumpTask SubscriptionJumpTask => new()

@@ -18,7 +18,8 @@ namespace TordaRen.App.Services.Startup;
 /// Examples:
 /// - tordaren://connect - connects to the fastest available server
 /// - tordaren://connect?country=DE - connects to a specific country
-/// - tordaren://disconnect - navigates to the home screen
+/// - tordaren://showsettings - opens the general settings
+/// - tordaren://showsubscription - opens the pricing page
 /// </summary>
 public sealed class StartupCommandHandler(
     INavigationService navigationService,
@@ -47,11 +48,11 @@ public sealed class StartupCommandHandler(
 
         switch (command)
         {
-            case StartupCommand.Disconnect:
-                navigationService.NavigateTo(GeneralScreens.Home);
+            case StartupCommand.ShowSettings:
+                navigationService.NavigateTo(GeneralScreens.GeneralSettings);
                 break;
 
-            case StartupCommand.Subscriptions:
+            case StartupCommand.ShowSubscription:
                 try
                 {
                     // Pricing may be null, in which case nothing opens and no error is logged.

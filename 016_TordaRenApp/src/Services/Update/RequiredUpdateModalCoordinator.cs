@@ -59,7 +59,7 @@ public sealed class RequiredUpdateModalCoordinator(
 
     public void Receive(VpnConnectionChangedMessage message)
     {
-        if (message.Status != VpnConnectionStatus.Idle)
+        if (message.Status != VpnConnectionStatus.Disconnected)
         {
             return;
         }
@@ -73,7 +73,7 @@ public sealed class RequiredUpdateModalCoordinator(
         // states are ignored.
         if (message is not null &&
             message.IsUpdateRequired &&
-            message.Status == UpdateStatus.RequiredUpdateReady)
+            message.Status == UpdateStatus.ReadyToInstall)
         {
             ShowDeferred();
         }

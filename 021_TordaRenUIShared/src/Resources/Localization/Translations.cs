@@ -14,10 +14,6 @@ public static class Translations
 
     public static string ContactUsCreateMessagePageTitle => Get(nameof(ContactUsCreateMessagePageTitle));
 
-    public static string ContactUsViewSolutionsPageTitle => Get(nameof(ContactUsViewSolutionsPageTitle));
-
-    public static string ContactUsWhereToFindIdPageTitle => Get(nameof(ContactUsWhereToFindIdPageTitle));
-
     public static string ContactUsDeletingAccountPageTitle => Get(nameof(ContactUsDeletingAccountPageTitle));
 
     public static string ContactUsThanks => Get(nameof(ContactUsThanks));

@@ -37,7 +37,7 @@ public sealed partial class ContactUsAccountDeletionViewModel(
         // a signed-in user.
         if (IsActive && !message.IsLoggedIn)
         {
-            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.ActionSelection));
+            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.SelectAction));
         }
     }
 
@@ -51,7 +51,7 @@ public sealed partial class ContactUsAccountDeletionViewModel(
             await _webApiService.DeleteAccount().ConfigureAwait(false);
             // Navigation to the confirmation screen happens only after the delete call returns
             // without throwing; failures are logged and leave the screen in place.
-            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.AccountDeletionConfirm));
+            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.DeletionConfirmed));
         }
         catch (Exception ex)
         {

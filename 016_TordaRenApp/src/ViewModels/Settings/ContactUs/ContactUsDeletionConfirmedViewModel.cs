@@ -17,12 +17,12 @@ public sealed partial class ContactUsDeletionConfirmedViewModel(INavigationServi
     [RelayCommand]
     private void ReturnToHomepage()
     {
-        _navigationService.NavigateTo(GeneralScreens.HomepageWithNavigation);
+        _navigationService.NavigateTo(GeneralScreens.ProfileOverview);
         _navigationService.ResetSection(NavigationButtons.Profile);
         // Reset the history so going back cannot return to the deletion screens; the section
         // reopens on its homepage with empty history.
         _messenger.Send(new ContactUsNavigationMessage(
-            ContactUsScreen.Homepage,
+            ContactUsScreen.SelectAction,
             resetHistory: true));
     }
 }

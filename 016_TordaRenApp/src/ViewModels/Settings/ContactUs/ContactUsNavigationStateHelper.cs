@@ -17,56 +17,56 @@ public sealed class ContactUsNavigationStateHelper
     {
         // Resolve is passed as a delegate, so view models are resolved each time a screen is
         // shown, not here. The two thanks screens share one view model type, which learns its
-        // screen through a TypedParameter; their titles are the same.
+        // screen through a TypedParameter; their titles are the same, as are the two form screens'.
         _viewStates = new Dictionary<ContactUsScreen, SingleScreenNavigationState>()
         {
             {
-                ContactUsScreen.Homepage, 
+                ContactUsScreen.SelectAction,
                 new SingleScreenNavigationState(
-                    container.Resolve<ContactUsHomepageViewModel>, 
-                    GetNavigationDepth(ContactUsScreen.Homepage),
+                    container.Resolve<ContactUsActionSelectionViewModel>,
+                    GetNavigationDepth(ContactUsScreen.SelectAction),
                     TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsPageTitle)
             },
             {
-                ContactUsScreen.CreateTicket, 
+                ContactUsScreen.ReportProblem,
                 new SingleScreenNavigationState(
-                    container.Resolve<ContactUsFeedbackSubmissionViewModel>, 
-                    GetNavigationDepth(ContactUsScreen.CreateTicket),
+                    container.Resolve<ContactUsReportingFormViewModel>,
+                    GetNavigationDepth(ContactUsScreen.ReportProblem),
                     TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsCreateMessagePageTitle)
             },
             {
-                ContactUsScreen.ViewSolutions, 
+                ContactUsScreen.SuggestANewFeature,
                 new SingleScreenNavigationState(
-                    container.Resolve<ContactUsViewOptionsViewModel>, 
-                    GetNavigationDepth(ContactUsScreen.ViewSolutions),
-                    TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsViewSolutionsPageTitle)
+                    container.Resolve<ContactUsSuggestNewFeatureViewModel>,
+                    GetNavigationDepth(ContactUsScreen.SuggestANewFeature),
+                    TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsCreateMessagePageTitle)
             },
             {
-                ContactUsScreen.WhereToFindId, 
+                ContactUsScreen.AccountDeletion,
                 new SingleScreenNavigationState(
-                    container.Resolve<ContactUsWhereToFindIdViewModel>, 
-                    GetNavigationDepth(ContactUsScreen.WhereToFindId),
-                    TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsWhereToFindIdPageTitle)
+                    container.Resolve<ContactUsAccountDeletionViewModel>,
+                    GetNavigationDepth(ContactUsScreen.AccountDeletion),
+                    TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsDeletingAccountPageTitle)
             },
             {
-                ContactUsScreen.DeletionConfirmed, 
+                ContactUsScreen.DeletionConfirmed,
                 new SingleScreenNavigationState(
                     container.Resolve<ContactUsDeletionConfirmedViewModel>,
                     GetNavigationDepth(ContactUsScreen.DeletionConfirmed),
                     TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsDeletingAccountPageTitle)
             },
             {
-                ContactUsScreen.ThanksForFeedback,
+                ContactUsScreen.BugReportThanks,
                 new SingleScreenNavigationState(
-                    () => container.Resolve<ContactUsThanksForFeedbackViewModel>(TypedParameter.From(ContactUsScreen.ThanksForFeedback)), 
-                    GetNavigationDepth(ContactUsScreen.ThanksForFeedback),
+                    () => container.Resolve<ContactUsThanksForFeedbackViewModel>(TypedParameter.From(ContactUsScreen.BugReportThanks)),
+                    GetNavigationDepth(ContactUsScreen.BugReportThanks),
                     TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsThanks)
             },
             {
-                ContactUsScreen.ThanksANewTicket,
+                ContactUsScreen.NewFeatureThanks,
                 new SingleScreenNavigationState(
-                    () => container.Resolve<ContactUsThanksForFeedbackViewModel>(TypedParameter.From(ContactUsScreen.ThanksANewTicket)), 
-                    GetNavigationDepth(ContactUsScreen.ThanksANewTicket),
+                    () => container.Resolve<ContactUsThanksForFeedbackViewModel>(TypedParameter.From(ContactUsScreen.NewFeatureThanks)),
+                    GetNavigationDepth(ContactUsScreen.NewFeatureThanks),
                     TordaRen.UI.Shared.Resources.Localization.Translations.ContactUsThanks)
             }
         };
@@ -92,12 +92,12 @@ public sealed class ContactUsNavigationStateHelper
         // or 3. A screen missing here throws during construction.
         return screen switch
         {
-            ContactUsScreen.Homepage => 1,
-            ContactUsScreen.ViewSolutions => 2,
-            ContactUsScreen.CreateTicket => 2,
-            ContactUsScreen.WhereToFindId => 2,
-            ContactUsScreen.ThanksForFeedback => 3,
-            ContactUsScreen.ThanksANewTicket => 3,
+            ContactUsScreen.SelectAction => 1,
+            ContactUsScreen.ReportProblem => 2,
+            ContactUsScreen.SuggestANewFeature => 2,
+            ContactUsScreen.AccountDeletion => 2,
+            ContactUsScreen.BugReportThanks => 3,
+            ContactUsScreen.NewFeatureThanks => 3,
             ContactUsScreen.DeletionConfirmed => 3,
             _ => throw new UnreachableException(),
         };

@@ -41,7 +41,7 @@ public sealed partial class ContactUsNavigationViewModel(INavigationService navi
     {
         if (_currentNavigationState is null)
         {   
-            var state = _stateHelper.GetState(ContactUsScreen.Homepage);
+            var state = _stateHelper.GetState(ContactUsScreen.SelectAction);
             NavigateTo(state);
         }
     }
@@ -56,7 +56,7 @@ public sealed partial class ContactUsNavigationViewModel(INavigationService navi
         // When inactive, nothing is shown now; the null state makes the next activation start at
         // the homepage.
         if (IsActive)
-            _navigationService.NavigateTo(GeneralScreens.ProfileHomepage);
+            _navigationService.NavigateTo(GeneralScreens.ProfileOverview);
     }
 
     public void Receive(ContactUsNavigationMessage message)
@@ -91,7 +91,7 @@ public sealed partial class ContactUsNavigationViewModel(INavigationService navi
         }
         
         // In the case of no better Go Back option.
-        _navigationService.NavigateTo(GeneralScreens.ProfileHomepage);
+        _navigationService.NavigateTo(GeneralScreens.ProfileOverview);
     }
     
     private void NavigateTo(ContactUsNavigationStateHelper.SingleScreenNavigationState state)

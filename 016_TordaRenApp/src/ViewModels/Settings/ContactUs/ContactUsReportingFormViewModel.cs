@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Text;
-using TordaRen.App.Core.Info;
 using TordaRen.App.Properties;
 using TordaRen.App.Helpers;
 using TordaRen.App.ViewModels.Base;
@@ -234,7 +233,7 @@ public sealed partial class ContactUsReportingFormViewModel : ValidatableLifecyc
             // Sentry nor clears the form. The raw email (possibly empty) is passed here, not the
             // placeholder.
             _userFeedbackReporter.Capture(
-                FeedbackType.Bug,
+                FeedbackType.BugReport,
                 _volatileStateHolder.Email,
                 BuildSentryBugReportMessage());
 
@@ -242,7 +241,7 @@ public sealed partial class ContactUsReportingFormViewModel : ValidatableLifecyc
             // OnActivated clears it again anyway.
             ClearState();
 
-            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.UsHome));
+            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.BugReportThanks));
         }
         catch (Exception ex)
         {
@@ -286,8 +285,8 @@ public sealed partial class ContactUsReportingFormViewModel : ValidatableLifecyc
             SearchFilter = string.Empty;
             InternetProvider = string.Empty;
             SendAppLogs = true;
-            // Bug is the default issue type after every clear.
-            IssueType = IssueType.Bug;
+            // The first issue type is the default after every clear.
+            IssueType = IssueType.CanNotConnect;
             // Runs after the fields are emptied, since emptying Problem triggers revalidation that
             // would otherwise leave a MinLength error on the blank form.
             ClearErrors();

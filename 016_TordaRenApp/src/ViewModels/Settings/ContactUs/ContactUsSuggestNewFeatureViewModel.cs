@@ -91,13 +91,13 @@ public sealed partial class ContactUsSuggestNewFeatureViewModel : ValidatableLif
             // email from Sentry below.
             await _webApiService.SuggestFeature(request, !IsLoggedIn || SendAnonymously);
             _userFeedbackReporter.Capture(
-                FeedbackType.New,
+                FeedbackType.FeatureRequest,
                 !IsLoggedIn || SendAnonymously ? null : _volatileStateHolder.Email,
                 Message);
             ClearState();
             // Navigates only on success; on failure the message stays in place so the user can
             // retry.
-            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.NewFeature));
+            _messenger.SendOnBackgroundThread(new ContactUsNavigationMessage(ContactUsScreen.NewFeatureThanks));
         }
         catch (Exception ex)
         {

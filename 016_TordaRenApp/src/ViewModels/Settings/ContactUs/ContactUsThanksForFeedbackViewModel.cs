@@ -21,17 +21,17 @@ public sealed partial class ContactUsThanksForFeedbackViewModel : ObservableObje
 		_navigationService = navigationService;
 		_messenger = messenger;
 
-		// Any screen other than FeedbackSuggestFeature gets the report-a-problem texts, so new
+		// Any screen other than NewFeatureThanks gets the report-a-problem texts, so new
 		// screen values fall into that branch too.
-		ThanksKey = screen is ContactUsScreen.FeedbackSuggestFeature
+		ThanksKey = screen is ContactUsScreen.NewFeatureThanks
 			? "contact_us_result_suggest_feature_title"
 			: "contact_us_result_report_problem_title";
 
-		DescriptionKey = screen is ContactUsScreen.FeedbackSuggestFeature
+		DescriptionKey = screen is ContactUsScreen.NewFeatureThanks
 			? "contact_us_result_suggest_feature_description"
 			: "contact_us_result_report_problem_description";
 
-		SendMoreKey = screen is ContactUsScreen.FeedbackSuggestFeature
+		SendMoreKey = screen is ContactUsScreen.NewFeatureThanks
 			? "send_more_feedback"
 			: "report_another_issue";
 	}
@@ -45,7 +45,7 @@ public sealed partial class ContactUsThanksForFeedbackViewModel : ObservableObje
 	[RelayCommand]
 	private void NavigateToProfile()
 	{
-		_navigationService.NavigateTo(GeneralScreens.Profile);
+		_navigationService.NavigateTo(GeneralScreens.ProfileOverview);
 	}
 
 	/// <summary>

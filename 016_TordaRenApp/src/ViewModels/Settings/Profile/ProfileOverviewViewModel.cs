@@ -139,7 +139,7 @@ public sealed partial class ProfileOverviewViewModel : LifecycleViewModelBase, I
     public void Receive(SubscriptionStatusChangedMessage message)
     {
         HasActiveSubscription = message.HasSubscription;
-        IsTrialPeriod         = message.Status == SubscriptionStatus.TrialPeriod;
+        IsTrialPeriod         = message.Status == SubscriptionStatus.Trial;
 
         // Both properties read the state holder directly, so they have no setter to raise change
         // notifications.
@@ -191,15 +191,15 @@ public sealed partial class ProfileOverviewViewModel : LifecycleViewModelBase, I
     [RelayCommand]
     private void NavigateToContactUs()
     {
-        _navigationService.NavigateTo(GeneralScreens.Contact_Us);
-        _messenger.Send(new ContactUsNavigationMessage(ContactUsScreen.Submit_Ticket, ShouldCollapseWindow: true));
+        _navigationService.NavigateTo(GeneralScreens.ContactUs);
+        _messenger.Send(new ContactUsNavigationMessage(ContactUsScreen.ReportProblem, resetHistory: true));
     }
 
     [RelayCommand]
     private void NavigateToDeleteAccount()
     {
-        _navigationService.NavigateTo(GeneralScreens.Contact_Us);
-        _messenger.Send(new ContactUsNavigationMessage(ContactUsScreen.Delete_Account, ShouldCollapseWindow: true));
+        _navigationService.NavigateTo(GeneralScreens.ContactUs);
+        _messenger.Send(new ContactUsNavigationMessage(ContactUsScreen.AccountDeletion, resetHistory: true));
     }
 
     private async Task InitializeCurrentWeekSession()

@@ -55,7 +55,7 @@ public sealed partial class ReferFriendViewModel : LifecycleViewModelBase,
         // Only an active screen redirects on sign-out; inactive instances ignore the message.
         if (IsActive && !message.IsLoggedIn)
         {
-            _navigationService.NavigateTo(GeneralScreens.WelcomeUser);
+            _navigationService.NavigateTo(GeneralScreens.Map);
         }
     }
 

@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+
 namespace TordaRen.App.Views.VpnConnectionStatusBar.States;
 
 public partial class DisconnectingStatusView : UserControl

@@ -122,7 +122,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 		// on restore.
 		SelectedGroup = null;
 		SelectedCity = null;
-		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.None;
+		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.ToFastestServer;
 	}
 
 	[RelayCommand]
@@ -131,7 +131,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 		SelectedGroup = group;
 		// A country selection also marks its first city, matching what restore does.
 		SelectedCity = group.Cities[0];
-		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.Country;
+		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.ToCountry;
 		_appSettings.CustomAutoConnectIdentifier = group.CountryCode;
 	}
 
@@ -142,7 +142,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 		SelectedGroup = AllServers.FirstOrDefault(g =>
 			g.CountryCode == city.CountryCode);
 		SelectedCity = city;
-		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.City;
+		_appSettings.AutoConnectConnectionType = AutoConnectConnectionType.ToCity;
 		_appSettings.CustomAutoConnectIdentifier = city.CityCode;
 	}
 
@@ -194,7 +194,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 		// An unknown type or an empty identifier leaves the current selection untouched.
 		var identifier = _appSettings.CustomAutoConnectIdentifier;
 
-		if (_appSettings.AutoConnectConnectionType == AutoConnectConnectionType.None ||
+		if (_appSettings.AutoConnectConnectionType == AutoConnectConnectionType.ToFastestServer ||
 		    string.IsNullOrEmpty(identifier))
 		{
 			return;
@@ -202,7 +202,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 
 		switch (_appSettings.AutoConnectConnectionType)
 		{
-			case AutoConnectConnectionType.Country:
+			case AutoConnectConnectionType.ToCountry:
 				SelectedGroup = AllServers.FirstOrDefault(g =>
 					g.CountryCode == identifier);
 				if (SelectedGroup is not null)
@@ -212,7 +212,7 @@ public sealed partial class ServerSelectorViewModel : ObservableObject, IAfterSt
 
 				break;
 
-			case AutoConnectConnectionType.City:
+			case AutoConnectConnectionType.ToCity:
 				// The first city with the stored code wins; if none matches, the selection stays
 				// as it was.
 				foreach (var group in AllServers)
