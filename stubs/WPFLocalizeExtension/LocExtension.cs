@@ -30,6 +30,13 @@ namespace WPFLocalizeExtension.Extensions
         public override object? ProvideValue(IServiceProvider serviceProvider)
         {
             var target = serviceProvider.GetService(typeof(IProvideValueTarget)) as IProvideValueTarget;
+            if (target?.TargetObject is Setter)
+            {
+                // A style's setter takes a binding, not a markup extension: the text comes from the
+                // fallback dictionary.
+                return new Binding(nameof(LocalizedText.Value)) { Source = new LocalizedText(Key, null), Mode = BindingMode.OneWay };
+            }
+
             if (target?.TargetObject is not DependencyObject element)
             {
                 // Inside a template: WPF asks again for each element the template makes.
@@ -43,21 +50,23 @@ namespace WPFLocalizeExtension.Extensions
         private sealed class LocalizedText : INotifyPropertyChanged
         {
             private readonly string _key;
-            private readonly WeakReference<DependencyObject> _target;
+            private readonly WeakReference<DependencyObject>? _target;
 
-            public LocalizedText(string key, DependencyObject target)
+            public LocalizedText(string key, DependencyObject? target)
             {
                 _key = key;
-                _target = new WeakReference<DependencyObject>(target);
+                _target = target is null ? null : new WeakReference<DependencyObject>(target);
                 PropertyChangedEventManager.AddHandler(LocalizeDictionary.Instance, (_, _) =>
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value))), string.Empty);
             }
 
             public event PropertyChangedEventHandler? PropertyChanged;
 
-            public object? Value => _target.TryGetTarget(out var target)
-                ? LocalizeDictionary.Instance.GetLocalizedObject(_key, target, LocalizeDictionary.Instance.Culture) ?? _key
-                : _key;
+            public object? Value => _target is null
+                ? LocalizeDictionary.Instance.GetLocalizedObject(_key, null, LocalizeDictionary.Instance.Culture) ?? _key
+                : _target.TryGetTarget(out var target)
+                    ? LocalizeDictionary.Instance.GetLocalizedObject(_key, target, LocalizeDictionary.Instance.Culture) ?? _key
+                    : _key;
         }
     }
 }

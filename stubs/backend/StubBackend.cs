@@ -188,6 +188,16 @@ public static class StubBackend
         api.MapPost("/issue-reports", (HttpRequest request) => ReadReport(request, "issue", state, "email", "type", "message"));
         api.MapPost("/feature-suggestions", (HttpRequest request) => ReadReport(request, "feature", state, "email", "message"));
 
+        // The check-IP popup reports which site the user opened to check the address.
+        api.MapPost("/register-action/use/{site}", Authorized(async (session, context) =>
+        {
+            var body = await context.Request.ReadFromJsonAsync<Dictionary<string, string>>() ?? [];
+            body["kind"] = "check-ip:" + context.Request.RouteValues["site"];
+            body["email"] = session.Account.Email;
+            state.Reports.Enqueue(body);
+            return Results.Ok();
+        }));
+
         api.MapPost("/account/delete-request", Authorized(async (session, _) =>
         {
             await state.RequestDeletion(session);

@@ -31,6 +31,7 @@ public sealed class CoreViewModelModule : Module
         // Non-activated — создаются только при показе диалога
         builder.RegisterType<OnboardingViewModel>().InstancePerDependency().AsSelf();
         builder.RegisterType<CheckIpPopupViewModel>().InstancePerDependency();
+        builder.RegisterType<NoSubscriptionDialogViewModel>().InstancePerDependency();
 
         // Auto-activated so the alert model is built at startup and can react before its view is
         // shown.

@@ -121,12 +121,15 @@ public sealed class TiledMapSurface : FrameworkElement
     }
 
     /// <summary>
-    /// The part of the map, in content coordinates, that the parent shows.
+    /// The part of the map, in content coordinates, that the ZoomAndPanControl around it shows.
     /// </summary>
     private Rect VisibleContent(double scale)
     {
-        var viewport = VisualTreeHelper.GetParent(this) is FrameworkElement parent
-            ? new Size(parent.ActualWidth, parent.ActualHeight)
+        DependencyObject? ancestor = this;
+        while (ancestor is not null and not ZoomAndPanControl)
+            ancestor = VisualTreeHelper.GetParent(ancestor);
+        var viewport = ancestor is ZoomAndPanControl control
+            ? new Size(control.ActualWidth, control.ActualHeight)
             : new Size(ActualWidth, ActualHeight);
         var offsetX = _translateTransform?.X ?? 0;
         var offsetY = _translateTransform?.Y ?? 0;

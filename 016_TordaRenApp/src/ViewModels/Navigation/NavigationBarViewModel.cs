@@ -19,14 +19,17 @@ public sealed partial class NavigationBarViewModel(INavigationService navigation
 {
     public UpdatePanelViewModel UpdatePanel { get; } = updatePanel;
 
+    /// <summary>
+    /// The position of the selected section's button, in NavigationButtons order.
+    /// </summary>
     [ObservableProperty]
-    public partial NavigationButtons SelectedSection { get; private set; }
+    public partial int SelectedIndex { get; private set; }
 
     [RelayCommand]
     private void NavigateToSection(NavigationButtons section) => navigationService.NavigateToSection(section);
 
     public void Receive(NavigationResultMessage message)
     {
-        UiThreadDispatcher.Post(() => SelectedSection = GeneralNavigationStateHelper.GetNavigationButtonByScreenName(message.Screen));
+        UiThreadDispatcher.Post(() => SelectedIndex = (int)GeneralNavigationStateHelper.GetNavigationButtonByScreenName(message.Screen));
     }
 }

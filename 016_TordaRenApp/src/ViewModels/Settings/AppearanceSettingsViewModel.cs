@@ -6,19 +6,20 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace TordaRen.App.ViewModels.Settings;
 
 /// <summary>
-/// The theme: light, dark, or the system's (no preference). A choice is stored and applied at once.
+/// The theme: the system's (no preference), light or dark, in that order. A choice is stored and
+/// applied at once.
 /// </summary>
-public sealed partial class AppearanceSettingsViewModel(IAppSettings appSettings, IThemeManager themeManager) : ObservableObject
+public sealed class AppearanceSettingsViewModel(IAppSettings appSettings, IThemeManager themeManager) : ObservableObject
 {
-    public IReadOnlyList<ApplicationTheme?> Themes { get; } = [null, ApplicationTheme.Light, ApplicationTheme.Dark];
+    private static readonly ApplicationTheme?[] Themes = [null, ApplicationTheme.Light, ApplicationTheme.Dark];
 
-    public ApplicationTheme? SelectedTheme
+    public int SelectedIndex
     {
-        get => appSettings.PreferredApplicationTheme;
+        get => Array.IndexOf(Themes, appSettings.PreferredApplicationTheme);
         set
         {
-            appSettings.PreferredApplicationTheme = value;
-            themeManager.SetPreferredTheme(value);
+            appSettings.PreferredApplicationTheme = Themes[value];
+            themeManager.SetPreferredTheme(Themes[value]);
             OnPropertyChanged();
         }
     }

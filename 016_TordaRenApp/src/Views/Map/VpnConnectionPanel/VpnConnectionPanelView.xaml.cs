@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Map.VpnConnectionPanel;
+
+public partial class VpnConnectionPanelView : UserControl
+{
+    public VpnConnectionPanelView()
+    {
+        InitializeComponent();
+    }
+}

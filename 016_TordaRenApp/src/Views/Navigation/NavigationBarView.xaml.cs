@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Navigation;
+
+public partial class NavigationBarView : UserControl
+{
+    public NavigationBarView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Onboarding;
+
+public partial class OnboardingView : UserControl
+{
+    public OnboardingView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using TordaRen.App.Controls.Windows;
+
+namespace TordaRen.App.Views.Resiliency;
+
+public partial class ServiceFailureView : Dialog
+{
+    public ServiceFailureView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TordaRen.App.Views.Settings.AutoConnect.ServerSelector;
+
+public partial class ServerSelectorView : UserControl
+{
+    public ServerSelectorView()
+    {
+        InitializeComponent();
+    }
+}
