@@ -16,13 +16,13 @@ namespace WPFLocalizeExtension.Providers
 
         public static ResxLocalizationProvider Instance { get; } = new();
 
+        // Plain metadata, so a program can override the defaults per element type; a value set on an element
+        // still reaches the elements below it through the lookup's walk up the tree.
         public static readonly DependencyProperty DefaultAssemblyProperty = DependencyProperty.RegisterAttached(
-            "DefaultAssembly", typeof(string), typeof(ResxLocalizationProvider),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+            "DefaultAssembly", typeof(string), typeof(ResxLocalizationProvider), new PropertyMetadata(null));
 
         public static readonly DependencyProperty DefaultDictionaryProperty = DependencyProperty.RegisterAttached(
-            "DefaultDictionary", typeof(string), typeof(ResxLocalizationProvider),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+            "DefaultDictionary", typeof(string), typeof(ResxLocalizationProvider), new PropertyMetadata(null));
 
         public string? FallbackAssembly { get; set; }
 
@@ -40,8 +40,8 @@ namespace WPFLocalizeExtension.Providers
         {
             var parts = key.Split(':');
             var name = parts[^1];
-            var dictionary = parts.Length >= 2 ? parts[^2] : (target is null ? null : GetDefaultDictionary(target)) ?? FallbackDictionary ?? "Resources";
-            var assembly = parts.Length >= 3 ? parts[^3] : (target is null ? null : GetDefaultAssembly(target)) ?? FallbackAssembly
+            var dictionary = parts.Length >= 2 ? parts[^2] : (target is null ? null : Nearest(target, DefaultDictionaryProperty)) ?? FallbackDictionary ?? "Resources";
+            var assembly = parts.Length >= 3 ? parts[^3] : (target is null ? null : Nearest(target, DefaultAssemblyProperty)) ?? FallbackAssembly
                 ?? Assembly.GetEntryAssembly()?.GetName().Name;
             if (assembly is null)
             {
@@ -50,6 +50,23 @@ namespace WPFLocalizeExtension.Providers
 
             var manager = _managers.GetOrAdd((assembly, dictionary), static k => FindManager(k.Assembly, k.Dictionary));
             return manager?.GetObject(name, culture);
+        }
+
+        /// <summary>
+        /// The value set on the element or its nearest ancestor, else the element's default.
+        /// </summary>
+        private static string? Nearest(DependencyObject target, DependencyProperty property)
+        {
+            for (var element = target; element is not null; element = LogicalTreeHelper.GetParent(element)
+                     ?? (element is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(element) : null))
+            {
+                if (element.ReadLocalValue(property) is string value)
+                {
+                    return value;
+                }
+            }
+
+            return (string?)target.GetValue(property);
         }
 
         private static ResourceManager? FindManager(string assemblyName, string dictionary)
