@@ -15,9 +15,10 @@ public sealed class SvgMapResource
     private const string ResourceName = "TordaRen.App.Resources.Map.world.svg";
 
     /// <summary>
-    /// The view box the map's shapes and the server markers are laid out in.
+    /// The view box the map's shapes and the server markers are laid out in; ZoomAndPanControl starts
+    /// at its middle, (1920, 1080).
     /// </summary>
-    public static Size MapSize { get; } = new(2000, 1000);
+    public static Size MapSize { get; } = new(3840, 2160);
 
     private readonly IReadOnlyList<string> _landPaths;
 
