@@ -39,6 +39,7 @@ using TordaRen.Lifecycle.Events;
 using TordaRen.Rpc.Contract.Entities.Connection;
 using TordaRen.Rpc.Contract.Pipes.Exceptions;
 using TordaRen.Rpc.Contracts;
+using TordaRen.Contract.Request.Report;
 using Xunit;
 
 namespace TordaRen.Tests.Infrastructure;
@@ -232,6 +233,21 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         Assert.NotEqual(signedIn.AccessToken, refreshed.AccessToken);
         // The spent refresh token no longer works: the refresh happened at the backend.
         Assert.Null(backend.State.Refresh(signedIn.RefreshToken));
+    }
+
+    [Fact]
+    public async Task The_check_ip_popup_reports_which_site_was_opened_with_the_address_and_gateway()
+    {
+        await using var app = await Build();
+        await SignIn(app, backend);
+        var request = new CheckIpRequest { CurrentGateway = "de-ber", CurrentIp = "203.0.113.7" };
+
+        await app.Get<IWebApiService>().SendIpLocationReport(request);
+        await app.Get<IWebApiService>().SendCloudflareReport(request);
+
+        var reports = backend.State.Reports.Where(r => r["kind"].StartsWith("check-ip:")).ToList();
+        Assert.Equal(["check-ip:ip-location", "check-ip:cloudflare"], reports.Select(r => r["kind"]));
+        Assert.All(reports, r => Assert.Equal(("203.0.113.7", "de-ber", BackendFixture.Email), (r["current_ip"], r["current_gateway"], r["email"])));
     }
 
     [Fact]
