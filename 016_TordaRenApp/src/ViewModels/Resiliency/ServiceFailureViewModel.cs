@@ -18,14 +18,10 @@ public sealed partial class ServiceFailureViewModel(
     private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(30);
 
     [ObservableProperty]
-    public partial bool IsStarting { get; private set; }
-
-    [ObservableProperty]
     public partial bool HasStartFailed { get; private set; }
 
     protected override async Task OnPrimaryAction()
     {
-        IsStarting = true;
         HasStartFailed = false;
         try
         {
@@ -36,10 +32,6 @@ public sealed partial class ServiceFailureViewModel(
         {
             logger.LogError(e, "Failed to start the VPN service");
             HasStartFailed = true;
-        }
-        finally
-        {
-            IsStarting = false;
         }
     }
 
