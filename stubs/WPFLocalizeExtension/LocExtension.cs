@@ -62,11 +62,20 @@ namespace WPFLocalizeExtension.Extensions
 
             public event PropertyChangedEventHandler? PropertyChanged;
 
-            public object? Value => _target is null
-                ? LocalizeDictionary.Instance.GetLocalizedObject(_key, null, LocalizeDictionary.Instance.Culture) ?? _key
-                : _target.TryGetTarget(out var target)
-                    ? LocalizeDictionary.Instance.GetLocalizedObject(_key, target, LocalizeDictionary.Instance.Culture) ?? _key
-                    : _key;
+            public object? Value
+            {
+                get
+                {
+                    // A setter's text has no element; an element already collected shows the key.
+                    DependencyObject? target = null;
+                    if (_target is not null && !_target.TryGetTarget(out target))
+                    {
+                        return _key;
+                    }
+
+                    return LocalizeDictionary.Instance.GetLocalizedObject(_key, target, LocalizeDictionary.Instance.Culture) ?? _key;
+                }
+            }
         }
     }
 }
