@@ -37,6 +37,7 @@ using TordaRen.Contract.Messages;
 using TordaRen.Core.Interfaces.Connections;
 using TordaRen.Lifecycle.Events;
 using TordaRen.Rpc.Contract.Entities.Connection;
+using TordaRen.Rpc.Contract.Enums;
 using TordaRen.Rpc.Contract.Pipes.Exceptions;
 using TordaRen.Rpc.Contracts;
 using TordaRen.Contract.Request.Report;
@@ -145,6 +146,7 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         builder.RegisterType<VpnServerProvider>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<VpnConnectionStateService>().AsSelf().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<TordaRen.Infrastructure.Services.VPN.Handler.VpnConnectionDisconnectHandler>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<TordaRen.Infrastructure.Services.VPN.Handler.VpnConnectionCancelHandler>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<VpnFaultStateBehavior>().AsSelf();
         builder.RegisterType<VpnServerGatewayFailoverBehavior>().AsSelf();
         builder.RegisterType<AsaEndpointWalker>().AsSelf();
@@ -320,6 +322,44 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         finally
         {
             backend.State.UnavailableGateways.Clear();
+            await backend.State.SetSubscription(BackendFixture.Email, null);
+        }
+    }
+
+    [Fact]
+    public async Task A_connect_after_a_refused_one_can_be_cancelled_while_the_service_is_connecting()
+    {
+        await using var app = await Build();
+        await backend.State.SetSubscription(BackendFixture.Email, DateTime.UtcNow.AddDays(30));
+        await SignIn(app, backend);
+        await ((IAfterInit)app.Get<IVpnServerProvider>()).OnAfterInit();
+        var manager = app.Get<IVpnConnectionManager>();
+        var state = app.Get<IVpnConnectionStateService>();
+        var connectName = nameof(IRpcContractController.Connect);
+        try
+        {
+            // The service refuses the only endpoint: the app tears down and ends Disconnected, with no server.
+            app.Rpc.Answer = (name, _) => name == connectName ? Task.FromResult(false) : null;
+            await manager.Connect(new ConnectParameters.City("de-ber"));
+            Assert.Equal(VpnConnectionStatus.Disconnected, state.VpnStatus);
+
+            // The next connect stays in the service until it is cancelled.
+            app.Rpc.Answer = (name, args) => name == connectName ? Task.Delay(Timeout.Infinite, (CancellationToken)args[1]!).ContinueWith(_ => false, TaskContinuationOptions.OnlyOnRanToCompletion) : null;
+            var connecting = manager.Connect(new ConnectParameters.City("de-ber"));
+            for (var i = 0; i < 100 && app.Rpc.Calls.Count(c => c.Name == connectName) < 2; i++)
+                await Task.Delay(50);
+            app.Get<VpnLifecycleNotificationsRpc>().NotifyConnectionStateChanged(new VpnConnectionState("de-ber", VpnConnectionStatus.Connecting));
+            var disconnects = app.Rpc.Calls.Count(c => c.Name == nameof(IRpcContractController.Disconnect));
+
+            // The cancel returns once the connect has stopped and the service was asked to disconnect.
+            await app.Get<TordaRen.Core.Interfaces.VPN.Handlers.IVpnConnectionCancelHandler>().Cancel();
+
+            Assert.Equal(disconnects + 1, app.Rpc.Calls.Count(c => c.Name == nameof(IRpcContractController.Disconnect)));
+            Assert.Equal(VpnConnectionStatus.Disconnected, state.VpnStatus);
+            await connecting;
+        }
+        finally
+        {
             await backend.State.SetSubscription(BackendFixture.Email, null);
         }
     }

@@ -5,7 +5,7 @@ namespace TordaRen.Tests.Infrastructure;
 
 /// <summary>
 /// A test double for any interface: records calls, keeps property values, and answers methods with
-/// the results (or failures) the test sets; Task methods complete, Task&lt;bool&gt; answers true.
+/// the results (or failures) the test sets; otherwise Task methods complete, Task&lt;bool&gt; answers true.
 /// </summary>
 public class Fake<T> : DispatchProxy where T : class
 {
@@ -14,6 +14,8 @@ public class Fake<T> : DispatchProxy where T : class
     public ConcurrentQueue<(string Name, object?[] Args)> Calls { get; } = new();
 
     public Func<string, Exception?> Failure { get; set; } = _ => null;
+
+    public Func<string, object?[], object?> Answer { get; set; } = (_, _) => null;
 
     public static (T Instance, Fake<T> Fake) Create()
     {
@@ -50,6 +52,11 @@ public class Fake<T> : DispatchProxy where T : class
                     ? typeof(Task).GetMethod(nameof(Task.FromException), 1, [typeof(Exception)])!
                         .MakeGenericMethod(returnType.GetGenericArguments()[0]).Invoke(null, [failure])
                     : throw failure;
+        }
+
+        if (Answer(name, args ?? []) is { } answer)
+        {
+            return answer;
         }
 
         if (returnType == typeof(Task))

@@ -26,6 +26,5 @@ public enum VpnConnectionStatus
     ConnectionError,
     RebootRequired,
     Defined,
-    Idle,
-    Authentication
+    Idle
 }

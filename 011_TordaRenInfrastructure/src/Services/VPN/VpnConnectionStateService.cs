@@ -171,7 +171,7 @@ public sealed class VpnConnectionStateService : IVpnConnectionStateService
             case VpnConnectionStatus.Paused:
                 OnPaused(message);
                 break;
-            // Other statuses (authentication, cancelling, reconnecting, a paused or failed tunnel
+            // Other statuses (cancelling, reconnecting, a paused or failed tunnel
             // the service reports) are published as they are.
             default:
                 _logger.LogInformation("{Status}: {CityCode}", message.Status, message.ConnectionCountry?.CityCode);

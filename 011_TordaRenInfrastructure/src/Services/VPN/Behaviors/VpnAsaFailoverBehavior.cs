@@ -42,10 +42,10 @@ public sealed class VpnAsaFailoverBehavior(
     {
         using var _ = phaseContext.BeginPhase("as_walk");
 
-        // Published before the credential fetch so the UI shows authentication while the up to two
-        // 5-second attempts run.
+        // Published before the credential fetch so the UI shows getting credentials while the up to
+        // two 5-second attempts run.
         vpnConnectionStateService.UpdateState(
-            connectionStatus: Rpc.Contract.Enums.VpnConnectionStatus.Authentication,
+            connectionStatus: Rpc.Contract.Enums.VpnConnectionStatus.GettingCredentials,
             vpnServer: null,
             connectParameters: context.ConnectParameters);
 
