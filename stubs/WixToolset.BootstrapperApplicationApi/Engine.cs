@@ -55,7 +55,8 @@ namespace WixToolset.BootstrapperApplicationApi
 
         internal void RaiseApply()
         {
-            var begin = new ApplyBeginEventArgs(1);
+            // Two phases, cache and execute, as raised below.
+            var begin = new ApplyBeginEventArgs(2);
             ApplyBegin?.Invoke(this, begin);
             if (begin.Cancel)
             {
