@@ -1,5 +1,7 @@
 using TordaRen.App.Configuration;
+using TordaRen.App.Services.Modals;
 using TordaRen.App.ViewModels;
+using TordaRen.App.ViewModels.Resiliency;
 using TordaRen.App.Views;
 using TordaRen.Common.AppPaths;
 using TordaRen.Common.Concurrency;
@@ -8,9 +10,12 @@ using TordaRen.Core.Diagnostics;
 using TordaRen.Core.Interfaces.Application;
 using TordaRen.Core.Interfaces.Configuration;
 using TordaRen.Core.Interfaces.Diagnostics;
+using TordaRen.Core.Interfaces.Network;
 using TordaRen.Core.Interfaces.Settings;
+using TordaRen.Core.Interfaces.VPN;
 using TordaRen.Core.Internal;
 using TordaRen.Lifecycle.Executors;
+using TordaRen.Rpc.Contract.Enums;
 using TordaRen.Rpc.Contract.Extensions;
 using Autofac;
 using Microsoft.Extensions.Logging;
@@ -130,6 +135,13 @@ public partial class App : Application
             Environment.Exit(e.HResult);
 
             return;
+        }
+
+        // With no backend server reachable, the start-up popup retries or exits before the shell.
+        if (!await Resolve<IBackendServersAvailabilityService>().AreBackendServersAvailableAsync())
+        {
+            await Resolve<IModalService>().ShowModalWindow<NoBackendAvailabilityOnAppStartupViewModel>(vm =>
+                vm.HasVpnConnection = Resolve<IVpnConnectionStateService>().VpnStatus != VpnConnectionStatus.Disconnected);
         }
 
         // The shell appears only after initialization succeeded, and AfterStartup work runs with

@@ -99,13 +99,22 @@ public sealed class BackendFixture : IAsyncLifetime
     }
 
     /// <summary>
-    /// Trusts the certificate this stub made at start; the app trusts the real backend's through
-    /// the system store.
+    /// Trusts the certificate the running stub made at start; the app trusts the real backend's
+    /// through the system store.
     /// </summary>
-    public HttpMessageHandler TrustingHandler()
+    public HttpMessageHandler TrustingHandler() => new HttpClientHandler
     {
-        var certificate = App.Services.GetRequiredService<System.Security.Cryptography.X509Certificates.X509Certificate2>();
-        return new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, c, _, _) => c!.Thumbprint == certificate.Thumbprint };
+        ServerCertificateCustomValidationCallback = (_, c, _, _) =>
+            c!.Thumbprint == App.Services.GetRequiredService<System.Security.Cryptography.X509Certificates.X509Certificate2>().Thumbprint
+    };
+
+    /// <summary>
+    /// A stopped server can't start again: a new one, with a new state, takes its place.
+    /// </summary>
+    public async Task Restart()
+    {
+        await App.DisposeAsync();
+        await InitializeAsync();
     }
 }
 
@@ -281,6 +290,25 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
             channel.Receive(new UserAuthStateChangedMessage(false));
             await backend.State.SetSubscription(BackendFixture.Email, null);
         }
+    }
+
+    [Fact]
+    public async Task The_backend_servers_are_available_only_while_a_gateway_answers()
+    {
+        await using var app = await Build();
+        var availability = app.Get<TordaRen.Core.Interfaces.Network.IBackendServersAvailabilityService>();
+
+        await backend.App.StopAsync();
+        try
+        {
+            Assert.False(await availability.AreBackendServersAvailableAsync());
+        }
+        finally
+        {
+            await backend.Restart();
+        }
+
+        Assert.True(await availability.AreBackendServersAvailableAsync());
     }
 
     [Fact]

@@ -18,6 +18,7 @@ using TordaRen.Infrastructure.Services.Configuration;
 using TordaRen.Infrastructure.Services.Configuration.Startup;
 using TordaRen.Infrastructure.Services.Connections;
 using TordaRen.Infrastructure.Services.Logger;
+using TordaRen.Infrastructure.Services.Network;
 using TordaRen.Infrastructure.Services.Settings;
 using TordaRen.Infrastructure.WebSockets;
 using TordaRen.Infrastructure.WebSockets.Abstract;
@@ -103,6 +104,10 @@ public static class ContainerBuild
             .SingleInstance();
 
         builder.RegisterType<NetworkConnectionStatusService>()
+            .AsImplementedInterfaces()
+            .SingleInstance();
+
+        builder.RegisterType<BackendServersAvailabilityService>()
             .AsImplementedInterfaces()
             .SingleInstance();
 

@@ -15,6 +15,7 @@ using TordaRen.Infrastructure.Http.Caching;
 using TordaRen.Infrastructure.Http.Authorization;
 using TordaRen.Infrastructure.Http.Authorization.Refresh;
 using TordaRen.Core.Interfaces.Http;
+using TordaRen.Core.Interfaces.Http.WebApi;
 using TordaRen.Core.Diagnostics;
 using TordaRen.Infrastructure.Http.Connections;
 
@@ -120,6 +121,7 @@ public sealed class HttpModule : Module
         builder.RegisterType<PipeLine.CommandSender>().As<PipeLine.ICommandSender>().SingleInstance();
         builder.RegisterType<Url.UriBuilder>().As<IUriBuilder>().SingleInstance();
         builder.RegisterType<WebApiService>().As<IWebApiService>().SingleInstance();
+        builder.RegisterType<WebInternalService>().As<IWebInternalService>().SingleInstance();
         builder.RegisterType<WebVpnSessionService>().As<IWebVpnSessionService>().SingleInstance();
         builder.RegisterType<WebTokenRefresher>().As<IWebTokenRefresher>().SingleInstance();
     }

@@ -12,5 +12,6 @@ public sealed class ResiliencyModule : Module
     {
         builder.RegisterType<ErrorBoxViewModel>().InstancePerDependency();
         builder.RegisterType<ServiceFailureViewModel>().InstancePerDependency();
+        builder.RegisterType<NoBackendAvailabilityOnAppStartupViewModel>().InstancePerDependency().SubscribeOnEventsWhenActivating();
     }
 }

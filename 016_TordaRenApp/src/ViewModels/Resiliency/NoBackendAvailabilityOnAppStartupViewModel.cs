@@ -1,12 +1,11 @@
 using TordaRen.App.ViewModels.Base;
-using TordaRen.Common.Extensions;
+using TordaRen.Common.Concurrency;
 using TordaRen.Contract.Messages;
 using TordaRen.Core.Interfaces.Connections;
 using TordaRen.Core.Interfaces.Network;
-using TordaRen.Core.Interfaces.VPN;
+using TordaRen.Core.Interfaces.VPN.Handlers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Extensions.Logging;
 
 namespace TordaRen.App.ViewModels.Resiliency;
 
@@ -17,9 +16,8 @@ public sealed partial class NoBackendAvailabilityOnAppStartupViewModel :
 	PopupWindowViewModelBase,
 	IRecipient<NetworkConnectionStatusChangedMessage>
 {
-	private readonly IVpnConnectionCallerClient _vpnServiceCaller;
+	private readonly IVpnConnectionDisconnectHandler _vpnServiceCaller;
 	private readonly IBackendServersAvailabilityService _backendServersAvailabilityService;
-	private readonly ILogger<NoBackendAvailabilityOnAppStartupViewModel> _logger;
 
 	[ObservableProperty]
 	public partial bool HasInternetAccess { get; private set; }
@@ -41,27 +39,19 @@ public sealed partial class NoBackendAvailabilityOnAppStartupViewModel :
 
 	public NoBackendAvailabilityOnAppStartupViewModel(
 		INetworkConnectionStatusService networkConnectionStatusService,
-		IVpnConnectionCallerClient vpnServiceCaller,
-		IBackendServersAvailabilityService backendServersAvailabilityService,
-		ILogger<NoBackendAvailabilityOnAppStartupViewModel> logger)
+		IVpnConnectionDisconnectHandler vpnServiceCaller,
+		IBackendServersAvailabilityService backendServersAvailabilityService)
 	{
 		_vpnServiceCaller = vpnServiceCaller;
 		_backendServersAvailabilityService = backendServersAvailabilityService;
-		_logger = logger;
 		
 		HasInternetAccess = networkConnectionStatusService.HasInternetAccess;
 	}
 	
 	public void Receive(NetworkConnectionStatusChangedMessage message)
 	{
-		async Task NoAwait()
-		{
-			// The message can arrive off the UI thread, so the bound property is set through
-			// Dispatch; the task is not awaited and its failures are only logged.
-			await Dispatch(() => HasInternetAccess = message.HasInternetAccess);
-		}
-
-		NoAwait().SafeIgnore(_logger);
+		// The message can arrive off the UI thread, so the bound property is set on it.
+		UiThreadDispatcher.Post(() => HasInternetAccess = message.HasInternetAccess);
 	}
 
 	protected override async Task OnPrimaryAction()
