@@ -1,5 +1,5 @@
-// Stand-in for the Microsoft.Xaml.Behaviors.Wpf package (not served here): behaviors and trigger actions
-// attached to elements from XAML through Interaction.Behaviors and Interaction.Triggers. They are
+// Stand-in for the Microsoft.Xaml.Behaviors.Wpf package (not served here): the behavior and trigger action
+// bases, and event triggers attached to elements from XAML through Interaction.Triggers. They are
 // Freezables, so bindings inside them see the element's data context.
 using System.Collections.Specialized;
 using System.Reflection;
@@ -169,13 +169,6 @@ namespace Microsoft.Xaml.Behaviors
         }
     }
 
-    public sealed class BehaviorCollection : AttachedCollection<Behavior>
-    {
-        internal BehaviorCollection(DependencyObject owner) : base(() => owner)
-        {
-        }
-    }
-
     public sealed class TriggerCollection : AttachedCollection<EventTrigger>
     {
         internal TriggerCollection(DependencyObject owner) : base(() => owner)
@@ -185,22 +178,8 @@ namespace Microsoft.Xaml.Behaviors
 
     public static class Interaction
     {
-        private static readonly DependencyProperty BehaviorsProperty = DependencyProperty.RegisterAttached(
-            "ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction));
-
         private static readonly DependencyProperty TriggersProperty = DependencyProperty.RegisterAttached(
             "ShadowTriggers", typeof(TriggerCollection), typeof(Interaction));
-
-        public static BehaviorCollection GetBehaviors(DependencyObject element)
-        {
-            if (element.GetValue(BehaviorsProperty) is not BehaviorCollection behaviors)
-            {
-                behaviors = new BehaviorCollection(element);
-                element.SetValue(BehaviorsProperty, behaviors);
-            }
-
-            return behaviors;
-        }
 
         public static TriggerCollection GetTriggers(DependencyObject element)
         {

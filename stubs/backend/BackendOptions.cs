@@ -18,6 +18,7 @@ public sealed class BackendOptions
     {
         public string Email { get; set; } = string.Empty;
         public string Password { get; set; } = string.Empty;
+        public bool IsTest { get; set; }
     }
 
     public sealed class TunnelOptions

@@ -26,7 +26,7 @@ public sealed class BackendState
         _options = options;
         foreach (var user in options.Users)
         {
-            _accounts[user.Email] = new Account(user.Email, user.Password);
+            _accounts[user.Email] = new Account(user.Email, user.Password) { IsTest = user.IsTest };
         }
 
         UnavailableGateways = new ConcurrentDictionary<string, bool>(options.UnavailableGateways.ToDictionary(g => g, _ => true));
@@ -176,6 +176,7 @@ public sealed class BackendState
     {
         public string Email { get; } = email;
         public string Password { get; } = password;
+        public bool IsTest { get; init; }
         public DateTime? PaidUntilUtc { get; set; }
         public bool DeletionRequested { get; set; }
         public bool HasActiveSubscription => PaidUntilUtc > DateTime.UtcNow;

@@ -145,12 +145,12 @@ public static class StubBackend
                     max_connection = account.HasActiveSubscription ? 5 : 0,
                     subscription_exp_date = account.PaidUntilUtc ?? DateTime.MinValue,
                     is_recurring = false,
-                    status = account.HasActiveSubscription ? "Active" : "None",
+                    status = account.HasActiveSubscription ? "Active" : account.PaidUntilUtc is null ? "None" : "Expired",
                     purchase_channel = "Web",
                     trial_period_until = (DateTime?)null,
                 },
                 referral_link = $"{options.PortalBaseUrl}/referral/{Uri.EscapeDataString(account.Email)}",
-                is_test = true,
+                is_test = account.IsTest,
             }));
         }));
 
@@ -245,7 +245,7 @@ public static class StubBackend
         var countryCode = (string?)body?["country_code"];
         var city = cityCode is not null
             ? options.Cities.FirstOrDefault(c => c.Code == cityCode)
-            : options.Cities.FirstOrDefault(c => countryCode is null || c.CountryCode == countryCode);
+            : options.Cities.FirstOrDefault(c => countryCode is null || c.CountryCode == countryCode || c.Alpha2 == countryCode);
         if (city is null)
         {
             return Error(HttpStatusCode.NotFound, "invalid_server", $"No server in {cityCode ?? countryCode}");

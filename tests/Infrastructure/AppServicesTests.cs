@@ -140,7 +140,7 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
     /// service's RPC controller and health check, and trust in the stub's certificate; and the
     /// app's own pieces these classes take (startup commands, paths, user and session state).
     /// </summary>
-    private async Task<Harness> Build()
+    private async Task<Harness> Build(string? settingsFile = null)
     {
         var appConfig = ReadAppConfiguration();
         var services = new ServiceCollection();
@@ -170,12 +170,13 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
             return pipeline;
         }).AsSelf().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<VpnConnectionManager>().AsImplementedInterfaces().SingleInstance();
+        builder.RegisterType<FavoriteServersService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<UpdateDownloader>().AsSelf().SingleInstance();
         builder.RegisterType<UpdateManagementService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<FileLockService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterType<ServiceRpcRequestingExceptionHandler>().AsSelf().SingleInstance();
         builder.RegisterType<JsonFileSettingStorage>().AsImplementedInterfaces()
-            .WithParameter(TypedParameter.From(Path.Combine(Path.GetTempPath(), $"tordaren-settings-{Guid.NewGuid():N}.json")))
+            .WithParameter(TypedParameter.From(settingsFile ?? Path.Combine(Path.GetTempPath(), $"tordaren-settings-{Guid.NewGuid():N}.json")))
             .SingleInstance();
 
         builder.RegisterType<MemoryAuthInfoStorage>().As<IUserAuthInfoStorage>().SingleInstance();
@@ -389,6 +390,89 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         finally
         {
             await backend.State.SetSubscription(BackendFixture.Email, null);
+        }
+    }
+
+    [Fact]
+    public async Task Favourite_servers_are_toggled_and_read_back_by_a_new_settings_load()
+    {
+        var settingsFile = Path.Combine(Path.GetTempPath(), $"tordaren-settings-{Guid.NewGuid():N}.json");
+        try
+        {
+            await using (var app = await Build(settingsFile))
+            {
+                var favorites = app.Get<IFavoriteServersService>();
+                favorites.ToggleServerFavoriteStatus("de-ber");
+                favorites.ToggleServerFavoriteStatus("de-ber");
+                favorites.ToggleServerFavoriteStatus("us-nyc");
+                Assert.False(favorites.IsServerFavorite("de-ber"));
+                for (var i = 0; i < 100 && !(await File.ReadAllTextAsync(settingsFile)).Contains("us-nyc"); i++)
+                    await Task.Delay(50);
+            }
+
+            await using var reloaded = await Build(settingsFile);
+            Assert.Equal<string>(["us-nyc"], reloaded.Get<IAppSettings>().FavoriteServers);
+        }
+        finally
+        {
+            File.Delete(settingsFile);
+        }
+    }
+
+    [Fact]
+    public async Task Split_tunnelling_apps_and_entries_reach_the_service_and_are_stored()
+    {
+        await using var app = await Build();
+        var settings = app.Get<ISynchronizedSettingsManager>();
+        var appSettings = app.Get<IAppSettings>();
+
+        await settings.TrySetSplitTunnelApps([@"C:\Program Files\Browser\browser.exe"]);
+        Assert.True(await settings.TrySetSplitTunnelingIps(["example.com", "10.0.0.0/8"]));
+
+        Assert.Equal<string>([@"C:\Program Files\Browser\browser.exe"], (ImmutableArray<string>)app.Rpc.Calls.Single(c => c.Name == nameof(IRpcContractController.SetSplitTunnelingApps)).Args[0]!);
+        Assert.Equal<string>(["example.com", "10.0.0.0/8"], (ImmutableArray<string>)app.Rpc.Calls.Single(c => c.Name == nameof(IRpcContractController.SetSplitTunnelingIps)).Args[0]!);
+        Assert.Equal<string>([@"C:\Program Files\Browser\browser.exe"], appSettings.SplitTunnelApps);
+        Assert.Equal<string>(["example.com", "10.0.0.0/8"], appSettings.SplitTunnelingIps);
+    }
+
+    [Fact]
+    public async Task Contact_us_reports_reach_the_backend_and_a_deleted_account_can_no_longer_sign_in()
+    {
+        // Today's app log, as the app's daily file sink names it.
+        var log = Path.Combine(Directory.CreateDirectory(TordaRen.Common.Constants.ApplicationPaths.LogsDirectoryPath).FullName, $"app-{DateTime.Today:yyyyMMdd}.log");
+        var ownLog = !File.Exists(log);
+        if (ownLog)
+            await File.WriteAllTextAsync(log, "2026-01-01 00:00:00 [INF] Application is starting...\n");
+        await using var app = await Build();
+        await SignIn(app, backend);
+        var web = app.Get<IWebApiService>();
+        try
+        {
+            using (var logCopy = await app.Get<TordaRen.Core.Interfaces.Logger.ILogFileService>().GetTodayLogsCopy())
+            {
+                await web.SendBugReport(new BugReportRequest
+                {
+                    Email = BackendFixture.Email, Type = "can_not_connect", Message = "It hangs", ErrorMessage = "timeout",
+                    Country = "Germany", InternetProvider = "ISP", LogFile = new AttachedTextFileInfo("logFile", "logFile.txt", logCopy!),
+                });
+            }
+            await web.SuggestFeature(new SuggestFeatureRequest { Email = BackendFixture.Email, Message = "Dark map" }, sendAnonymously: false);
+            await web.DeleteAccount();
+
+            var issue = backend.State.Reports.Single(r => r["kind"] == "issue");
+            Assert.Equal((BackendFixture.Email, "can_not_connect", "It hangs", "timeout", "Germany", "ISP"),
+                (issue["email"], issue["type"], issue["message"], issue["errormessage"], issue["country"], issue["internetprovider"]));
+            Assert.Equal($"logFile.txt ({new FileInfo(log).Length} bytes)", issue["files"]);
+            var feature = backend.State.Reports.Single(r => r["kind"] == "feature");
+            Assert.Equal((BackendFixture.Email, "Dark map"), (feature["email"], feature["message"]));
+            Assert.Null(backend.State.SignIn(BackendFixture.Email, BackendFixture.Password));
+        }
+        finally
+        {
+            if (ownLog)
+                File.Delete(log);
+            // The account is gone: a fresh backend for the other tests.
+            await backend.Restart();
         }
     }
 
