@@ -64,8 +64,8 @@ public class KeyStorage : IKeyStorage
                 return null;
             });
 
-        // if we can't check the certificate, err on the side of trust
-        if (isAccessDenied) return true;
+        // if we can't check the certificate, do not trust
+        if (isAccessDenied) return false;
         if (foreignSource == null) return false;
 
         _knownProcesses.TryAdd(foreignProcessId, foreignSource.ToLogInfo());
