@@ -34,7 +34,7 @@ internal class ServerPipeConnect(
 
         using PipeServerStream streamPublic = _serverCreate.CreatePublic(name.BaseName);
         ConnectErrorInfo connectErrorInfo = (await streamPublic
-            .TryWaitForConnection(CancellationToken.None)
+            .TryWaitForConnection(token)
             .ConfigureAwait(false))
             .UnwrapAs(
                 _ => ConnectErrorInfo.None,
@@ -72,7 +72,7 @@ internal class ServerPipeConnect(
         }
 
         SecurityIdentifier? foreignOwnerGroup = null;
-        ConnectErrorInfo trust = await TestMirrorConnection(streamPublic, clientProcessId, CancellationToken.None)
+        ConnectErrorInfo trust = await TestMirrorConnection(streamPublic, clientProcessId, token)
             .UnwrapAsAsync(
                 sid =>
                 {
@@ -95,7 +95,7 @@ internal class ServerPipeConnect(
         }
 
         return await ServerConnectPrivate(streamPublic, clientProcessId, foreignOwnerGroup!,
-            CancellationToken.None).ConfigureAwait(false);
+            token).ConfigureAwait(false);
     }
 
     private async Task<Result<PipeStreamConnected[], ConnectErrorInfo>> ServerConnectPrivate(
