@@ -7,9 +7,9 @@ internal sealed class SafeFindHandle : SafeHandleMinusOneIsInvalid
     public SafeFindHandle() : base(true) { }
 
     /// <summary>
-    /// Returns true when already closed so a second release does not call FindClose again.
+    /// Closes the native find handle; the base class ensures this runs only once.
     /// </summary>
-    protected override bool ReleaseHandle() => (IsClosed || SafeNativeMethods.FindClose(handle));
+    protected override bool ReleaseHandle() => SafeNativeMethods.FindClose(handle);
 
-    public void Release() => ReleaseHandle();
+    public void Release() => Close();
 }
