@@ -7,7 +7,7 @@ internal sealed class SaferHandle : SafeHandleZeroOrMinusOneIsInvalid
     public SaferHandle() : base(true) { }
 
     /// <summary>
-    /// Returns true when already closed so CloseHandle runs at most once per handle.
+    /// Closes the native handle; SafeHandle runs this at most once per handle.
     /// </summary>
-    protected override bool ReleaseHandle() => (IsClosed || Win32.CloseHandle(handle));
+    protected override bool ReleaseHandle() => Win32.CloseHandle(handle);
 }
