@@ -56,9 +56,19 @@ public sealed class CommandSource : ICommandSource
                 continue;
             }
 
-            // Unwrap hands errors to LogOrThrow. A connect failure yields Nop and still returns
-            // here, so the remaining pipes are not tried.
-            result.Unwrap(err => LogOrThrow(err, pipeName, commandType));
+            // Unwrap hands errors to LogOrThrow. A connect failure yields Nop and the next pipe
+            // is tried.
+            bool connectFailed = false;
+            result.Unwrap(err =>
+            {
+                connectFailed = err.LastException is null;
+                return LogOrThrow(err, pipeName, commandType);
+            });
+            if (connectFailed)
+            {
+                continue;
+            }
+
             return;
         }
 
