@@ -49,21 +49,32 @@ public sealed class QuerySource(
 
             // A failed deserialization is turned into an error carrying that exception, so it goes
             // through LogOrThrow just like a transport failure.
-            return result
+            var connectFailed = false;
+            var value = result
                 .Select(response => response.AsResult<TResponse>(v => JsonSerializer.Deserialize<TResponse>(v)!)
                     .SelectError(ex => new PipeOperationErrorInfo().SetLastException(ex)))
-                .Unwrap(err => LogOrThrow<TResponse>(err, pipeName, requestType));
+                .Unwrap(err =>
+                {
+                    connectFailed = err.LastException is null;
+                    return LogOrThrow<TResponse>(err, pipeName, requestType);
+                });
+            if (connectFailed)
+            {
+                continue;
+            }
+
+            return value;
         }
 
-        // Reached when no pipe registered the type, or every pipe that did replied Nop.
+        // Reached when no pipe registered the type, or every pipe that did replied Nop or failed to connect.
         throw new PipeInvalidOperationException($"No handler for query: '{requestType.TypeName}'");
     }
 
     private T LogOrThrow<T>(
         PipeOperationErrorInfo err, PipePublicName pipeName, TypeInformation requestType)
     {
-        // A connect failure has no exception: it is only logged, and the caller receives
-        // default(T), which may be null even though the type is not nullable.
+        // A connect failure has no exception: it is only logged, and Query moves on to the
+        // next pipe, ignoring the default(T) returned here.
         if (err.LastException is null)
         {
             logger.LogWarning(
