@@ -69,6 +69,9 @@ public sealed class ServeEventTarget(ILogger<ServeEventTarget> logger)
 /// </summary>
 internal static class PubSubTypeValidator
 {
+    [ThreadStatic]
+    private static HashSet<Type>? _typesInProgress;
+
     public static readonly Type[] NotSerializableTypes =
     [
         typeof(Task),
@@ -121,7 +124,21 @@ internal static class PubSubTypeValidator
 
         if (!typeToSerialize.IsGenericType)
         {
-            typeToSerialize.ThrowIfPropertiesOfObjectAreNotSerializable(parentType);
+            var inProgress = _typesInProgress ??= new HashSet<Type>();
+            if (!inProgress.Add(typeToSerialize))
+            {
+                return;
+            }
+
+            try
+            {
+                typeToSerialize.ThrowIfPropertiesOfObjectAreNotSerializable(parentType);
+            }
+            finally
+            {
+                inProgress.Remove(typeToSerialize);
+            }
+
             return;
         }
 
