@@ -213,7 +213,10 @@ internal sealed class VpnConnectionService(
                     // full-reconnect loop owns the Disconnected transition through
                     // GiveUpReconnecting.
                     if (!isReconnect)
+                    {
                         _status = VpnConnectionStatus.Disconnected;
+                        PublishError(VpnError.ConnectionFailed, "No VPN server available", request.CityCode);
+                    }
 					return false;
 				}
 
@@ -225,7 +228,10 @@ internal sealed class VpnConnectionService(
 					return true;
 
                 if (!isReconnect)
+                {
                     _status = VpnConnectionStatus.Disconnected;
+                    PublishError(VpnError.ConnectionFailed, "Couldn't establish a connection to the VPN server", request.CityCode);
+                }
 
                 return false;
             }
