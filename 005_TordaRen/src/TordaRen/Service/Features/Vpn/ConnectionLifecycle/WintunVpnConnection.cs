@@ -383,6 +383,7 @@ internal sealed class WintunVpnConnection : IWintunVpnConnection
             foreach (var ni in interfaces)
             {
                 if (ni.OperationalStatus != OperationalStatus.Up) continue;
+                if (!ni.Supports(NetworkInterfaceComponent.IPv4)) continue;
                 var props = ni.GetIPProperties();
                 var ipv4 = props.GetIPv4Properties();
 
@@ -414,6 +415,7 @@ internal sealed class WintunVpnConnection : IWintunVpnConnection
             // Skips this client's own adapter, so the server host route never points into the
             // tunnel.
             if (ni.Name.StartsWith(AdapterName, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!ni.Supports(NetworkInterfaceComponent.IPv4)) continue;
 
             var ipp = ni.GetIPProperties();
             var gw = ipp.GatewayAddresses.Select(g => g.Address)
