@@ -168,9 +168,8 @@ internal sealed class VpnConnectionService(
             if (endpoint.Domain is null)
             {
                 logger.LogWarning("No usable server endpoint provided for city {CityCode}", endpoint.CityCode);
-                // Set directly instead of published: the Connecting status sent above stays
-                // visible to listeners until something publishes again.
-                if (!isReconnect) _status = VpnConnectionStatus.Disconnected;
+                // Published so listeners leave the Connecting status sent above.
+                if (!isReconnect) PublishStatus(VpnConnectionStatus.Disconnected, endpoint.CityCode);
                 return false;
             }
 
@@ -181,7 +180,7 @@ internal sealed class VpnConnectionService(
             var connected = await TryConnectToEndpointAsync(endpoint, connectionCt, epochToken);
             if (connected) return true;
 
-            if (!isReconnect) _status = VpnConnectionStatus.Disconnected;
+            if (!isReconnect) PublishStatus(VpnConnectionStatus.Disconnected, endpoint.CityCode);
             return false;
         }
         catch (OperationCanceledException)
