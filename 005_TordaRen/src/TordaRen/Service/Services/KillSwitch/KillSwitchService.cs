@@ -46,7 +46,7 @@ public sealed class KillSwitchService : IKillSwitchService, IAfterStartup,
         {
             var netInterface = _connectedEntryName == null
                 ? null
-                : NetworkInterface.GetAllNetworkInterfaces().First(x => x.Name.Equals(_connectedEntryName, StringComparison.OrdinalIgnoreCase));
+                : NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.Name.Equals(_connectedEntryName, StringComparison.OrdinalIgnoreCase));
             var firewallParams = new FirewallParams
             {
                 ServerIp = _connectedServerIp,
