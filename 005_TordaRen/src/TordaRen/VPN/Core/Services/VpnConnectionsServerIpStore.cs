@@ -12,9 +12,8 @@ public class VpnConnectionsServerIpStore : IVpnConnectionsServerIpStore
 
     public IPAddress? GetConnectionServerIp(string connectionName)
     {
-        // The indexer throws KeyNotFoundException for a name never stored, rather than returning
-        // null; callers must store first.
-        return _connectionsServerIPs[connectionName];
+        // A name never stored yields null.
+        return _connectionsServerIPs.TryGetValue(connectionName, out var serverIp) ? serverIp : null;
     }
 
     public void StoreConnectionServerIp(string connectionName, IPAddress serverIp)
