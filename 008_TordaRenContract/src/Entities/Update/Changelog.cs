@@ -28,6 +28,7 @@ public sealed class Changelog
     {
         public override Changelog Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
+            var start = reader;
             try
             {
                 // A non-object value such as null, a string or an array is skipped as a whole so
@@ -45,6 +46,8 @@ public sealed class Changelog
             // Changelog.Empty.
             catch (JsonException)
             {
+                reader = start;
+                reader.Skip();
                 return Empty;
             }
         }
@@ -113,12 +116,16 @@ public sealed class Changelog
 
         /// <summary>
         /// Any other token, like a number, leaves the reader on that scalar, which the next Read
-        /// steps past; a nested object here would desynchronise the loop.
+        /// steps past; a nested object is read whole as a single entry.
         /// </summary>
         private static List<ChangelogEntry> ReadCategoryEntries(ref Utf8JsonReader reader, JsonSerializerOptions options) =>
             reader.TokenType switch
             {
                 JsonTokenType.String => ReadSingleEntryList(reader.GetString()!),
+                JsonTokenType.StartObject =>
+                    JsonSerializer.Deserialize<ChangelogEntry>(ref reader, options) is { } entry
+                        ? new List<ChangelogEntry> { entry }
+                        : [],
                 JsonTokenType.StartArray =>
                 // Deserialize the array into a strongly-typed buffer, drop the
                 // null slots left behind by failed element reads, and project
