@@ -46,8 +46,8 @@ public sealed class ChangelogEntry
             }
         }
 
-        // Throws KeyNotFoundException for entries read from a culture map that had no None key.
-        return _values[ApplicationLanguage.None];
+        // Falls back to the None text, or to any stored text for entries without a None key.
+        return ToString(ApplicationLanguage.None);
     }
 
     public string ToString(ApplicationLanguage language)
@@ -57,9 +57,8 @@ public sealed class ChangelogEntry
             return value;
         }
 
-        // Falls back to the default text; the same KeyNotFoundException applies when no None value
-        // exists.
-        return _values[ApplicationLanguage.None];
+        // Falls back to the default text, or to any stored text when no None value exists.
+        return _values.TryGetValue(ApplicationLanguage.None, out var defaultValue) ? defaultValue : _values.Values.First();
     }
 
     public sealed class JsonConverter : JsonConverter<ChangelogEntry>
@@ -100,6 +99,7 @@ public sealed class ChangelogEntry
             // filter the bad entry without taking down the surrounding array.
             catch (JsonException)
             {
+                reader.Skip();
                 // The null slot is filtered by Changelog's array read; the containing array keeps
                 // its other entries.
                 return null;
