@@ -22,6 +22,7 @@ public sealed class JsonFileSettingStorage(
     /// </summary>
     private readonly SemaphoreSlim _saveSettingsSemaphore = new(0, 1);
     private readonly CancellationTokenSource _saveSettingSpinnerCts = new();
+    private Task _saveSettingSpinner = Task.CompletedTask;
     
     private ConcurrentDictionary<string, object> _settingsDictionary;
 
@@ -51,7 +52,7 @@ public sealed class JsonFileSettingStorage(
         
         // Starts the save loop without awaiting it, and only after the dictionary has been
         // assigned.
-        SpinSaveSettings().SafeIgnore(logger);
+        _saveSettingSpinner = SpinSaveSettings().SafeIgnore(logger);
     }
 
     public T? Get<T>(string key)
@@ -129,6 +130,22 @@ public sealed class JsonFileSettingStorage(
         // Cancel before disposing, so the save loop stops waiting before the semaphore is
         // disposed.
         _saveSettingSpinnerCts.Cancel();
+        // The loop first finishes a save it was already woken for; WaitAny does not throw for the
+        // cancelled loop.
+        Task.WaitAny(_saveSettingSpinner);
+        // Writes a save that was still pending when the loop stopped.
+        if (_saveSettingsSemaphore.Wait(0))
+        {
+            try
+            {
+                using var settingsFileStream = File.Open(fileName, FileMode.Create, FileAccess.Write);
+                JsonSerializer.Serialize(settingsFileStream, _settingsDictionary);
+            }
+            catch (Exception e)
+            {
+                logger.LogError(e, "Failed to save settings to the file");
+            }
+        }
         _saveSettingSpinnerCts.Dispose();
         _saveSettingsSemaphore.Dispose();
     }
