@@ -130,7 +130,7 @@ public sealed class SilentRunner : IDisposable
             using var localCts = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
             // Drain is bounded by a 100 ms token so a reader that stops reading cannot block exit
             // forever.
-            await Task.Run(server.WaitForPipeDrain, localCts.Token); // drain the pipe
+            await Task.WhenAny(Task.Run(server.WaitForPipeDrain), Task.Delay(Timeout.Infinite, localCts.Token)); // drain the pipe
         }
         finally
         {
