@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using TordaRen.Installer.Bootstrapper.App.Extensions;
 using TordaRen.Installer.Bootstrapper.App.Interfaces;
 using TordaRen.Installer.Bootstrapper.App.Models;
 using TordaRen.Installer.Bootstrapper.App.Navigation;
@@ -9,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows;
 using System.Windows.Threading;
+using WixToolset.BootstrapperApplicationApi;
 
 namespace TordaRen.Installer.Bootstrapper.App.ViewModels;
 
@@ -63,7 +65,15 @@ public sealed partial class ShellViewModel : ObservableObject
                 // The path is fixed under Program Files and does not depend on the folder actually
                 // chosen for the install.
                 var exeFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TordaRenVPN", "TordaRenVPN.exe");
-                Process.Start(exeFilePath);
+                try
+                {
+                    Process.Start(exeFilePath);
+                }
+                catch (System.ComponentModel.Win32Exception e)
+                {
+                    // The app may sit elsewhere than the fixed path; the installer still exits gracefully.
+                    this._bootstrapper.Engine.TryLog($"Could not launch the app at {exeFilePath}: {e.Message}", LogLevel.Error);
+                }
                 this._exitManager.GracefullyExit(0);
                 break;
             }
