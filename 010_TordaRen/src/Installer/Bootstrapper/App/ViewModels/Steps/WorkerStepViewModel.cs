@@ -113,6 +113,19 @@ namespace TordaRen.Installer.Bootstrapper.App.ViewModels.Steps
 
         private void OnPlanComplete(object sender, PlanCompleteEventArgs e)
         {
+            if (IsFailureStatus(e.Status))
+            {
+                ExecuteOnUiThread(() =>
+                {
+                    lock (this)
+                    {
+                        ActionPhaze = ActionPhaze.Undetermined;
+                        RequestNavigationToStep(InstallerSteps.CreateActionFailedStep(), new ErrorCode(e.Status));
+                    }
+                });
+                return;
+            }
+
             lock (this)
             {
                 ActionPhaze = ActionPhaze.Undetermined;
