@@ -51,9 +51,13 @@ public class KillSwitchSettingsManager : IKillSwitchSettingsManager
             return;
         }
 
-        await SetInternetKillSwitch(true);
-        // Cleared even when enabling fails, because SetInternetKillSwitch swallows the error and
-        // this call ignores its result.
+        // Cleared only when enabling succeeds. A failure throws, so the login handler keeps its
+        // setting and the next login tries again.
+        if (!await SetInternetKillSwitch(true))
+        {
+            throw new InvalidOperationException("Failed to re-enable the internet kill switch");
+        }
+
         _temporaryDisabled = false;
     }
 }
