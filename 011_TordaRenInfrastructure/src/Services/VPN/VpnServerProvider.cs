@@ -30,6 +30,7 @@ public sealed class VpnServerProvider(
     IRecipient<NetworkConnectionStatusChangedMessage>
 {
     private readonly AsyncLock _reloadLock = new();
+    private int _reloadRequested;
     private volatile Snapshot _servers = new(Array.Empty<VpnServer>(),
         Array.Empty<VpnServer>(),
         Array.Empty<VpnServer>());
@@ -73,26 +74,33 @@ public sealed class VpnServerProvider(
     private async Task ReloadAvailableServersAsync()
     {
         // TryLockAsync yields null when another reload holds the lock; this caller then returns at
-        // once instead of queuing, so a burst of reload messages costs one request.
-        using var _ = await _reloadLock.TryLockAsync();
-        if (_ is null)
-            return;
+        // once instead of queuing, and the holder runs one more load for the request it left
+        // pending, so a burst of reload messages costs at most one extra request.
+        Interlocked.Exchange(ref _reloadRequested, 1);
+        while (Volatile.Read(ref _reloadRequested) == 1)
+        {
+            using var _ = await _reloadLock.TryLockAsync();
+            if (_ is null)
+                return;
+            if (Interlocked.Exchange(ref _reloadRequested, 0) == 0)
+                continue;
 
-        try
-        {
-            // ConfigureAwait(false) means the snapshot swap and the change message can run on a
-            // pool thread; readers rely on the volatile field, not on the UI thread.
-            var servers = await webApiService.GetVpnServers().ConfigureAwait(false);
-            UpdateServers(MapToServers(servers));
-            _retryGate.RecordLoadOutcome(true);
-            logger.LogInformation("Loaded {Count} VPN servers ({PublicCount} public)", AllServers.Count, PublicServers.Count);
-        }
-        catch (Exception ex)
-        {
-            // Only a failed load arms the retry gate, so a later connectivity change can trigger
-            // one more reload.
-            _retryGate.RecordLoadOutcome(false);
-            logger.LogError(ex, "Failed to load VPN servers, will retry when connectivity returns");
+            try
+            {
+                // ConfigureAwait(false) means the snapshot swap and the change message can run on a
+                // pool thread; readers rely on the volatile field, not on the UI thread.
+                var servers = await webApiService.GetVpnServers().ConfigureAwait(false);
+                UpdateServers(MapToServers(servers));
+                _retryGate.RecordLoadOutcome(true);
+                logger.LogInformation("Loaded {Count} VPN servers ({PublicCount} public)", AllServers.Count, PublicServers.Count);
+            }
+            catch (Exception ex)
+            {
+                // Only a failed load arms the retry gate, so a later connectivity change can trigger
+                // one more reload.
+                _retryGate.RecordLoadOutcome(false);
+                logger.LogError(ex, "Failed to load VPN servers, will retry when connectivity returns");
+            }
         }
     }
 
@@ -118,11 +126,11 @@ public sealed class VpnServerProvider(
 
     private void UpdateServers(IReadOnlyList<VpnServer> allServers)
     {
-        // DistinctBy runs before the private filter, so if a private entry comes first for a
-        // location, that location is dropped from the public list entirely.
+        // The private filter runs before DistinctBy, so a private entry listed first for a
+        // location does not hide a public entry for the same location.
         var publicServers = allServers
-            .DistinctBy(x => x.ConnectionCountry)
             .Where(s => !s.IsPrivate)
+            .DistinctBy(x => x.ConnectionCountry)
             .ToArray();
 
         // Locations are ordered by geography weight, then country, then city, so entries with
