@@ -19,7 +19,16 @@ public class Win32ServiceInformationProvider : IServiceInformationProvider
     public ServiceStatus GetServiceStatus(string serviceName)
     {
         using var controller = new ServiceController(serviceName);
-        var status = controller.Status;
+        ServiceControllerStatus status;
+        try
+        {
+            status = controller.Status;
+        }
+        catch (System.InvalidOperationException)
+        {
+            // The service is not installed yet, so it is not running.
+            return ServiceStatus.Stopped;
+        }
         // Only start and continue pending count as a transition; stop and pause pending, paused
         // and stopped all map to Stopped.
         return status switch
