@@ -107,12 +107,17 @@ public abstract class EspSession : IDisposable
         // Next Header is always 4 (IPv4 in tunnel mode), whatever the payload holds.
         plainText[^1] = NextHeaderIpv4;
 
-        // The number is taken before the exhaustion check, so concurrent callers never share one.
-        var seqNum = Interlocked.Increment(ref _sendCounter);
+        // The number is claimed atomically only once it passes the exhaustion check, so concurrent callers never share one.
+        uint current, seqNum;
+        do
+        {
+            current = Volatile.Read(ref _sendCounter);
+            seqNum = current + 1;
 
-        if (seqNum >= uint.MaxValue - SeqNumRekeyThreshold)
-            throw new InvalidOperationException(
-                "ESP sequence number exhausted — CHILD_SA must be rekeyed before sending more packets");
+            if (seqNum >= uint.MaxValue - SeqNumRekeyThreshold)
+                throw new InvalidOperationException(
+                    "ESP sequence number exhausted — CHILD_SA must be rekeyed before sending more packets");
+        } while (Interlocked.CompareExchange(ref _sendCounter, seqNum, current) != current);
 
         // Counted only for frames that passed the exhaustion check.
         Interlocked.Increment(ref _outPackets);
