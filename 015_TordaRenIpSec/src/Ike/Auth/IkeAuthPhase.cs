@@ -163,9 +163,12 @@ internal sealed class IkeAuthPhase
         if (IPAddress.TryParse(hostname, out _))
             return;
 
-        // Only the first DNS name reported by GetNameInfo is compared, not every SAN entry.
+        // The first DNS name reported by GetNameInfo is compared, then every SAN DNS entry.
         var serverCn = serverCert.GetNameInfo(X509NameType.DnsName, forIssuer: false);
-        if (!HostnameMatchesSan(hostname, serverCn))
+        var sanNames = serverCert.Extensions
+            .Where(e => e.Oid?.Value == "2.5.29.17")
+            .SelectMany(e => new X509SubjectAlternativeNameExtension(e.RawData, e.Critical).EnumerateDnsNames());
+        if (!HostnameMatchesSan(hostname, serverCn) && !sanNames.Any(n => HostnameMatchesSan(hostname, n)))
             throw new AuthenticationException($"Server certificate hostname mismatch: expected '{hostname}', got '{serverCn}'");
     }
 
