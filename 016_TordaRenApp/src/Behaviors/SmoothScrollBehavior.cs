@@ -54,6 +54,8 @@ public static class SmoothScrollBehavior
         if (sender is not ScrollViewer scrollViewer) return;
 
         e.Handled = true;
+        if (_isAnimating && !ReferenceEquals(_activeScrollViewer, scrollViewer))
+            _targetOffset = scrollViewer.VerticalOffset;
         _activeScrollViewer = scrollViewer;
 
         double speed = GetSpeedFactor(scrollViewer);
@@ -63,7 +65,7 @@ public static class SmoothScrollBehavior
         if (!_isAnimating)
         {
             _isAnimating = true;
-            // The target is read from the viewer only when an animation starts. Any other offset
+            // The target is read from the viewer when an animation starts or the viewer changes. Any other offset
             // change made during the animation is overwritten on the next frame.
             _targetOffset = scrollViewer.VerticalOffset;
             CompositionTarget.Rendering += OnRendering;
