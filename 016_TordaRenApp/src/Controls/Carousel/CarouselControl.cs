@@ -81,6 +81,7 @@ public sealed partial class CarouselControl : UserControl
         // Each tick advances one page forward, wrapping from the last page to the first.
         _timer.Tick += (_, _) => Navigate(1, SlideTiming.Auto);
         Unloaded += (_, _) => _timer.Stop();
+        Loaded += (_, _) => RestartTimerIteration();
     }
 
     public static readonly DependencyProperty ItemsSourceProperty =
@@ -217,8 +218,13 @@ public sealed partial class CarouselControl : UserControl
     private void RestartTimerIteration()
     {
         _timer.Stop();
-        // A zero interval is passed through to the timer; the interval is reread each restart so a
+        // A zero interval leaves auto-advance off; the interval is reread each restart so a
         // changed value takes effect.
+        if (AutoAdvanceInterval == TimeSpan.Zero)
+        {
+            return;
+        }
+
         _timer.Interval = AutoAdvanceInterval;
         _timer.Start();
     }
@@ -281,9 +287,10 @@ public sealed partial class CarouselControl : UserControl
         var stride = Stride;
         var target = -cell * stride;
         var committedX = -commitCell * stride;
-        // Start from the equivalent of the current offset nearest to the target, so the slide
-        // never runs the long way round the strip.
-        var currentX = FoldNear(TrackTransform.X, target, _cellCount * stride);
+        // Start from the equivalent of the current offset nearest to the target when that
+        // equivalent still lies on the strip, so the slide takes the short way where it can.
+        var foldedX = FoldNear(TrackTransform.X, target, _cellCount * stride);
+        var currentX = foldedX <= 0 && foldedX >= -(_cellCount + 1) * stride ? foldedX : TrackTransform.X;
 
         // Clears any running animation first so the local X write below actually shows; an
         // animated value would override it.
