@@ -136,7 +136,7 @@ public sealed class ToastNotificationSender : INativeNotificationSender, IDispos
                        <binding template="ToastGeneric">
                          <text>{escapedTitle}</text>
                          <text>{escapedDescription}</text>
-                         <image src="file:///{_fullIconPath}" placement="appLogoOverride" hint-crop="circle" />
+                         <image src="file:///{SecurityElement.Escape(_fullIconPath)}" placement="appLogoOverride" hint-crop="circle" />
                        </binding>
                      </visual>
                    </toast>
