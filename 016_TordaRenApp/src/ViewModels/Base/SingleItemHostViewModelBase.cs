@@ -16,12 +16,13 @@ public abstract partial class SingleItemHostViewModelBase : LifecycleViewModelBa
         if (Item == item)
             return;
 
-        // The new item is activated before the previous one is deactivated, whatever the host's
-        // own IsActive is.
+        // The new item is activated before the previous one is deactivated, but only while the
+        // host's own IsActive is true.
         var previous = Item;
         Item = item;
 
-        (Item as ILifecycle)?.Activate();
+        if (IsActive)
+            (Item as ILifecycle)?.Activate();
         (previous as ILifecycle)?.Deactivate();
     }
 }
