@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using TordaRen.Contract.Entities.Server;
 using TordaRen.UI.Shared.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -34,9 +35,9 @@ public sealed class ServerCountryGroupItem : ObservableObject
 		this.CountryName = countryName;
 		this.CountryCode = countryCode;
 
-		// The handler is never removed, so each item stays reachable from the localization
-		// singleton and reloading servers keeps adding handlers.
-		LocalizeDictionary.Instance.PropertyChanged += (_, _) =>
-			this.OnPropertyChanged(nameof(CitiesCountText));
+		// The handler is held weakly, so items do not stay reachable from the localization
+		// singleton once the server list is rebuilt.
+		PropertyChangedEventManager.AddHandler(LocalizeDictionary.Instance, (_, _) =>
+			this.OnPropertyChanged(nameof(CitiesCountText)), string.Empty);
 	}
 }
