@@ -62,8 +62,7 @@ public sealed partial class AppSelectionViewModel(
 
         try
         {
-            var runningApps = await Task.Run(() => GetRunningAppsPaths(cancellationToken), cancellationToken)
-                .ConfigureAwait(false);
+            var runningApps = await Task.Run(() => GetRunningAppsPaths(cancellationToken), cancellationToken);
 
             var savedApps = appSettings.SplitTunnelApps;
             // Clearing happens only after the running apps are gathered, so a cancelled pass
