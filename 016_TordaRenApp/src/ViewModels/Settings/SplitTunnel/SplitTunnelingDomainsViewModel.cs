@@ -164,7 +164,7 @@ public sealed partial class SplitTunnelingDomainsViewModel : ObservableValidator
     [RelayCommand]
     private void CancelItemEdit(IpAddressViewModel item)
     {
-        CancelEditingDomain();
+        CancelEditingDomain(item);
     }
 
     [RelayCommand]
