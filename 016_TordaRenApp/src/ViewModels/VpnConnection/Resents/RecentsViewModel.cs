@@ -60,14 +60,14 @@ public sealed class RecentsViewModel : ObservableObject
     {
         var servers = _vpnServerProvider.GetPublicServers();
         // RecentServers is stored oldest first, so TakeLast keeps the newest five distinct codes,
-        // which are then added in stored order. Codes with no matching public server are skipped,
+        // which are each inserted at the top so the newest shows first. Codes with no matching public server are skipped,
         // so fewer than five may show.
         foreach (var recentCode in _appSettings.RecentServers.Distinct().TakeLast(MaxRecents))
         {
             var server = servers.FirstOrDefault(s => s.ConnectionCountry.CityCode == recentCode);
             if (server != null)
             {
-                Recents.Add(new RecentViewModel(_vpnConnectionManager, _cancellationService, _favoriteServersService)
+                Recents.Insert(0, new RecentViewModel(_vpnConnectionManager, _cancellationService, _favoriteServersService)
                 {
                     ConnectionCountry = server.ConnectionCountry,
                     IsFavorite = _appSettings.FavoriteServers.Contains(recentCode)
@@ -101,7 +101,8 @@ public sealed class RecentsViewModel : ObservableObject
                     Recents.Insert(0, new RecentViewModel(_vpnConnectionManager, _cancellationService, _favoriteServersService)
                     {
                         ConnectionCountry = connectionCountry,
-                        ConnectionStatus = VpnConnectionStatus.Connected
+                        ConnectionStatus = VpnConnectionStatus.Connected,
+                        IsFavorite = _appSettings.FavoriteServers.Contains(cityCode)
                     });
 
                     // Appending keeps the stored list oldest first, the reverse of the on-screen
