@@ -83,8 +83,8 @@ public sealed class TokenService : ITokenService, IAfterInit, IRecipient<UserAut
                     await _userAuthInfoStorage.SetAuthTokenAsync(refreshResult.Token).ConfigureAwait(false);
                     _refreshTimer.Stop();
                     // Interval is the time until TimeToRefresh; a TimeToRefresh already in the
-                    // past yields a non-positive value.
-                    _refreshTimer.Interval = (refreshResult.TimeToRefresh - DateTimeOffset.UtcNow).TotalMilliseconds;
+                    // past is kept at the smallest positive value.
+                    _refreshTimer.Interval = Math.Max(1, (refreshResult.TimeToRefresh - DateTimeOffset.UtcNow).TotalMilliseconds);
                     _refreshTimer.Start();
                     RefreshTokenUpdated?.Invoke(this, EventArgs.Empty);
                     break;
