@@ -21,6 +21,7 @@ public sealed class AesGcmDuplexStream : Stream
     private bool _disposed;
     private readonly Lock _writeLock = new();
     private readonly MemoryStream _writeBuffer = new();
+    private readonly SemaphoreSlim _flushLock = new(1, 1);
 
     public AesGcmDuplexStream(
         Stream inner,
@@ -66,27 +67,36 @@ public sealed class AesGcmDuplexStream : Stream
     public override async Task FlushAsync(CancellationToken cancellationToken)
     {
         ThrowIfDisposed();
-        byte[]? frame;
-        lock (_writeLock)
+        // Flushes run one at a time, so each frame reaches the inner stream whole and in order.
+        await _flushLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            if (_writeBuffer.Length == 0)
+            byte[]? frame;
+            lock (_writeLock)
             {
-                return;
+                if (_writeBuffer.Length == 0)
+                {
+                    return;
+                }
+
+                // GetBuffer exposes the backing array without copying. Only the first Length bytes are
+                // valid plaintext.
+                var plain = _writeBuffer.GetBuffer().AsSpan(0, checked((int)_writeBuffer.Length));
+                frame = EncryptFrame(plain);
+                // The buffer is reset inside the lock, so a concurrent Write starts the next frame
+                // instead of joining one already encrypted.
+                _writeBuffer.SetLength(0);
             }
 
-            // GetBuffer exposes the backing array without copying. Only the first Length bytes are
-            // valid plaintext.
-            var plain = _writeBuffer.GetBuffer().AsSpan(0, checked((int)_writeBuffer.Length));
-            frame = EncryptFrame(plain);
-            // The buffer is reset inside the lock, so a concurrent Write starts the next frame
-            // instead of joining one already encrypted.
-            _writeBuffer.SetLength(0);
+            // The frame is written outside the write lock, so slow I/O on the inner stream does not block
+            // writers that are still buffering.
+            await _inner.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
+            await _inner.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
-
-        // The frame is written outside the lock, so slow I/O on the inner stream does not block
-        // writers that are still buffering.
-        await _inner.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
-        await _inner.FlushAsync(cancellationToken).ConfigureAwait(false);
+        finally
+        {
+            _flushLock.Release();
+        }
     }
 
     public override int Read(byte[] buffer, int offset, int count) =>
