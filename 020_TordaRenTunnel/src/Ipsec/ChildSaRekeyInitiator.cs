@@ -128,7 +128,7 @@ internal sealed class ChildSaRekeyInitiator(
             Convert.ToHexString(_ike.ChildSaKeys.LocalSpi),
             Convert.ToHexString(_ike.ChildSaKeys.RemoteSpi));
 
-        return (EspSession.Create(_ike.ChildSaKeys, _logger), newNonce_i);
+        return (EspSession.Create(_ike.ChildSaKeys, _logger), _ike.ChildSaKeys.LocalSpi);
     }
 
     /// <summary>
