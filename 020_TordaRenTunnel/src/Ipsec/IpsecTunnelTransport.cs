@@ -201,7 +201,7 @@ internal sealed partial class IpsecTunnelTransport : ITunnelTransport
             // The closed-connection signal is raised even when a plaintext packet comes with it,
             // so that packet is still returned.
             if (serverClosedConnection)
-                _reconnectRequiredTcs.TrySetResult(TransportReconnectCause.TransportFailed);
+                _serverClosedConnectionTcs.TrySetResult();
 
             if (plaintextPacket != null)
                 return plaintextPacket.Value;
