@@ -145,6 +145,15 @@ public sealed class SilentRunner : IDisposable
     /// <param name="e">Event args for plan event.</param>
     private void OnPlanComplete(object sender, PlanCompleteEventArgs e)
     {
+        // A failed plan ends the run with its status, as a failed apply does; apply is not started.
+        if (e.Status < 0)
+        {
+            _bootstrapper.Engine.Quit(ToExitCode(e.Status, ApplyRestart.None));
+            _pipeServerCts.Cancel();
+            _completeInstallEvent.Set();
+            return;
+        }
+
         var thread = new Thread(() =>
         {
             // Apply needs a window handle for elevation prompts; a hidden window on a dedicated
