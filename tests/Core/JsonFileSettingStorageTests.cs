@@ -47,6 +47,18 @@ public class JsonFileSettingStorageTests : IDisposable
     }
 
     [Fact]
+    public async Task A_value_set_just_before_the_storage_is_disposed_is_in_the_file_once_dispose_returns()
+    {
+        var storage = new JsonFileSettingStorage(FileName, NullLogger<JsonFileSettingStorage>.Instance);
+        await storage.LoadSettings();
+        storage.Set("Email", "first@example.com");
+        storage.Set("Email", "last@example.com");
+        storage.Dispose();
+
+        Assert.Contains("last@example.com", FileText());
+    }
+
+    [Fact]
     public async Task A_corrupt_file_loads_as_empty_settings()
     {
         Directory.CreateDirectory(_folder);
