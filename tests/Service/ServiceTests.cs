@@ -5,14 +5,19 @@ using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TordaRen.Common.AppPaths;
 using TordaRen.Common.Enums;
+using TordaRen.Common.Network;
+using TordaRen.Common.PowerEvents;
 using TordaRen.Core.Diagnostics;
 using TordaRen.Core.Settings.Json;
 using TordaRen.Lifecycle.Events;
+using TordaRen.Rpc.Contract.Entities.Connection;
 using TordaRen.Rpc.Contract.Enums;
 using TordaRen.Service.Core.Configuration;
 using TordaRen.Service.Features.KillSwitch;
 using TordaRen.Service.Features.Settings;
 using TordaRen.Service.Features.SplitTunneling.PerRoute;
+using TordaRen.Service.Features.Vpn;
+using TordaRen.Service.Features.Vpn.Abstractions;
 using TordaRen.Service.Features.Vpn.Reconnect;
 using TordaRen.Service.Features.Vpn.SharedEvents;
 using TordaRen.Service.Infrastructure;
@@ -47,6 +52,37 @@ public class ServiceTests
         {
             "Firewall", "WintunAdapterManager", "KillSwitchService", "CalloutDriverMonitor", "SplitTunnelingService", "VpnConnectionService"
         }, handlers);
+    }
+
+    [Fact]
+    public async Task A_connect_with_no_usable_server_leaves_connecting_for_disconnected()
+    {
+        var options = new ServiceOptions { Sentry = new SentryInitializationOptions { Dsn = "" } };
+        var services = ServiceLoggingConfigurator.CreateConfiguration(options);
+        services.AddWindowsHostStandIns();
+        await using var container = ServiceContainerBuilder.Build(services, options);
+        // A messenger of the test's own: the container's is shared by every container in the process.
+        var messenger = new WeakReferenceMessenger();
+        var statuses = new System.Collections.Concurrent.ConcurrentQueue<VpnConnectionStatus>();
+        messenger.Register<System.Collections.Concurrent.ConcurrentQueue<VpnConnectionStatus>, ConnectionStateChangedMessage>(
+            statuses, static (q, m) => q.Enqueue(m.Status));
+
+        var service = new VpnConnectionService(messenger, container.Resolve<ISystemPowerMonitor>(),
+            container.Resolve<IIkev2VpnConnectionFactory>(), container.Resolve<IInternetConnectivityChecker>(),
+            NullLogger<VpnConnectionService>.Instance);
+
+        var connected = await service.Connect(new ConnectionRequest<VpnCredentials>
+        {
+            CityCode = "de-fra",
+            Credentials = new VpnCredentials { UserName = "user", Password = "pass", Servers = [] }
+        }, CancellationToken.None);
+
+        // Connecting blocks the internet until the next status, so a failed connect must publish one.
+        Assert.False(connected);
+        for (var i = 0; i < 50 && !statuses.Contains(VpnConnectionStatus.Disconnected); i++)
+            await Task.Delay(100);
+        Assert.Contains(VpnConnectionStatus.Connecting, statuses);
+        Assert.Contains(VpnConnectionStatus.Disconnected, statuses);
     }
 
     private sealed class RecordingFilterEngine : IFilterEngine
