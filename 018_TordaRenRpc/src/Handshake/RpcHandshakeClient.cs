@@ -94,7 +94,7 @@ internal sealed class RpcHandshakeClient(
             // Trust is only established when the local cache lacks this PID.
             if (!keyStorage.IsTrusted(serverPid))
             {
-                if (response.Value.PublicKey.Length != 64)
+                if (response.Value.PublicKey.Length != PipeStreamConfig.PublicKeyLength)
                 {
                     throw new InvalidOperationException("RPC handshake: server pubkey invalid length.");
                 }

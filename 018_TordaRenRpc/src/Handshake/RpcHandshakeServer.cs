@@ -105,7 +105,7 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
         }
 
         // Public keys must be exactly 64 bytes; any other length is rejected before TryTrust.
-        if (request.PublicKey.Length != 64)
+        if (request.PublicKey.Length != PipeStreamConfig.PublicKeyLength)
         {
             _logger.LogWarning("RPC handshake: invalid pubkey length from client {Pid}.", clientPid.Value);
             return null;
