@@ -31,7 +31,7 @@ internal sealed class EspDataPlane(
     /// <see cref="ReplacedSaPendingDisposer"/> window / oversize) don't reset <see cref="_consecutiveSpiMismatches"/>
     /// — they return before that reset point, so a forged-MAC flood would leave
     /// the counter untouched and never declare dead, pinning the drain loop at
-    /// memcmp+attention-logging until the token graces out (issue #59).
+    /// memcmp+attention-logging until the token graces out.
     /// </summary>
     private long _undecodableBurst;
     private const int UndecodableYieldEvery = 256;
@@ -106,7 +106,7 @@ internal sealed class EspDataPlane(
         byte[]? decrypted = encrypt.Decrypt(data);
         if (decrypted == null)
         {
-            await NoteUndecodableAsync();   // forged-MAC spin tightener — see issue #59
+            await NoteUndecodableAsync();   // forged-MAC spin tightener
             return (null, false);
         }
 
