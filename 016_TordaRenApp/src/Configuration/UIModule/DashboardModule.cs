@@ -2,7 +2,7 @@ using Autofac;
 using TordaRen.App.ViewModels;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Favorites;
-using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Resents;
+using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Recents;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.States;
 using TordaRen.App.ViewModels.Navigation;
 using TordaRen.App.ViewModels.Statistic;

@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using TordaRen.App.Core.Map;
 using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Favorites;
-using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Resents;
+using TordaRen.App.ViewModels.Map.VpnConnectionPanel.Recents;
 using TordaRen.Common.Concurrency;
 using TordaRen.Contract.Entities.Connection;
 using TordaRen.Contract.Messages;

@@ -9,7 +9,7 @@ using TordaRen.Rpc.Contract.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 
-namespace TordaRen.App.ViewModels.Map.VpnConnectionPanel.Resents;
+namespace TordaRen.App.ViewModels.Map.VpnConnectionPanel.Recents;
 
 public sealed class RecentsViewModel(
     IVpnServerProvider vpnServerProvider,

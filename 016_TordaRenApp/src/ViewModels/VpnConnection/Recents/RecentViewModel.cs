@@ -9,7 +9,7 @@ using CallerConnectType = TordaRen.VPN.Contract.Enums.CallerConnectType;
 using ConnectionCountry = TordaRen.Contract.Entities.Server.ConnectionCountry;
 using TordaRen.Contract.Entities.Server;
 
-namespace TordaRen.App.ViewModels.VpnConnection.Resents;
+namespace TordaRen.App.ViewModels.VpnConnection.Recents;
 
 public sealed partial class RecentViewModel : ObservableObject
 {

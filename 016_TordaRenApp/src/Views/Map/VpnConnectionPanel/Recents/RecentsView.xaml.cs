@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace TordaRen.App.Views.Map.VpnConnectionPanel.Resents;
+namespace TordaRen.App.Views.Map.VpnConnectionPanel.Recents;
 
 public partial class RecentsView : UserControl
 {

@@ -13,7 +13,7 @@ using TordaRen.VPN.Contract.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 
-namespace TordaRen.App.ViewModels.VpnConnection.Resents;
+namespace TordaRen.App.ViewModels.VpnConnection.Recents;
 
 /// <summary>
 /// ViewModel for the recently connected servers list.

@@ -5,7 +5,7 @@ using TordaRen.Rpc.Contract.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-namespace TordaRen.App.ViewModels.Map.VpnConnectionPanel.Resents;
+namespace TordaRen.App.ViewModels.Map.VpnConnectionPanel.Recents;
 
 public sealed partial class RecentViewModel(
     IVpnConnectionManager vpnConnectionManager,
