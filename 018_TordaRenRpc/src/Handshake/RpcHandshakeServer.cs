@@ -15,8 +15,8 @@ using Microsoft.Extensions.Logging;
 namespace TordaRen.Rpc.Handshake;
 
 /// <summary>
-/// Server-side handshake driver for RPC. Mints a random per-session <c>bBag</c>
-/// (combined with the client's <c>aBag</c> to derive the shared AES-GCM key),
+/// Server-side handshake driver for RPC. Mints a random per-session server salt
+/// (combined with the client's salt to derive the shared AES-GCM key),
 /// generates a per-session private pipe, and runs the PID-mirror exchange to
 /// pin the connecting client.
 /// </summary>
@@ -111,8 +111,8 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
             return null;
         }
 
-        byte[] bBag = RandomNumberGenerator.GetBytes(16);
-        byte[] combined = HandshakeSaltCombiner.Combine(request.Salt, bBag);
+        byte[] serverSalt = RandomNumberGenerator.GetBytes(16);
+        byte[] combined = HandshakeSaltCombiner.Combine(request.Salt, serverSalt);
 
         // TryTrust stores the shared key under the client PID; WithSharedKey later looks it up by
         // that same PID.
@@ -129,9 +129,9 @@ internal sealed class RpcHandshakeServer : IRpcHandshakeServer
 
         try
         {
-            // The response carries the private pipe name, the local public key and bBag, which the
+            // The response carries the private pipe name, the local public key and serverSalt, which the
             // client needs to derive the same key.
-            PublicResponse response = new(1, [privateName], _keyStorage.GetLocalPublicKey(), bBag);
+            PublicResponse response = new(1, [privateName], _keyStorage.GetLocalPublicKey(), serverSalt);
             try
             {
                 if (!await _publicReadWrite
