@@ -198,11 +198,11 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
     private static AppConfiguration ReadAppConfiguration()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "016_TordaRenApp", "app.appsettings.json")))
+        while (!File.Exists(Path.Combine(dir!.FullName, "TordaRen.App", "app.appsettings.json")))
             dir = dir.Parent;
         var options = new JsonSerializerOptions();
         options.Converters.Add(new JsonStringEnumConverter());
-        using var stream = File.OpenRead(Path.Combine(dir.FullName, "016_TordaRenApp", "app.appsettings.json"));
+        using var stream = File.OpenRead(Path.Combine(dir.FullName, "TordaRen.App", "app.appsettings.json"));
         return JsonSerializer.Deserialize<AppConfiguration>(stream, options)!;
     }
 

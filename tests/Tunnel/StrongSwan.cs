@@ -46,7 +46,7 @@ public sealed class StrongSwan : IDisposable
     {
         var script = new FileInfo(Script);
         return Path.Combine(script.Directory!.Parent!.Parent!.FullName,
-            "005_TordaRen", "src", "TordaRen", "Service", "Features", "Vpn", "Connections", "Ikev2", "Resources", "server.cer");
+            "TordaRen.Service", "src", "TordaRen", "Service", "Features", "Vpn", "Connections", "Ikev2", "Resources", "server.cer");
     }
 }
 
