@@ -1,3 +1,4 @@
+using TordaRen.Build.Variables;
 using TordaRen.Rpc.Contract.PipeSub;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -19,6 +20,10 @@ public class ServiceSettingsGrpc
 
     private Task StopService(StopServiceRequest request)
     {
+        // Clients may stop and reconfigure this service only, not any other on the machine.
+        if (!IsOwnService(request.ServiceName))
+            return Task.CompletedTask;
+
         try
         {
             var service = ServiceController.GetServices()
@@ -35,9 +40,15 @@ public class ServiceSettingsGrpc
 
     private Task ChangeServiceStartType(ChangeServiceStartTypeRequest request)
     {
+        if (!IsOwnService(request.ServiceName))
+            return Task.CompletedTask;
+
         using var key = Registry.LocalMachine.OpenSubKey(@$"SYSTEM\CurrentControlSet\Services\{request.ServiceName}",
             writable: true);
         key?.SetValue("Start", (int)(request.AutoStart ? ServiceStartMode.Automatic : ServiceStartMode.Manual), RegistryValueKind.DWord);
         return Task.CompletedTask;
     }
+
+    private static bool IsOwnService(string serviceName) =>
+        string.Equals(serviceName, BuildConfig.ServiceName, StringComparison.OrdinalIgnoreCase);
 }
