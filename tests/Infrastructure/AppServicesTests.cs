@@ -522,4 +522,30 @@ public sealed class AppServicesTests(BackendFixture backend) : IClassFixture<Bac
         // The refused change is asked for again, since the stored value never moved.
         Assert.Equal([true, true], app.Rpc.Calls.Where(c => c.Name == nameof(IRpcContractController.SetKillSwitchEnabled)).Select(c => (bool)c.Args[0]!));
     }
+
+    [Fact]
+    public async Task A_resume_without_a_live_context_reconnects_to_the_city_of_the_latest_pause()
+    {
+        var (manager, managerFake) = Fake<IVpnConnectionManager>.Create();
+        var (state, stateFake) = Fake<IVpnConnectionStateService>.Create();
+        stateFake.Set(nameof(IVpnConnectionStateService.VpnStatus), VpnConnectionStatus.Paused);
+        var pause = new TordaRen.Infrastructure.Services.Connections.PauseConnectionService(manager, state,
+            Fake<IRpcContractController>.Create().Instance,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<TordaRen.Infrastructure.Services.Connections.PauseConnectionService>.Instance);
+        void Status(VpnConnectionStatus status, string city) => pause.Receive(new VpnConnectionChangedMessage
+        {
+            Status = status,
+            ConnectionCountry = new() { Country = city, CountryCode = city, City = city, CityCode = city },
+        });
+
+        // Paused in one city, disconnected, then connected elsewhere and paused again.
+        Status(VpnConnectionStatus.Paused, "de-ber");
+        Status(VpnConnectionStatus.Disconnected, "de-ber");
+        Status(VpnConnectionStatus.Connecting, "us-nyc");
+        Status(VpnConnectionStatus.Paused, "us-nyc");
+        await pause.ResumeConnection();
+
+        var connect = Assert.Single(managerFake.Calls, c => c.Name == nameof(IVpnConnectionManager.Connect));
+        Assert.Equal(new ConnectParameters.City("us-nyc"), ((VpnConnectionContext)connect.Args[0]!).ConnectParameters);
+    }
 }

@@ -36,7 +36,8 @@ public sealed class PauseConnectionService(
     {
         using var scope = _gate.EnterScope();
 
-        // Any status that ends or restarts a session drops a pending dedicated-IP flag.
+        // Any status that ends or restarts a session drops a pending dedicated-IP flag and the
+        // cached city, so a later pause records its own.
         if (message.Status is VpnConnectionStatus.Disconnected or VpnConnectionStatus.Connecting or VpnConnectionStatus.Unreachable)
         {
             ResetState();
@@ -126,7 +127,11 @@ public sealed class PauseConnectionService(
     }
 
     /// <summary>
-    /// Clears only the dedicated-IP flag; the cached connect parameters are kept.
+    /// Clears the dedicated-IP flag and the cached connect parameters.
     /// </summary>
-    private void ResetState() => _dcWasUpdatedWhilePaused = false;
+    private void ResetState()
+    {
+        _dcWasUpdatedWhilePaused = false;
+        _lastConnectParameters = null;
+    }
 }
