@@ -19,24 +19,25 @@ public class ServiceChannelStatusClient: IServiceChannelStatusClient
         _logger = logger;
     }
     /// <summary>
-    /// True only when IsAvailable() returns false and the service answers IsServiceReadyRequest
+    /// True only when the service's pipe is up and the service answers IsServiceReadyRequest
     /// with true. The pipe check runs first, and the query is sent either way.
     /// </summary>
     public async Task<bool> IsServiceReady()
     {
         _logger.LogInformation("ServiceChannelStatusClient: checking IsServiceReady");
-        var serviceChannelPipeIsDown = PipeServerNames.ServiceServer.IsAvailable();
+        var serviceChannelPipeIsDown = !PipeServerNames.ServiceServer.IsAvailable();
         var serviceStatus = await _querySource.Query(new IsServiceReadyRequest());
         return !serviceChannelPipeIsDown && serviceStatus;
     }
     /// <summary>
-    /// Sends the same IsServiceReadyRequest and applies the same rule as IsServiceReady.
+    /// Sends the same IsServiceReadyRequest; a restart is needed when the service is not ready
+    /// by IsServiceReady's rule.
     /// </summary>
     public async Task<bool> IsRestartNeeded()
     {
         _logger.LogInformation("ServiceChannelStatusClient: checking IsRestartNeeded");
-        var serviceChannelPipeIsDown = PipeServerNames.ServiceServer.IsAvailable();
+        var serviceChannelPipeIsDown = !PipeServerNames.ServiceServer.IsAvailable();
         var serviceStatus = await _querySource.Query(new IsServiceReadyRequest());
-        return !serviceChannelPipeIsDown && serviceStatus;
+        return serviceChannelPipeIsDown || !serviceStatus;
     }
 }
