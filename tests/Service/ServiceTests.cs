@@ -89,8 +89,11 @@ public class ServiceTests
     {
         public Dictionary<Guid, (Filter Filter, bool Persistent)> Filters { get; } = [];
         public List<string> Duplicates { get; } = [];
+        public bool Refuses { get; set; }
         public void CreateFilter(Filter filter, bool persistent, bool throwIfAlreadyExists = true, bool permanentSublayer = false)
         {
+            if (Refuses)
+                throw new InvalidOperationException($"The engine refused {filter.DisplayData.Name}");
             // As the engine: a duplicate key is an error unless the caller says it is not.
             if (Filters.ContainsKey(filter.Key))
             {
@@ -161,6 +164,10 @@ public class ServiceTests
         Assert.True(engine.Filters[FilterIds.BlockIPV4Id].Persistent);
         Assert.False(Has(FilterIds.PermitServerAddressId));
         Assert.Empty(engine.Duplicates);
+
+        // A filter the engine refuses reaches the caller, which must not take the block for applied.
+        engine.Refuses = true;
+        Assert.Throws<InvalidOperationException>(killSwitch.ApplyInternetKillSwitchSettingsChange);
     }
 
     private sealed class RecordingEnforcer : ISplitTunnelRouteEnforcer

@@ -54,7 +54,7 @@ internal sealed class Firewall(
     }
 
     /// <summary>
-    /// Exceptions are logged and swallowed, so callers are not told when filters fail to apply.
+    /// Exceptions are logged and rethrown, so callers learn when filters fail to apply.
     /// </summary>
     public void EnableLeakProtection(FirewallParams firewallParams)
     {
@@ -72,6 +72,7 @@ internal sealed class Firewall(
         catch (Exception ex)
         {
             _logger.LogError(ex, "An error occurred while applying network filters");
+            throw;
         }
     }
 
